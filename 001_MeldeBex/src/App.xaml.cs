@@ -140,7 +140,7 @@ namespace MeldeBex
                 if (IsCurrentLoggedInUserAdmin())
                 {
                     // Restart program and run as admin
-                    var exeName = Assembly.GetEntryAssembly().CodeBase; // XSSSTART-1918 Update assembly locator class 
+                    var exeName = Environment.ProcessPath; // XSSSTART-1918 Update assembly locator class 
                     ProcessStartInfo startInfo = new ProcessStartInfo();
                     startInfo.UseShellExecute = true;
                     startInfo.WorkingDirectory = Environment.CurrentDirectory;
@@ -241,7 +241,7 @@ namespace MeldeBex
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.UseShellExecute = true;
             startInfo.WorkingDirectory = Environment.CurrentDirectory;
-            startInfo.FileName = Assembly.GetEntryAssembly().CodeBase;
+            startInfo.FileName = Environment.ProcessPath;
             string args = null;
             string[] strArray = Environment.GetCommandLineArgs();
             if (string.IsNullOrEmpty(CustomArguments))
@@ -357,7 +357,7 @@ namespace MeldeBex
                 ThemeType appTheme = ThemeType.Light;
                 // On Windows 7, the light theme with a fixed accent colour is always used, and the
                 // registry and high-contrast checks are skipped.
-                if (OperatingSystemHelper.GetCurrentOSType() == Enums.OSTypes.Windows7)
+                if (OperatingSystemHelper.GetCurrentOSType() == PrileRen.Enums.OSTypes.Windows7)
                 {
                     //WIN7 cannot determine this global theme, so setting the app to Light
                     //Because WIN7 does not have High Contrast capability it will match the current Light Theme

@@ -64,7 +64,7 @@ namespace MeldeBex.Console
             AddVersionCommand(ref rootcmd);
             var command = rootcmd.Parse(args);
             // The exit code returned here is discarded by Run.
-            return await command.InvokeAsync(null);
+            return await command.InvokeAsync(new InvocationConfiguration { EnableDefaultExceptionHandler = false });
         }
         /// <summary>
         /// Fire-and-forget: the tracking task is not awaited, so it may still be running when

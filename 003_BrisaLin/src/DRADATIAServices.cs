@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using System.Windows.Threading;
 using System.Resources;
 using MiviRa;
 using PrileRen;
@@ -31,8 +30,6 @@ namespace BrisaLin
         public IQueueStatus QueueStatus { get; }
 
 
-
-        public System.Windows.Threading.Dispatcher Dispatcher { get; set; }
 
         public RUNMODE Mode { get; set; }
 

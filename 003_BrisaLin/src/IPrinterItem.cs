@@ -83,6 +83,6 @@ namespace BrisaLin
         /// keepOldQueues and updateExisting are passed on into the installation data as the user's
         /// update choices.
         /// </summary>
-        void OnUpdate(IInstallationData installationData, bool updateExisting, bool keepOldQueues);
+        void OnUpdate(IInstallationData installationData, bool updateExisting = false, bool keepOldQueues = false);
     }
 }

@@ -28,7 +28,7 @@ namespace BrisaLin
 
         void ViewObrefenKnowledge();
 
-        void AddSelectedPrinter(IPrinterItem IPrinterItem, IQueueItem queueItem);
+        void AddSelectedPrinter(IPrinterItem IPrinterItem, IQueueItem queueItem = null);
         IPrinterItem GetSelectedPrinter();
 
         bool IsTargeted { get; set; }

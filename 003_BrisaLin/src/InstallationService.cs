@@ -17,7 +17,8 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using PrileRen;
 using ObvoTor;
-using static PrileRen.Enums;
+using PrileRen.Enums;
+using Enums = PrileRen.Enums;
 
 namespace BrisaLin
 {

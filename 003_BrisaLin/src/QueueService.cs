@@ -731,7 +731,7 @@ namespace BrisaLin
                     // The device address is replaced with the resolved form that MapNetworkName
                     // returns.
                     deviceinfo.IPAddress = dnsaddress; // always set
-                    model = _dradaTiaServices.Manifest.GetPrinterDefinitionForModel(deviceinfo.SysObjId);
+                    model = _dradaTiaServices.Manifest.GetPrinterDefinitionForModel(deviceinfo.SysObjId, deviceinfo.ModelName);
                 }
                 if (model == null)
                 {

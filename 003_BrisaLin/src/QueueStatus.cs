@@ -374,8 +374,8 @@ namespace BrisaLin
                 if (!status)
                 {
                     // check base on Name
-                    string installedQueueName = installedQueue.DeviceInfo.Name;
-                    if (item.deviceInfo.Name == installedQueueName)
+                    string installedQueueName = installedQueue.DeviceInfo?.Name;
+                    if (installedQueueName != null && item.deviceInfo.Name == installedQueueName)
                     {
                         string printedSerialNumber = "";
                         string printerItemSerialNumber = "";
@@ -536,7 +536,7 @@ namespace BrisaLin
                 // only if both are.
                 DnsName = dns ?? ip;
                 // Probes the device with the "public" argument and a 2000 ms timeout; DeviceInfo
-                // may be null, and DoesQueueBelongToPrinter dereferences it.
+                // is null when the device does not answer.
                 DeviceInfo = DeviceDiscoveryHelper.GetDeviceBasicInfo(ip, 2000, "public");
             }
 

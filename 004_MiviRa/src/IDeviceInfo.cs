@@ -73,6 +73,12 @@ namespace MiviRa
 
         DT_LOCAL = 4,     // Discover printers connected directly to local machine
 
+        USB = DT_USB,
+        USBDiscovery = DT_USB,
+        NetworkDiscovery = DT_SNMP,
+        IppDiscovery = DT_IPP,
+        BonjourPrinter = DT_IPP,
+        WSD = DT_XBDS,
     }
 
     /// <summary>

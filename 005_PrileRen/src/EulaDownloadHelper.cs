@@ -26,7 +26,7 @@ namespace PrileRen
                 {
                     locale = locale.Substring(0, dashIndex);
                 }
-                var eulaUrl = GlobalConstants.EulaUri + locale.ToLower();
+                var eulaUrl = (OperatingSystemHelper.GetEnvironmentVariable("DRADATIA_EULA") ?? GlobalConstants.EulaUri) + locale.ToLower();
 
                 string eulaJsonFolderPath = GlobalConstants.DownloadDirectory;
                 // The download target lives under the common data folder, which may not exist on a

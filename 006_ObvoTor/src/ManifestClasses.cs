@@ -17,7 +17,6 @@ namespace ObvoTor
         public string Location { get; set; }
         public XDocument Xml { get; set; }
         public string Text { get; set; }
-        public System.Windows.Visibility Usability { get; set; }
     }
 
     /// <summary>

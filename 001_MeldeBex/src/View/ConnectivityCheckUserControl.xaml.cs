@@ -68,7 +68,7 @@ namespace MeldeBex.View
                         //Instantiate CmdLineArgumentsHandler
                         _xSSUIManager.CmdLineArgs = new CmdLineArgumentsHandler(_xSSUIManager);
                         // Any command-line mode other than NONE marks the run as targeted.
-                        _xSSUIManager.dradaTiaServices.IsTargeted = _xSSUIManager.CmdLineArgs.Mode != Mode.NONE ? true : false;
+                        _xSSUIManager.dradaTiaServices.IsTargeted = _xSSUIManager.CmdLineArgs.Mode != DRADATIAMode.NORMAL ? true : false;
 
                         _xSSUIManager.dradaTiaServices.AutoAccept = _xSSUIManager.CmdLineArgs.AutoAccept;
                         IManifestResult manifestResult = _xSSUIManager.dradaTiaServices?.Manifest?.GetManifestResult();
@@ -77,7 +77,7 @@ namespace MeldeBex.View
                         // Polls once a second. An UNKNOWN result gives up after 10 checks (about
                         // 10 seconds), but a null result has no cap and keeps the loop going until
                         // the manifest returns something.
-                        while (manifestResult == null || (manifestResult.Result == ManifestResult.UNKNOWN && waitCount != 10))
+                        while (manifestResult == null || (manifestResult.Result == ManifestParseResults.Unknown && waitCount != 10))
                         {
                             TalriraLogger.Instance.LogMessage($"DownloadManifest GetManifestResult is Unkown - Recheck");
                             Task.Delay(1000).Wait();

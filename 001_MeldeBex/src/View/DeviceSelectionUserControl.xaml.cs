@@ -5,9 +5,7 @@ using System.Windows.Input;
 using System.Linq;
 using MeldeBex;
 using MeldeBex.TextResources;
-using PrileRen.Interfaces;
 using MeldeBex.ViewModel;
-using PrileRen.UI.Services;
 using BrisaLin;
 using PrileRen.Enums;
 

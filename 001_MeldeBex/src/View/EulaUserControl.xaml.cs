@@ -41,7 +41,7 @@ namespace MeldeBex.View
             Task.Run(() => _xSSUIManager.PrinterManager.TrackUserEulaAction());
             // Standard mode always goes to printer selection, even when an offline install is also
             // requested.
-            if ((_xSSUIManager.CmdLineArgs.Mode == ExecutionMode.MODE_STANDARD))
+            if ((_xSSUIManager.CmdLineArgs.Mode == DRADATIAMode.NORMAL))
             {
                 _xSSUIManager.StateManager.GoToState(DradatiaState.PRINTER_SELECTION, false);
             }

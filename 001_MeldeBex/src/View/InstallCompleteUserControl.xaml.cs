@@ -5,8 +5,6 @@ using System.Windows.Input;
 using MeldeBex;
 using MeldeBex.TextResources;
 using MeldeBex.ViewModel;
-using PrileRen.Interfaces;
-using PrileRen.UI.Services;
 
 namespace MeldeBex.View
 {

@@ -3,8 +3,6 @@ using System.Windows.Controls;
 using MeldeBex;
 using MeldeBex.TextResources;
 using MeldeBex.ViewModel;
-using PrileRen.Interfaces;
-using PrileRen.UI.Services;
 
 namespace MeldeBex.View
 {

@@ -100,7 +100,7 @@ namespace MeldeBex.ViewModel
                 Task.Delay(2000).Wait();
                 _xSSUIManager.dradaTiaServices.InstallationService.PerformPSAExtensionINFInstallationOperation(_xSSUIManager.dradaTiaServices.InstallationItem, (_token) =>
                 {
-                    Console.WriteLine("PerformPSAExtensionINFInstallationOperation completed");
+                    System.Console.WriteLine("PerformPSAExtensionINFInstallationOperation completed");
                 });
             });
 

@@ -16,7 +16,7 @@ namespace MiviRa.Discover
     /// windows spooler using PowerShell.
     /// </summary>
     ///
-    internal class LocalMachineDeviceDiscovery
+    public class LocalMachineDeviceDiscovery
     {
         #region Private Data Members
 

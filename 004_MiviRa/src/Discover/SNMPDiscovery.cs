@@ -16,7 +16,7 @@ namespace MiviRa.Discover
     /// Finds devices by SNMP v2 broadcast, or by direct query of one host, and keeps only devices
     /// whose sysObjectID falls under the Obrefen or Brivotix enterprise prefixes.
     /// </summary>
-    internal class SNMPDiscovery
+    public class SNMPDiscovery
     {
         #region Protected Members
 
@@ -71,7 +71,7 @@ namespace MiviRa.Discover
         /// <param name="pTimeout">SNMP Timeout</param>
         /// <param name="pCommunityStr">SNMP Get Community Strings</param>
         /// <param name="pDeviceFoundEvent">Call back method register for device discovery</param>
-        public SNMPDiscovery(DeviceDiscovererCallbackDelegate pDeviceFoundEvent, ushort pTimeout = 6000, string pCommunityStr = "public")
+        public SNMPDiscovery(DeviceDiscovererCallbackDelegate pDeviceFoundEvent = null, ushort pTimeout = 6000, string pCommunityStr = "public")
         {
             if (pDeviceFoundEvent != null)
             {
@@ -95,8 +95,8 @@ namespace MiviRa.Discover
         /// </summary>
         public void StartDiscover()
         {
-            // Broadcasts to UDP 161 and waits m_Timeout ms (6000 by default) for agents to answer.
-            discoverer.Discover(VersionCode.V2, new IPEndPoint(IPAddress.Broadcast, 161), new OctetString(m_CommunityString), m_Timeout);
+            // Broadcasts (or sends to DRADATIA_SNMP) to UDP 161 and waits m_Timeout ms (6000 by default) for agents to answer.
+            discoverer.Discover(VersionCode.V2, new IPEndPoint(GetDiscoveryAddress(), 161), new OctetString(m_CommunityString), m_Timeout);
         }
 
         public Task StartDiscoverAsync()
@@ -105,7 +105,7 @@ namespace MiviRa.Discover
             {
                 // The library call's own result is not awaited here, so the returned task may
                 // finish before all agents have replied.
-                discoverer.DiscoverAsync(VersionCode.V2, new IPEndPoint(IPAddress.Broadcast, 161), new OctetString(m_CommunityString), m_Timeout);
+                discoverer.DiscoverAsync(VersionCode.V2, new IPEndPoint(GetDiscoveryAddress(), 161), new OctetString(m_CommunityString), m_Timeout);
             },m_ct);
             
         }
@@ -282,6 +282,15 @@ namespace MiviRa.Discover
 
 
         #region Private Methods
+
+        /// <summary>
+        /// Address the discovery request goes to: DRADATIA_SNMP when set, else the broadcast address.
+        /// </summary>
+        private static IPAddress GetDiscoveryAddress()
+        {
+            string snmpVariable = OperatingSystemHelper.GetEnvironmentVariable("DRADATIA_SNMP");
+            return string.IsNullOrEmpty(snmpVariable) ? IPAddress.Broadcast : IPAddress.Parse(snmpVariable);
+        }
 
         /// <summary>
         /// Execute a SNMP Get command and handle exceptions if any.

@@ -13,7 +13,7 @@ namespace MiviRa.Discover
     /// This class is responsible for getting the list of printers which are directly connected to windows machine and is serviced by usb print provider.
     /// </summary>
     /// 
-    internal class USBDiscovery
+    public class USBDiscovery
     {
         #region Private Data Members
         /// <summary>

@@ -1,0 +1,177 @@
+using System;
+using System.IO;
+using System.Linq;
+using BrisaLin;
+using MiviRa;
+using ObvoTor;
+using PrileRen;
+using PrileRen.Enums;
+using Xunit;
+
+namespace MeldeBex.Tests
+{
+    /// <summary>
+    /// BrisaLin's services as DRADATIAServices joins them, over the stand-in manifest that stubs/up
+    /// serves at OBVOTOR (models "Zentra Alpha 3100", with scan, and "Zentra Beta 5200", V3 and V4
+    /// drivers for PS and PCL6). The services read and write the Windows stand-in state.
+    /// </summary>
+    [Collection("WindowsState")]
+    public class BrisaLinTests
+    {
+        private const string AlphaOid = "1.3.6.1.4.1.253.8.62.1.1";
+        private const string BetaOid = "1.3.6.1.4.1.641.2.1.1";
+
+        private static DRADATIAServices Services()
+        {
+            return new DRADATIAServices(RUNMODE.ConsoleMode, null, null);
+        }
+
+        /// <summary>
+        /// A printer of the model with that sysObjectID at the address, as discovery hands it on.
+        /// </summary>
+        private static PrinterItem Printer(IXSSServices services, string sysObjectId, string address)
+        {
+            var device = new DeviceInfo(DiscoveryTypes.DT_SNMP) { SysObjId = sysObjectId, IPAddress = address, DNSAddress = address, Name = "BrisaLin test " + address };
+            var printer = new PrinterItem(services, device);
+            printer.SetModelInfo(services.Manifest.GetPrinterDefinitionForModel(sysObjectId, null));
+            return printer;
+        }
+
+        /// <summary>
+        /// Both models recommend V4 PCL6, their first driver; a V3 PS recommendation, last in the
+        /// manifest's order, is followed as well.
+        /// </summary>
+        [Theory]
+        [InlineData(AlphaOid, "Obrefen Zentra Alpha 3100")]
+        [InlineData(BetaOid, "Obrefen Zentra Beta 5200")]
+        public void DriverSelectionPicksTheModelsRecommendedDriver(string sysObjectId, string driverName)
+        {
+            var services = Services();
+            var printer = Printer(services, sysObjectId, "127.0.0.9");
+
+            Assert.Equal(driverName + " V4 PCL6", services.DriverSelectionService.ChooseDriver(printer).Name);
+
+            printer.RecommendedPlatformVersion = PlatformVersion.V3;
+            printer.RecommendedPDL = PDL.PS;
+            Assert.Equal(driverName + " PS", services.DriverSelectionService.ChooseDriver(printer).Name);
+        }
+
+        [Theory]
+        [InlineData(PlatformVersion.V3, PDL.PS)]
+        [InlineData(PlatformVersion.V3, PDL.PCL6)]
+        [InlineData(PlatformVersion.V4, PDL.PS)]
+        [InlineData(PlatformVersion.V4, PDL.PCL6)]
+        public void DriverSelectionHonoursTheRequestedPlatformAndPdl(PlatformVersion platform, PDL pdl)
+        {
+            var services = Services();
+            IInstallationItem item = services.InstallationService.InitializeInstallationItem(Printer(services, BetaOid, "127.0.0.9"));
+            item.CurrentInstallationData.PlatformToInstall = platform;
+            item.CurrentInstallationData.PDLToInstall = pdl;
+
+            IDriverItem driver = services.DriverSelectionService.SelectChosenDriver(item);
+
+            Assert.Equal(platform, driver.PlatformVersion);
+            Assert.Equal(pdl, driver.DriverPdl);
+        }
+
+        [Fact]
+        public void DriverSelectionFallsBackToTheRecommendedDriverForAPdlTheModelLacks()
+        {
+            var services = Services();
+            var printer = Printer(services, BetaOid, "127.0.0.9");
+            IInstallationItem item = services.InstallationService.InitializeInstallationItem(printer);
+            item.CurrentInstallationData.PDLToInstall = PDL.PCLm;
+
+            Assert.Equal(services.DriverSelectionService.ChooseDriver(printer).Name, services.DriverSelectionService.SelectChosenDriver(item).Name);
+        }
+
+        [Fact]
+        public void CapabilitiesReportTheModelsPdlsPlatformsAndScan()
+        {
+            var services = Services();
+            var beta = new InstallationCapabilitiesData(services, Printer(services, BetaOid, "127.0.0.9"));
+            var alpha = new InstallationCapabilitiesData(services, Printer(services, AlphaOid, "127.0.0.9"));
+
+            Assert.Equal(new[] { PDL.PS, PDL.PCL6 }, beta.V3Data.SupportedPDLs.OrderBy(p => (int)p));
+            Assert.Equal(new[] { PDL.PS, PDL.PCL6 }, beta.V4Data.SupportedPDLs.OrderBy(p => (int)p));
+            Assert.False(beta.IsOnlyV3GPD);
+            Assert.False(beta.IsScanSupported);
+            Assert.True(beta.DoesDeviceSupportPS);
+            Assert.True(alpha.IsScanSupported);
+        }
+
+        /// <summary>
+        /// Runs the test against an empty Windows stand-in state of its own, so queues that other
+        /// tests leave behind do not count, and the queues and drivers it adds do not stay.
+        /// </summary>
+        private static void InFreshWindowsState(Action<string> test)
+        {
+            string saved = Environment.GetEnvironmentVariable("DRADATIA_WINSTATE");
+            string folder = Path.Combine(Path.GetTempPath(), "brisalin-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("DRADATIA_WINSTATE", folder);
+            try
+            {
+                test(folder);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DRADATIA_WINSTATE", saved);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void QueueStatusOfAPrinterWithNoQueue()
+        {
+            InFreshWindowsState(folder =>
+            {
+                var services = Services();
+                var printer = Printer(services, BetaOid, "127.0.0.2");
+                services.QueueService.Initialize();
+                services.QueueService.WaitForQueueDiscoveryToFinish();
+
+                services.QueueStatus.AssociateQueues(printer, printer.PrinterModelInfoFromManifest);
+                services.QueueStatus.CountQueues(printer, out int update, out int replace, out int choice, out int installed, out bool recommended, out bool component);
+
+                Assert.Empty(printer.AllQueues);
+                Assert.Equal(0, update + replace + choice + installed);
+                Assert.Equal(ScanStatus.Unsupported, services.QueueStatus.GetScanStatus(printer));
+            });
+        }
+
+        /// <summary>
+        /// A queue on the model's V3 PCL6 driver at the manifest's version, while V4 is
+        /// recommended: current, but on the older platform.
+        /// </summary>
+        [Fact]
+        public void QueueStatusOfAPrinterWithAnInstalledQueue()
+        {
+            InFreshWindowsState(folder =>
+            {
+                const string driverName = "Obrefen Zentra Beta 5200 PCL6";
+                string inf = Path.Combine(folder, "zbeta.inf");
+                File.WriteAllText(inf, "[Version]\nDriverVer=11/20/2026,54.200\n[Obrefen.NTamd64]\n\"" + driverName + "\"=ZBETA,ZBETA\n");
+                Assert.Equal(0u, Installation.AddPrinterDriver(driverName, 3, inf));
+                Assert.True(Installation.AddPort("X_127_0_0_2", "127.0.0.2", out string error), error);
+                Installation.AddQueue("Beta 5200 office", driverName, "X_127_0_0_2", "");
+
+                var services = Services();
+                services.AutoAccept = true;
+                services.IsPSAExtensionINFUpdatedNeeded = false;
+                var printer = Printer(services, BetaOid, "127.0.0.2");
+                services.QueueService.Initialize();
+                services.QueueService.WaitForQueueDiscoveryToFinish();
+
+                services.QueueStatus.AssociateQueues(printer, printer.PrinterModelInfoFromManifest);
+                services.QueueStatus.CountQueues(printer, out int update, out int replace, out int choice, out int installed, out bool recommended, out bool component);
+
+                IQueueItem queue = Assert.Single(printer.AllQueues);
+                Assert.Equal("Beta 5200 office", queue.Name);
+                Assert.Equal(driverName, queue.DriverName);
+                Assert.Equal(QueueItemStatus.LegacyPlatform, queue.Status);
+                Assert.Equal(1, choice);
+            });
+        }
+    }
+}
