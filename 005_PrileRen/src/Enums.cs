@@ -303,12 +303,12 @@ namespace PrileRen
 			INSTALL_DRIVER,
 			INSTALL_QUEUE,
 			INSTALL_STOREAPP,
-			Install,
-			DriverCreation,
-			DriverPackage,
 			Driver = INSTALL_DRIVER,
 			Queue = INSTALL_QUEUE,
 			CreateQueue = INSTALL_QUEUE,
+			Install = INSTALL_QUEUE,
+			DriverPackage = INSTALL_DRIVER,
+			DriverCreation = INSTALL_QUEUE,
 		}
 
 		/// <summary>

@@ -3,6 +3,7 @@
 // under a lock file so that several processes can share it.
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Threading;
 
@@ -23,6 +24,12 @@ namespace Microsoft.Win32
                     folder = Path.Combine(Path.GetTempPath(), "dradatia-windows");
                 }
                 Directory.CreateDirectory(folder);
+                // The native stand-ins (stubs/win32) read the process environment, which
+                // Environment.SetEnvironmentVariable leaves alone off Windows: keep it the same.
+                if (!OperatingSystem.IsWindows() && Marshal.PtrToStringUTF8(getenv("DRADATIA_WINSTATE")) != folder)
+                {
+                    setenv("DRADATIA_WINSTATE", folder, 1);
+                }
                 return folder;
             }
         }
@@ -55,6 +62,12 @@ namespace Microsoft.Win32
                 return result;
             }
         }
+
+        [DllImport("libc")]
+        private static extern IntPtr getenv(string name);
+
+        [DllImport("libc")]
+        private static extern int setenv(string name, string value, int overwrite);
 
         private static JsonNode ReadUnlocked(string relativePath, JsonNode empty)
         {

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
-using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using PrileRen;
 using Xunit;
@@ -19,21 +18,13 @@ namespace MeldeBex.Tests
     {
         private const string DriverName = "Obrefen Stand-In V4 PS";
 
-        // The native stand-ins read the process environment, which Environment.SetEnvironmentVariable
-        // does not change here.
-        [DllImport("libc", EntryPoint = "setenv")]
-        private static extern int NativeSetEnv(string name, string value, int overwrite);
-
-        [DllImport("libc", EntryPoint = "unsetenv")]
-        private static extern int NativeUnsetEnv(string name);
-
         private readonly string _previousState = Environment.GetEnvironmentVariable("DRADATIA_WINSTATE");
         private readonly string _state = Directory.CreateTempSubdirectory("winstate").FullName;
         private readonly string _inf;
 
         public WindowsStandInTests()
         {
-            SetState(_state);
+            Environment.SetEnvironmentVariable("DRADATIA_WINSTATE", _state);
             string driverFolder = Directory.CreateTempSubdirectory("driver").FullName;
             _inf = Path.Combine(driverFolder, "x4stand.inf");
             File.WriteAllText(_inf, "[Version]\r\nSignature=\"$Windows NT$\"\r\nClass=Printer\r\nClassVer=4.0\r\nDriverVer=01/15/2025,7.120.4.0\r\n\r\n[Models.NTamd64]\r\n\"" + DriverName + "\" = DriverInstall, WSDPRINT\\ObrefenStandIn\r\n");
@@ -41,22 +32,9 @@ namespace MeldeBex.Tests
 
         public void Dispose()
         {
-            SetState(_previousState);
+            Environment.SetEnvironmentVariable("DRADATIA_WINSTATE", _previousState);
             Directory.Delete(_state, true);
             Directory.Delete(Path.GetDirectoryName(_inf), true);
-        }
-
-        private static void SetState(string folder)
-        {
-            Environment.SetEnvironmentVariable("DRADATIA_WINSTATE", folder);
-            if (folder == null)
-            {
-                NativeUnsetEnv("DRADATIA_WINSTATE");
-            }
-            else
-            {
-                NativeSetEnv("DRADATIA_WINSTATE", folder, 1);
-            }
         }
 
         private static PSObject FindQueue(string name)
