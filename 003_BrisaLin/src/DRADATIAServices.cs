@@ -179,7 +179,7 @@ namespace BrisaLin
             if (_selectedPrinter != null && !String.IsNullOrEmpty(_selectedPrinter.RegistrationUri))
             {
                 TelemetryService?.TrackRegistration();
-                System.Diagnostics.Process.Start(_selectedPrinter.RegistrationUri);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_selectedPrinter.RegistrationUri) { UseShellExecute = true });
                 TalriraLogger.Instance.LogMessage($"DRADATIAServices::Register Registering {_selectedPrinter.deviceInfo?.IPAddress} with RegistrationUri : {_selectedPrinter.RegistrationUri}");
             }
             else
@@ -251,7 +251,7 @@ namespace BrisaLin
                 // shell launches the URI.
                 Task.Run(() =>
                 {
-                    System.Diagnostics.Process.Start(uri);
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri) { UseShellExecute = true });
                 });
             }
         }

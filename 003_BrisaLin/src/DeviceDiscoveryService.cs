@@ -107,20 +107,15 @@ namespace BrisaLin
             }
             TalriraLogger.Instance.LogMessage($"DeviceDiscoveryService::ExtendSearch {sn}");
             string prefix = sn.Substring(0, sn.Length - 1);
-            try
+            // One host at a time, so the probes do not hold the thread pool that the rest of the
+            // discovery runs on.
+            for (int host = 1; host < 255 && IsActive && !cts.IsCancellationRequested; host++)
             {
-                Parallel.For(1, 255, new ParallelOptions() { CancellationToken = cts.Token, MaxDegreeOfParallelism = 16 }, host =>
+                DeviceInfo device = DeviceDiscoveryHelper.GetDeviceBasicInfo(prefix + host, ExtendedSearchTimeout);
+                if (device != null && IsActive && !cts.IsCancellationRequested)
                 {
-                    DeviceInfo device = DeviceDiscoveryHelper.GetDeviceBasicInfo(prefix + host, ExtendedSearchTimeout);
-                    if (device != null && IsActive && !cts.IsCancellationRequested)
-                    {
-                        DiscoveryCallback(DiscoveryStatus.EXTENDED_NETWORK_DEVICE_FOUND, device);
-                    }
-                });
-            }
-            catch (OperationCanceledException)
-            {
-                TalriraLogger.Instance.LogMessage($"DeviceDiscoveryService::ExtendSearch {sn} cancelled");
+                    DiscoveryCallback(DiscoveryStatus.EXTENDED_NETWORK_DEVICE_FOUND, device);
+                }
             }
         }
 

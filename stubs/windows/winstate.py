@@ -353,6 +353,15 @@ def reg_file(text):
     return entries
 
 
+def windows_path(path):
+    """A relative path as Windows resolves it: the working folder joined with a backslash, which
+    here is part of the name of a folder such as "/usr/share\\Vendor\\temp\\"."""
+    if os.path.exists(path) or os.path.isabs(path):
+        return path
+    cwd = os.getcwd()
+    return cwd + ("" if cwd.endswith("\\") else "\\") + path
+
+
 def msiexec(*args):
     """msiexec /i PACKAGE [/qn ...] | /x PACKAGE: installs or removes a Windows Installer package. The
     stand-in packages of stubs/server are registry files: installing writes their values (an
@@ -364,7 +373,7 @@ def msiexec(*args):
     if not ops or not pkgs:
         return 1639                                # ERROR_INVALID_COMMAND_LINE
     install = args[ops[0]].lower() in ("/i", "/package")
-    pkg = pkgs[0]
+    pkg = windows_path(pkgs[0])
     if not os.path.isfile(pkg):
         return 1619                                # ERROR_INSTALL_PACKAGE_OPEN_FAILED
     with open(pkg, "rb") as f:
@@ -408,6 +417,7 @@ def shell_open(target, *args):
         return 0
     if target.lower().startswith("file://"):
         target = target[7:]
+    target = windows_path(target)
     if not os.path.exists(target):
         return 2
     if target.lower().endswith(".msi"):

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Management.Automation;
 using MeldeBex.Console;
+using PrileRen;
 using Xunit;
 
 namespace MeldeBex.Tests
@@ -10,13 +13,31 @@ namespace MeldeBex.Tests
     /// against the stand-ins that stubs/up starts.
     /// </summary>
     [Collection("WindowsState")]
-    public class ConsoleTests
+    public class ConsoleTests : IDisposable
     {
-        internal static string Run(params string[] args)
+        private readonly string _previousState = Environment.GetEnvironmentVariable("DRADATIA_WINSTATE");
+        private readonly string _state = Directory.CreateTempSubdirectory("winstate").FullName;
+
+        public ConsoleTests()
+        {
+            Environment.SetEnvironmentVariable("DRADATIA_WINSTATE", _state);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("DRADATIA_WINSTATE", _previousState);
+            Directory.Delete(_state, true);
+        }
+
+        internal static string RunWithInput(string input, params string[] args)
         {
             var output = new StringWriter();
             TextWriter previous = System.Console.Out;
+            TextWriter previousError = System.Console.Error;
+            TextReader previousInput = System.Console.In;
             System.Console.SetOut(output);
+            System.Console.SetError(output);
+            System.Console.SetIn(new StringReader(input));
             try
             {
                 MeldeBexConsoleRunner.Run(args);
@@ -24,8 +45,17 @@ namespace MeldeBex.Tests
             finally
             {
                 System.Console.SetOut(previous);
+                System.Console.SetError(previousError);
+                System.Console.SetIn(previousInput);
             }
             return output.ToString();
+        }
+
+        internal static string Run(params string[] args) => RunWithInput("", args);
+
+        private static PSObject Queue(string name)
+        {
+            return InstallationHelper.GetInstalledPrinterQueues().SingleOrDefault(q => q.Properties["Name"].Value.ToString() == name);
         }
 
         [Fact]
@@ -54,6 +84,71 @@ namespace MeldeBex.Tests
             Assert.Contains("Usage:", output);
             Assert.Contains("qi", output);
             Assert.Contains("adi", output);
+        }
+    
+        [Fact]
+        public void DiscoveryPrintsBothPrintersAndTheInstalledQueue()
+        {
+            // A queue for the second printer, on a port for its address, as an earlier install
+            // leaves it.
+            string inf = Path.Combine(_state, "zbeta.inf");
+            File.WriteAllText(inf, "[Version]\r\nClass=Printer\r\nClassVer=4.0\r\nDriverVer=11/20/2026,7.3.1.0\r\n\r\n[Obrefen.NTamd64]\r\n\"Obrefen Zentra Beta 5200 V4 PCL6\" = Install, USBPRINT\\ZentraBeta\r\n");
+            Assert.Equal(0u, Installation.AddPrinterDriver("Obrefen Zentra Beta 5200 V4 PCL6", 4, inf));
+            Assert.True(Installation.AddPort("IP_127.0.0.2", "127.0.0.2", out string error), error);
+            Assert.True(Installation.AddQueue("Beta Office", "Obrefen Zentra Beta 5200 V4 PCL6", "IP_127.0.0.2", "ZentraBeta"));
+
+            string output = Run("d");
+
+            Assert.Contains("ModelName       :Zentra Alpha 3100", output);
+            Assert.Contains("IpAndQueueNames :- 127.0.0.1", output);
+            Assert.Contains("- Beta Office", output);
+            Assert.Contains("ModelName       :Zentra Beta 5200", output);
+            Assert.EndsWith("Discovery Completed...!", output.Trim());
+        }
+
+        [Fact]
+        public void QuickInstallInstallsTheRecommendedDriverAndQueue()
+        {
+            string output = Run("qi", "-target", "127.0.0.2");
+
+            PSObject queue = Queue("ZENTRA-BETA PCL6");
+            Assert.NotNull(queue);
+            Assert.Equal("Obrefen Zentra Beta 5200 V4 PCL6", queue.Properties["DriverName"].Value);
+            Assert.Contains(InstallationHelper.GetInstalledPrinterDriversList(), d => d.Item1 == "Obrefen Zentra Beta 5200 V4 PCL6");
+            Assert.Contains("Installation Summary:", output);
+            Assert.Contains("Driver Name        :Obrefen Zentra Beta 5200 V4 PCL6", output);
+            Assert.Contains("Queue Name         :ZENTRA-BETA PCL6", output);
+            Assert.DoesNotContain("Error :", output);
+        }
+
+        [Fact]
+        public void QuickInstallRefusesBadAddresses()
+        {
+            Assert.Contains("Invalid form of address.", Run("qi", "-target", "printer..x"));
+            Assert.Contains("Unable to find any printer associated with 127.0.0.9", Run("qi", "-target", "127.0.0.9"));
+            Assert.Empty(InstallationHelper.GetInstalledPrinterQueues());
+        }
+
+        [Fact]
+        public void AdvancedInstallUsesTheChosenPlatformPdlAndName()
+        {
+            Run("adi", "-target", "127.0.0.2", "-type", "v3", "-pdl", "pcl6", "-name", "Office");
+
+            Assert.Equal("Obrefen Zentra Beta 5200 PCL6", Queue("Office").Properties["DriverName"].Value);
+        }
+
+        [Fact]
+        public void AdvancedInstallRenamesATakenNameAndFallsBackFromUnsupportedOptions()
+        {
+            Run("adi", "-target", "127.0.0.2", "-type", "v3", "-pdl", "pcl6", "-name", "Office");
+
+            string output = RunWithInput("no\n", "adi", "-target", "127.0.0.1", "-type", "v4", "-pdl", "pclm", "-name", "Office", "-s");
+
+            Assert.Contains("Queue Name Already exist", output);
+            Assert.Contains("shall not support PDL option 'pclm'", output);
+            Assert.Contains("Scanner Name       :Obrefen Scanner Management Utility", output);
+            PSObject queue = InstallationHelper.GetInstalledPrinterQueues().Single(q => q.Properties["Name"].Value.ToString() != "Office");
+            Assert.Equal("Obrefen Zentra Alpha 3100 V4 PCL6", queue.Properties["DriverName"].Value);
         }
     }
 }

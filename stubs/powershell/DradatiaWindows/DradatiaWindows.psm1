@@ -40,7 +40,7 @@ function Get-Printer
         }
         foreach ($p in $found)
         {
-            [pscustomobject]@{ Name = $p.DeviceID; DriverName = $p.DriverName; PortName = $p.PortName; Default = [bool]$p.Default; Type = 0 }
+            [pscustomobject]@{ Name = $p.DeviceID; DriverName = $p.DriverName; PortName = $p.PortName; Default = [bool]$p.Default; Type = 0; Location = $p.Location }
         }
     }
 }
