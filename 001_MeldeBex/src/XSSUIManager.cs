@@ -87,9 +87,11 @@ namespace MeldeBex
         {
             IManifestResult manifestResult = dradaTiaServices?.Manifest?.GetManifestResult();
             TalriraLogger.Instance.LogMessage($"XSSUIManager::ContinueWithoutInternetConnectivity manifest {manifestResult?.Result}");
+            // The services cannot be built from a manifest that failed to load: a downloaded one
+            // is a connection error, a local one a manifest error.
             if (dradaTiaServices == null || manifestResult == null)
             {
-                StateManager.GoToState(DradatiaState.CONNECTING_OBREFEN_NETWORK_ERROR);
+                StateManager.GoToState(NeedInternetAccess ? DradatiaState.CONNECTING_OBREFEN_NETWORK_ERROR : DradatiaState.MANIFEST_ERROR);
                 return;
             }
             switch (manifestResult.Result)

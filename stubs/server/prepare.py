@@ -71,8 +71,14 @@ for n, product in enumerate(root.iter("Product")):
             put("graphics/" + picture, png((40 + 120 * (n % 2), 90, 160 - 120 * (n % 2))))
         for driver in model.find("Drivers"):
             section = os.path.splitext(driver.findtext("InfFile"))[0].upper()
+            version = driver.findtext("Version")
+            if driver.tag != "V4":
+                # V3 drivers carry the maker's packed version, which the program unpacks:
+                # 5.4.2.0 is written 54.200.
+                a, b, c, d = version.split(".")
+                version = a + b + "." + str(int(c) * 100 + int(d))
             inf = (template.replace("@NAME@", driver.findtext("Name"))
-                   .replace("@VERSION@", driver.findtext("Version"))
+                   .replace("@VERSION@", version)
                    .replace("@SECTION@", section).replace("@HWID@", hwid)
                    .replace("@CLASSVER@\n", "ClassVer=4.0\n" if driver.tag == "V4" else ""))
             for arch in ("x64Driver", "x86Driver"):

@@ -78,10 +78,11 @@ namespace MeldeBex.View
                 if (item != null)
                 {
                     // Matching is case-insensitive across friendly name, model name and location,
-                    // and a hit in any one of them is enough.
+                    // and a hit in any one of them is enough. Printers found from installed queues
+                    // and offline printers have no location.
                     printerItem.IsDiscoverySearchPatternMatches = (printerItem.FriendlyName.ToLower().Contains(filterText)
                         || printerItem.ModelName.ToLower().Contains(filterText)
-                        || printerItem.Location.ToLower().Contains(filterText)
+                        || (printerItem.Location ?? string.Empty).ToLower().Contains(filterText)
                         );
                 }
             }

@@ -55,6 +55,9 @@ namespace MeldeBex.View
         {
             if (_xSSUIManager.StateManager._currentState == DradatiaState.PRINTER_ALREADY_INSTALLED)
             {
+                // Back on the printer list a targeted run becomes a normal one, as when the other
+                // targeted pages are left for it.
+                _xSSUIManager.CmdLineArgs.Mode = DRADATIAMode.NORMAL;
                 _xSSUIManager.StateManager.GoToState(DradatiaState.PRINTER_SELECTION, _viewModel._restartDiscovery);
             }
             else

@@ -106,7 +106,9 @@ namespace MeldeBex.ViewModel
         }
 
         /// <summary>
-        /// Runs an action with the printer given as the command parameter.
+        /// Runs an action with the printer given as the command parameter. A row's button may
+        /// bind its command before its parameter, and CanExecuteChanged is never raised, so the
+        /// command stays executable and only runs with a printer.
         /// </summary>
         private class PrinterCommand : ICommand
         {
@@ -125,12 +127,15 @@ namespace MeldeBex.ViewModel
 
             public bool CanExecute(object parameter)
             {
-                return parameter is IPrinterItem;
+                return true;
             }
 
             public void Execute(object parameter)
             {
-                _action(parameter as IPrinterItem);
+                if (parameter is IPrinterItem printerItem)
+                {
+                    _action(printerItem);
+                }
             }
         }
     }
