@@ -82,8 +82,6 @@ namespace MeldeBex
                         // the runner writes output.
                         AllocConsole();
                         MeldeBexConsoleRunner.Run(ConsoleArgs.ToArray());
-                        // With no window ever opened the application would not end by itself.
-                        Current.Shutdown();
                         return;
 
                     }
