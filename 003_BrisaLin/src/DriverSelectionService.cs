@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Xml.Linq;
-using System.Xml.XPath;
 using ObvoTor;
 using PrileRen;
 using PrileRen.Enums;
@@ -93,21 +91,20 @@ namespace BrisaLin
         }
 
         /// <summary>
-        /// The model's drivers that support this operating system and build, ordered by the
-        /// manifest's Order; empty when the printer has no model definition.
+        /// The model's drivers (as its PrinterModel read them) that support this operating system
+        /// and build, ordered by the manifest's Order; empty when the printer has no model definition.
         /// </summary>
         public IEnumerable<IDriverItem> GetPossibleDrivers(IPrinterItem installationItem)
         {
-            XElement modelInfo = installationItem?.PrinterModelInfoFromManifest;
-            if (modelInfo == null)
+            IPrinterModel printerModel = installationItem?.printerModel;
+            if (printerModel == null)
             {
                 return new List<IDriverItem>();
             }
-            string modelName = _dradaTiaServices.Manifest.GetNameFromModelDefinition(modelInfo);
             OSTypes osType = OperatingSystemHelper.GetCurrentOSType();
             string osBuild = OperatingSystemHelper.GetCurrentOSBuild();
-            return modelInfo.XPathSelectElements(".//Drivers//*[Name]")
-                .Select(e => new DriverItem(e, modelName))
+            return printerModel.Drivers
+                .Cast<DriverItem>()
                 .Where(d => d.SupportsOs(osType, osBuild))
                 .OrderBy(d => d.Order)
                 .Cast<IDriverItem>()
