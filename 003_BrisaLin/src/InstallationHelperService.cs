@@ -39,10 +39,11 @@ namespace BrisaLin
             _dradaTiaServices = services;
             // The three start-up checks run in the background so the constructor returns at once.
             // Getters that read their results poll the in-progress flags for up to about 11
-            // seconds and then return whatever has been gathered so far.
+            // seconds and then return whatever has been gathered so far. The flag is raised before
+            // the task starts, so a getter called at once waits too.
+            _installedDriverQueryInprogress = true;
             Task.Run(() =>
             {
-                _installedDriverQueryInprogress = true;
                 // Order matters: the protected-print-mode flag must be known first, because the MS
                 // IPP and installed-driver checks both skip their work when it is on.
                 CheckAndUpdateWindowsProductedModeStatus();

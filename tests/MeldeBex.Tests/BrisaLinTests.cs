@@ -157,6 +157,9 @@ namespace MeldeBex.Tests
                 Installation.AddQueue("Beta 5200 office", driverName, "X_127_0_0_2", "");
 
                 var services = Services();
+                // Waits for the helper service's start-up scan of the installed drivers, which the
+                // queue status reads.
+                services.InstallationHelperService.GetInstalledObrefenIPPPrintQueueProperties();
                 services.AutoAccept = true;
                 services.IsPSAExtensionINFUpdatedNeeded = false;
                 var printer = Printer(services, BetaOid, "127.0.0.2");
