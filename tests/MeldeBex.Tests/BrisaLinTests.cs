@@ -176,5 +176,43 @@ namespace MeldeBex.Tests
                 Assert.Equal(1, choice);
             });
         }
+
+        /// <summary>
+        /// A quick install, as the program starts it, of a model whose driver package the server
+        /// does not hold (a manifest copy names a missing file): the driver fails and the run ends
+        /// in the state that the install-complete header reads as incomplete.
+        /// </summary>
+        [Fact]
+        public void InstallWithAMissingDriverPackageCompletesWithErrors()
+        {
+            InFreshWindowsState(folder =>
+            {
+                string manifest = Path.Combine(folder, "ObvoTor.xml");
+                File.WriteAllText(manifest, File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("STUBS"), "server", "ObvoTor.xml"))
+                    .Replace("drivers/ZentraBeta5200_V4_PCL6_", "drivers/missing_"));
+                string saved = Environment.GetEnvironmentVariable("OBVOTOR");
+                Environment.SetEnvironmentVariable("OBVOTOR", manifest);
+                DRADATIAServices services;
+                try
+                {
+                    services = Services();
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("OBVOTOR", saved);
+                }
+                services.AutoAccept = true;
+                var printer = Printer(services, BetaOid, "127.0.0.2");
+                printer.OnQuickInstall();
+                IInstallationItem item = services.InstallationItem;
+                item.CurrentInstallationData.InstallQueue = true;
+                printer.DriverToInstall = services.DriverSelectionService.SelectChosenDriver(item);
+
+                services.InstallationService.PerformInstallationOperation(item, _ => { });
+
+                Assert.Equal(InstallationStatus.FAILURE, item.DriverStatus);
+                Assert.Equal(InstallationState.COMPLETED_WITH_ERRORS, item.InstallationState);
+            });
+        }
     }
 }

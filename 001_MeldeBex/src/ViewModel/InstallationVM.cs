@@ -176,7 +176,7 @@ namespace MeldeBex.ViewModel
             }
             else if (state == InstallationState.DRIVER_INSTALL_FAILED)
             {
-                Driver.Finish(_installationItem.DriverFailureStatusDesc ?? TextResources.TextResources.IDS_FAILED);
+                Driver.Finish(FailedText(_installationItem.DriverFailureStatusDesc));
             }
             else if (state == InstallationState.QUEUE_CREATION_COMPLETED || state == InstallationState.QUEUE_UPDATED)
             {
@@ -184,7 +184,7 @@ namespace MeldeBex.ViewModel
             }
             else if (state == InstallationState.QUEUE_CREATION_FAILED)
             {
-                Queue.Finish(_installationItem.QueueFailureStatusDesc ?? TextResources.TextResources.IDS_FAILED);
+                Queue.Finish(FailedText(_installationItem.QueueFailureStatusDesc));
             }
             else if (state == InstallationState.STOREAPP_COMPLETED)
             {
@@ -194,11 +194,11 @@ namespace MeldeBex.ViewModel
             {
                 // The install complete page offers the repair for this.
                 _installationItem.ExtensionAssociationFailed = true;
-                StoreApp.Finish(_installationItem.StoreAppFailureStatusDesc ?? TextResources.TextResources.IDS_FAILED);
+                StoreApp.Finish(FailedText(_installationItem.StoreAppFailureStatusDesc));
             }
             else if (state == InstallationState.STOREAPP_FAILED)
             {
-                StoreApp.Finish(_installationItem.StoreAppFailureStatusDesc ?? TextResources.TextResources.IDS_FAILED);
+                StoreApp.Finish(FailedText(_installationItem.StoreAppFailureStatusDesc));
             }
             else if (state == InstallationState.DRIVER_VERIFYING)
             {
@@ -222,6 +222,15 @@ namespace MeldeBex.ViewModel
             }
         }
 
+        /// <summary>
+        /// The service raises a failed state before it fills the failure text in, and the text
+        /// starts empty, so an empty text falls back to IDS_FAILED.
+        /// </summary>
+        private static string FailedText(string failureStatusDesc)
+        {
+            return string.IsNullOrEmpty(failureStatusDesc) ? TextResources.TextResources.IDS_FAILED : failureStatusDesc;
+        }
+
         private void OnDesktopState(InstallationState state)
         {
             if (state == InstallationState.DESKTOP_APP_COMPLETED || state == InstallationState.DESKTOP_APP_NOT_REQUIRED)
@@ -230,7 +239,7 @@ namespace MeldeBex.ViewModel
             }
             else if (state == InstallationState.DESKTOP_APP_FAILED)
             {
-                Desktop.Finish(_installationItem.DesktopAppFailureStatusDesc ?? TextResources.TextResources.IDS_FAILED);
+                Desktop.Finish(FailedText(_installationItem.DesktopAppFailureStatusDesc));
             }
             else if (state == InstallationState.DESKTOP_APP_VERIFYING || state == InstallationState.DESKTOP_APP_DOWNLOADING
                 || state == InstallationState.DESKTOP_APP_INSTALLING || state == InstallationState.DESKTOP_INSTALLING_SCAN)
@@ -247,7 +256,7 @@ namespace MeldeBex.ViewModel
             }
             else if (state == InstallationState.SCANNER_INSTALL_FAILED || state == InstallationState.SCAN_DOWNLOAD_FAILED)
             {
-                Scan.Finish(_installationItem.ScanFailureStatusDesc ?? TextResources.TextResources.IDS_FAILED);
+                Scan.Finish(FailedText(_installationItem.ScanFailureStatusDesc));
             }
             else if (state == InstallationState.SCANNER_VERIFYING || state == InstallationState.SCANNER_DRIVER_DOWNLOADING || state == InstallationState.SCANNER_INSTALLING
                 || state == InstallationState.SCANNER_CONNECTING || state == InstallationState.SCAN_AWAITING_DRIVER_UNLOCK)
