@@ -72,6 +72,8 @@ namespace MeldeBex
                     _xSSUIManager.SearchPrinter = Visibility.Collapsed;
                     if (restartDiscovery)
                     {
+                        // A discovery still running would refuse the restart after the list is emptied.
+                        _xSSUIManager.PrinterManager.StopDiscovery();
                         _xSSUIManager.PrinterManager.StartDeviceDiscovery();
                         _xSSUIManager.UpdateDiscoveryState(true);
                     }

@@ -175,7 +175,9 @@ namespace BrisaLin
         /// <summary>
         /// Takes the model name, pictures, recommended PDL, platform and driver, capabilities and
         /// the installed-driver data from the manifest definition; a null definition changes
-        /// nothing.
+        /// nothing. A printer set up offline stays offline when it is listed again with false, and
+        /// it carries the queue service's state, so one listed after queue discovery is not left
+        /// waiting for it.
         /// </summary>
         public void SetModelInfo(XElement modelInfo, bool offline = false)
         {
@@ -188,7 +190,8 @@ namespace BrisaLin
             PrinterModelInfoFromManifest = modelInfo;
             printerModel = new PrinterModel(modelInfo);
             ModelName = manifest.GetNameFromModelDefinition(modelInfo);
-            Offline = offline;
+            Offline = offline || Offline;
+            IsQueueDiscoveryCompleted = _dradaTiaServices.QueueService.QueueDiscoveryCompleted;
             if (string.IsNullOrEmpty(FriendlyName))
             {
                 FriendlyName = ModelName;

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
 using BrisaLin;
 using MiviRa;
 using ObvoTor;
@@ -213,6 +216,56 @@ namespace MeldeBex.Tests
                 Assert.Equal(InstallationStatus.FAILURE, item.DriverStatus);
                 Assert.Equal(InstallationState.COMPLETED_WITH_ERRORS, item.InstallationState);
             });
+        }
+
+        /// <summary>
+        /// An offline model as the printer list sets it up (SetModelInfo with true) and then lists
+        /// it (SetModelInfo with false), after queue discovery has ended: it stays offline, gives an
+        /// offline installation item and does not wait for queue discovery.
+        /// </summary>
+        [Fact]
+        public void OfflinePrinterListedAgainStaysOffline()
+        {
+            var services = Services();
+            services.QueueService.Initialize();
+            services.QueueService.WaitForQueueDiscoveryToFinish();
+            var printer = new PrinterItem(services, new DeviceInfo { SysObjId = BetaOid, IPAddress = "127.0.0.9", DNSAddress = "127.0.0.9" });
+            XElement definition = services.Manifest.GetPrinterDefinitionForModel(BetaOid, null);
+            printer.SetModelInfo(definition, true);
+
+            printer.SetModelInfo(definition, false);
+
+            Assert.True(printer.Offline);
+            Assert.True(printer.IsQueueDiscoveryCompleted);
+            Assert.True(services.InstallationService.InitializeInstallationItem(printer).CurrentInstallationData.OfflineInstall);
+        }
+
+        /// <summary>
+        /// "Search again" while a discovery runs: StopDiscovery cancels the device and queue
+        /// discoveries, and StartDeviceDiscovery starts both again. The new run starts, ends and
+        /// reports the network's printers.
+        /// </summary>
+        [Fact]
+        public void DiscoveryStoppedWhileRunningStartsAgainAndReportsItsPrinters()
+        {
+            var services = Services();
+            IDeviceDiscoveryService discovery = services.DeviceDiscoveryService;
+            var found = new ConcurrentQueue<string>();
+            discovery.PrinterDiscovered += (s, a) => found.Enqueue(a.PrinterItem.deviceInfo.IPAddress);
+            Assert.True(discovery.Initialize(null));
+            services.QueueService.Initialize();
+            discovery.Cancel();
+            services.QueueService.Cancel();
+            found.Clear();
+
+            using (var ended = new AutoResetEvent(false))
+            {
+                Assert.True(discovery.Initialize(ended));
+                services.QueueService.Initialize();
+                Assert.True(ended.WaitOne(60000));
+            }
+
+            Assert.Contains("127.0.0.1", found);
         }
     }
 }
