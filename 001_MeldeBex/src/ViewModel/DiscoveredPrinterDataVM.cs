@@ -42,26 +42,24 @@ namespace MeldeBex.ViewModel
             return $"-target={printerItem.deviceInfo.DNSAddress ?? printerItem.deviceInfo.IPAddress} -mode=targeted -autoaccept";
         }
 
-        /// <summary>
-        /// Without the recommended driver a non-elevated copy cannot install, so the
-        /// installation page starts the program again as administrator.
-        /// </summary>
         private void OnQuickInstall(IPrinterItem printerItem)
         {
             TalriraLogger.Instance.LogMessage("DiscoveredPrinterDataVM::OnQuickInstall " + printerItem.FriendlyName);
-            _xSSUIManager.PrinterManager.StopDiscovery();
-            _xSSUIManager.dradaTiaServices.AddSelectedPrinter(printerItem, null);
-            if (!App.IsAppRunningAsAdmin && !printerItem.installedDriverPDLQueueData.RecommendedDriverFound)
-            {
-                printerItem.RestartRequired = true;
-                printerItem.RelaunchArguments = GetRelaunchArguments(printerItem);
-            }
-            _xSSUIManager.StateManager.GoToState(DradatiaState.INSTALLATION);
+            SelectAndGoTo(printerItem, DradatiaState.INSTALLATION);
         }
 
         private void OnUpdate(IPrinterItem printerItem)
         {
             TalriraLogger.Instance.LogMessage("DiscoveredPrinterDataVM::OnUpdate " + printerItem.FriendlyName);
+            SelectAndGoTo(printerItem, DradatiaState.UPDATE);
+        }
+
+        /// <summary>
+        /// Without the recommended driver a non-elevated copy cannot install, so the
+        /// installation page starts the program again as administrator.
+        /// </summary>
+        private void SelectAndGoTo(IPrinterItem printerItem, DradatiaState state)
+        {
             _xSSUIManager.PrinterManager.StopDiscovery();
             _xSSUIManager.dradaTiaServices.AddSelectedPrinter(printerItem, null);
             if (!App.IsAppRunningAsAdmin && !printerItem.installedDriverPDLQueueData.RecommendedDriverFound)
@@ -69,7 +67,7 @@ namespace MeldeBex.ViewModel
                 printerItem.RestartRequired = true;
                 printerItem.RelaunchArguments = GetRelaunchArguments(printerItem);
             }
-            _xSSUIManager.StateManager.GoToState(DradatiaState.UPDATE);
+            _xSSUIManager.StateManager.GoToState(state);
         }
 
         /// <summary>

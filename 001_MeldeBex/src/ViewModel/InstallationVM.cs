@@ -112,37 +112,15 @@ namespace MeldeBex.ViewModel
                         break;
                     case "InstallationProgressValue":
                     case "InstallationProgressStatus":
-                        InstallProgressData current = GetStageProgress();
-                        if (current != null && !current.IsFinished)
-                        {
-                            current.Value = Math.Max(current.Value, _installationItem.InstallationProgressValue);
-                            if (!string.IsNullOrEmpty(_installationItem.InstallationProgressStatus))
-                            {
-                                current.Status = _installationItem.InstallationProgressStatus;
-                            }
-                        }
+                        GetStageProgress()?.Advance(_installationItem.InstallationProgressValue, _installationItem.InstallationProgressStatus);
                         break;
                     case "InstallationProgressValueDesktop":
                     case "InstallationProgressStatusDesktop":
-                        if (!Desktop.IsFinished)
-                        {
-                            Desktop.Value = Math.Max(Desktop.Value, _installationItem.InstallationProgressValueDesktop);
-                            if (!string.IsNullOrEmpty(_installationItem.InstallationProgressStatusDesktop))
-                            {
-                                Desktop.Status = _installationItem.InstallationProgressStatusDesktop;
-                            }
-                        }
+                        Desktop.Advance(_installationItem.InstallationProgressValueDesktop, _installationItem.InstallationProgressStatusDesktop);
                         break;
                     case "InstallationProgressValueScan":
                     case "InstallationProgressStatusScan":
-                        if (!Scan.IsFinished)
-                        {
-                            Scan.Value = Math.Max(Scan.Value, _installationItem.InstallationProgressValueScan);
-                            if (!string.IsNullOrEmpty(_installationItem.InstallationProgressStatusScan))
-                            {
-                                Scan.Status = _installationItem.InstallationProgressStatusScan;
-                            }
-                        }
+                        Scan.Advance(_installationItem.InstallationProgressValueScan, _installationItem.InstallationProgressStatusScan);
                         break;
                 }
             }
@@ -358,6 +336,21 @@ namespace MeldeBex.ViewModel
                 {
                     Value = 2;
                     Status = TextResources.TextResources.IDS_INSTALL_PROGRESS + "...";
+                }
+            }
+
+            /// <summary>
+            /// A running bar never moves back, and keeps its text when no new one is given.
+            /// </summary>
+            public void Advance(double value, string status)
+            {
+                if (!IsFinished)
+                {
+                    Value = Math.Max(Value, value);
+                    if (!string.IsNullOrEmpty(status))
+                    {
+                        Status = status;
+                    }
                 }
             }
 
