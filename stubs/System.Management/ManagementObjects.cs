@@ -184,7 +184,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string _query;
 
@@ -206,6 +206,10 @@ namespace System.Management
         public ManagementObjectCollection Get()
         {
             return new ManagementObjectCollection(WmiStore.Query(_query));
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
