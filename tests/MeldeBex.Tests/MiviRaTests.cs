@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
+using Microsoft.Win32;
 using MiviRa;
 using MiviRa.Discover;
 using MiviRa.Utils;
@@ -54,6 +55,36 @@ namespace MeldeBex.Tests
         public void GetDeviceBasicInfo_NothingAnswering_GivesNoDevice()
         {
             Assert.Null(DeviceDiscoveryHelper.GetDeviceBasicInfo("127.0.0.9", 300));
+        }
+
+        [Fact]
+        public void IdentifyAddress_RemovesRecordedFailure()
+        {
+            const string failures = @"SOFTWARE\Obrefen\utility\LastFailedGetIdentification";
+            Registry.CurrentUser.CreateSubKey(failures).SetValue("127.0.0.1", 1);
+
+            DeviceDiscoveryHelper.IdentifyAddress("127.0.0.1", out _, out _, out _, out _);
+
+            Assert.Null(Registry.CurrentUser.OpenSubKey(failures).GetValue("127.0.0.1"));
+        }
+
+        [Fact]
+        public void MapNetworkName_NameThatFailedBefore_FailsForAddressLists()
+        {
+            // Longer than a host name may be, so the lookup fails here without asking DNS.
+            string name = new string('p', 300);
+
+            Assert.False(DeviceDiscoveryHelper.MapNetworkName(name, out _, out string _));
+            Assert.False(DeviceDiscoveryHelper.MapNetworkName(name, out _, out string[] _, out string[] _));
+        }
+
+        [Fact]
+        public void SnmpHelperMapNetworkName_NameThatFailedBefore_FailsForAddressLists()
+        {
+            string name = new string('q', 300);
+
+            Assert.False(SNMPHelper.MapNetworkName(name, out _, out string _));
+            Assert.False(SNMPHelper.MapNetworkName(name, out _, out string[] _, out string[] _));
         }
 
         [Fact]

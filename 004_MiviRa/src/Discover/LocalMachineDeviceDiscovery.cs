@@ -103,7 +103,7 @@ namespace MiviRa.Discover
                                 // Backslashes and single quotes are escaped so the port name stays
                                 // inside the quoted WQL literal, for example "a\b" becomes "a\\b".
                                 string wqlPortName = portName.Replace("\\", "\\\\").Replace("'", "\\'");
-                                var hostAddress = new ManagementObjectSearcher("SELECT * FROM Win32_TCPIPPrinterPort where Name LIKE '" + wqlPortName + "'").Get();
+                                using var hostAddress = new ManagementObjectSearcher("SELECT * FROM Win32_TCPIPPrinterPort where Name LIKE '" + wqlPortName + "'").Get();
                                 // If several ports match the LIKE, the last one's host address
                                 // wins.
                                 foreach (var mo in hostAddress)

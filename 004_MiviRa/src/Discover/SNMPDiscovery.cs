@@ -103,9 +103,9 @@ namespace MiviRa.Discover
         {
             return Task.Run(() =>
             {
-                // The library call's own result is not awaited here, so the returned task may
-                // finish before all agents have replied.
-                discoverer.DiscoverAsync(VersionCode.V2, new IPEndPoint(GetDiscoveryAddress(), 161), new OctetString(m_CommunityString), m_Timeout);
+                // The library call's task is returned, so the returned task finishes when the
+                // discovery does.
+                return discoverer.DiscoverAsync(VersionCode.V2, new IPEndPoint(GetDiscoveryAddress(), 161), new OctetString(m_CommunityString), m_Timeout);
             },m_ct);
             
         }

@@ -107,8 +107,8 @@ namespace MiviRa.Utils
             {
                 // Registry errors are only logged; identification goes ahead whether or not the
                 // value was removed.
-                RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default);
-                RegistryKey subKey = root.OpenSubKey(@"SOFTWARE\Obrefen\utility\LastFailedGetIdentification");
+                using RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default);
+                using RegistryKey subKey = root.OpenSubKey(@"SOFTWARE\Obrefen\utility\LastFailedGetIdentification", true);
                 if (subKey?.GetValue(address) != null)
                 {
                     subKey.DeleteValue(address);
@@ -294,10 +294,10 @@ namespace MiviRa.Utils
 
                 hostname = hostEntry.HostName;
                 // When the entry has no addresses, the input is sorted by pattern into the IPv4 or
-                // other array; true is returned even if it matches neither.
+                // other array; false is returned if it matches neither.
                 if (hostEntry.AddressList.Select(e => e.ToString()).Count() == 0)
                 {
-                    UseInputAddress(input, out ipv4address, out otherAddress);
+                    return UseInputAddress(input, out ipv4address, out otherAddress);
                 }
                 else
                 {

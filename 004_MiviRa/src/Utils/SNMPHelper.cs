@@ -109,9 +109,9 @@ namespace MiviRa.Utils
             {
                 // Registry problems are logged and swallowed, so a failure here never blocks the
                 // identification that follows.
-                var baseKey =
+                using var baseKey =
                    RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default);
-                var subKey =
+                using var subKey =
                     baseKey.OpenSubKey(@"SOFTWARE\Obrefen\utility\LastFailedGetIdentification", true);
                 // DeleteValue is called only when the value exists, which avoids the exception it
                 // raises for a missing value.
@@ -336,10 +336,9 @@ namespace MiviRa.Utils
                 // if no addresses, use the input itself as the address
                 if (map.AddressList.Select(e => e.ToString()).Count() == 0)
                 {
-                    // The result is ignored. For a name that is not a literal, both arrays come
-                    // back empty while the method still returns true.
-                    UseInputAddress(input, out ipv4address, out otherAddress);
-                    return true;
+                    // For a name that is not a literal, both arrays come back empty and the
+                    // method returns false.
+                    return UseInputAddress(input, out ipv4address, out otherAddress);
                 }
 
                 // retrieve all valid IP V4 address's
