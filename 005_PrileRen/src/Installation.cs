@@ -255,8 +255,9 @@ namespace PrileRen
                                     // "V5.111.151.0.0\0"
                                     verStr = verStr.Substring(vIndex + 1, verStr.Length - vIndex - 2);
                                     // The Substring drops the leading 'V' and the final character,
-                                    // which is the trailing null shown above.
-                                    Version curVersion = new Version(verStr);
+                                    // which is the trailing null shown above; only the first four
+                                    // parts are compared, as Version takes at most four.
+                                    Version curVersion = new Version(string.Join(".", verStr.Split('.').Take(4)));
 
                                     // The first exact match wins. An empty string means no match,
                                     // while null means an exception occurred.

@@ -26,11 +26,13 @@ namespace PrileRen
             Initialise();
         }
         /// <summary>
-        /// The finalizer tries to drain the queue before the process ends.
+        /// The finalizer tries to drain the queue before the process ends; an instance that Reset
+        /// replaced leaves the writer of the current one running.
         /// </summary>
         ~TalriraLogger()
         {
-            FlushAndShutdown();
+            if (_logObject == this)
+                FlushAndShutdown();
         }
 
         /// The property that returns the underlying object.
@@ -53,9 +55,10 @@ namespace PrileRen
         {
             try
             {
-                // Aborting the writer can drop messages that are still queued, and a new Instance
-                // starts a new thread.
-                _thread?.Abort();
+                // A running writer drains what is queued and stops, and a new Instance starts a
+                // new thread.
+                if (_thread?.IsAlive == true)
+                    _logObject?.FlushAndShutdown();
                 _logObject = null;
             }
             catch (Exception ex)
@@ -106,6 +109,7 @@ namespace PrileRen
                 _logFileName = Path.Combine(logDirRoot, string.Format("DRADATIALog-{0}-{1}-{2}.log", localTime.Year, localTime.Month, localTime.Day));
 
                 _thread = new Thread(DequeueAndWriteLogMessage);
+                _thread.IsBackground = true;
                 _thread.Start();
             }
             catch (Exception ex)
@@ -113,6 +117,7 @@ namespace PrileRen
                 // Put this in so that we can see exceptions that are generated, otherwise they just happen in a background thread and can't be 
                 // Seen
                 Trace.WriteLine(ex.ToString());
+                _doLog = false;
             }
         }
 
@@ -174,8 +179,16 @@ namespace PrileRen
                             if (log == null)
                                 return;
                             // The write happens while holding the lock, so callers enqueuing
-                            // messages wait for each append to finish.
-                            File.AppendAllText(_logFileName, log + Environment.NewLine);
+                            // messages wait for each append to finish. A failed append loses
+                            // that message only.
+                            try
+                            {
+                                File.AppendAllText(_logFileName, log + Environment.NewLine);
+                            }
+                            catch (Exception ex)
+                            {
+                                Trace.WriteLine(ex.ToString());
+                            }
                         }
                     }
                 }

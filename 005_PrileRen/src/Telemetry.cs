@@ -166,14 +166,14 @@ namespace PrileRen
 	<TelemetryInitializers>
 		<Add Type = 'Microsoft.ApplicationInsights.DependencyCollector.HttpDependenciesParsingTelemetryInitializer, Microsoft.AI.DependencyCollector' />
 
-        < Add Type='Microsoft.ApplicationInsights.WindowsServer.AzureRoleEnvironmentTelemetryInitializer, Microsoft.AI.WindowsServer' />
+        <Add Type='Microsoft.ApplicationInsights.WindowsServer.AzureRoleEnvironmentTelemetryInitializer, Microsoft.AI.WindowsServer' />
 		<Add Type = 'Microsoft.ApplicationInsights.WindowsServer.AzureWebAppRoleEnvironmentTelemetryInitializer, Microsoft.AI.WindowsServer' />
 
-        < Add Type='Microsoft.ApplicationInsights.WindowsServer.BuildInfoConfigComponentVersionTelemetryInitializer, Microsoft.AI.WindowsServer' />
+        <Add Type='Microsoft.ApplicationInsights.WindowsServer.BuildInfoConfigComponentVersionTelemetryInitializer, Microsoft.AI.WindowsServer' />
 	</TelemetryInitializers>
 	<TelemetryModules>
 		<Add Type = 'Microsoft.ApplicationInsights.DependencyCollector.DependencyTrackingTelemetryModule, Microsoft.AI.DependencyCollector' >
-            < ExcludeComponentCorrelationHttpHeadersOnDomains >
+            <ExcludeComponentCorrelationHttpHeadersOnDomains>
 				<Add>core.windows.net</Add>
 				<Add>core.chinacloudapi.cn</Add>
 				<Add>core.cloudapi.de</Add>
@@ -186,46 +186,46 @@ namespace PrileRen
 				<Add>Microsoft.Azure.ServiceBus</Add>
 			</IncludeDiagnosticSourceActivities>
 		</Add>
-        < Add Type= 'Microsoft.ApplicationInsights.WindowsServer.AppServicesHeartbeatTelemetryModule, Microsoft.AI.WindowsServer' />
+        <Add Type= 'Microsoft.ApplicationInsights.WindowsServer.AppServicesHeartbeatTelemetryModule, Microsoft.AI.WindowsServer' />
 
-        < Add Type= 'Microsoft.ApplicationInsights.WindowsServer.AzureInstanceMetadataTelemetryModule, Microsoft.AI.WindowsServer' >
+        <Add Type= 'Microsoft.ApplicationInsights.WindowsServer.AzureInstanceMetadataTelemetryModule, Microsoft.AI.WindowsServer' >
 
 		</Add>
 		<Add Type = 'Microsoft.ApplicationInsights.WindowsServer.DeveloperModeWithDebuggerAttachedTelemetryModule, Microsoft.AI.WindowsServer' />
 
-        < Add Type= 'Microsoft.ApplicationInsights.WindowsServer.UnhandledExceptionTelemetryModule, Microsoft.AI.WindowsServer' />
+        <Add Type= 'Microsoft.ApplicationInsights.WindowsServer.UnhandledExceptionTelemetryModule, Microsoft.AI.WindowsServer' />
 
-        < Add Type= 'Microsoft.ApplicationInsights.WindowsServer.UnobservedExceptionTelemetryModule, Microsoft.AI.WindowsServer' >
-        </ Add >
+        <Add Type= 'Microsoft.ApplicationInsights.WindowsServer.UnobservedExceptionTelemetryModule, Microsoft.AI.WindowsServer' >
+        </Add>
 
-    </ TelemetryModules >
+    </TelemetryModules>
 
-    < ApplicationIdProvider Type= 'Microsoft.ApplicationInsights.Extensibility.Implementation.ApplicationId.ApplicationInsightsApplicationIdProvider, Microsoft.ApplicationInsights' />
+    <ApplicationIdProvider Type= 'Microsoft.ApplicationInsights.Extensibility.Implementation.ApplicationId.ApplicationInsightsApplicationIdProvider, Microsoft.ApplicationInsights' />
 
-    < TelemetryProcessors >
+    <TelemetryProcessors>
 
-        < Add Type= 'Microsoft.ApplicationInsights.Extensibility.AutocollectedMetricsExtractor, Microsoft.ApplicationInsights' />
+        <Add Type= 'Microsoft.ApplicationInsights.Extensibility.AutocollectedMetricsExtractor, Microsoft.ApplicationInsights' />
 
-        < Add Type= 'Microsoft.ApplicationInsights.WindowsServer.TelemetryChannel.AdaptiveSamplingTelemetryProcessor, Microsoft.AI.ServerTelemetryChannel' >
+        <Add Type= 'Microsoft.ApplicationInsights.WindowsServer.TelemetryChannel.AdaptiveSamplingTelemetryProcessor, Microsoft.AI.ServerTelemetryChannel' >
 
-            < MaxTelemetryItemsPerSecond > 5 </ MaxTelemetryItemsPerSecond >
+            <MaxTelemetryItemsPerSecond>5</MaxTelemetryItemsPerSecond>
 
-            < ExcludedTypes > Event </ ExcludedTypes >
+            <ExcludedTypes>Event</ExcludedTypes>
 
-        </ Add >
+        </Add>
 
-        < Add Type= 'Microsoft.ApplicationInsights.WindowsServer.TelemetryChannel.AdaptiveSamplingTelemetryProcessor, Microsoft.AI.ServerTelemetryChannel' >
+        <Add Type= 'Microsoft.ApplicationInsights.WindowsServer.TelemetryChannel.AdaptiveSamplingTelemetryProcessor, Microsoft.AI.ServerTelemetryChannel' >
 
-            < MaxTelemetryItemsPerSecond > 5 </ MaxTelemetryItemsPerSecond >
+            <MaxTelemetryItemsPerSecond>5</MaxTelemetryItemsPerSecond>
 
-            < IncludedTypes > Event </ IncludedTypes >
+            <IncludedTypes>Event</IncludedTypes>
 
-        </ Add >
+        </Add>
 
-    </ TelemetryProcessors >
+    </TelemetryProcessors>
 
-    < TelemetryChannel Type= 'Microsoft.ApplicationInsights.WindowsServer.TelemetryChannel.ServerTelemetryChannel, Microsoft.AI.ServerTelemetryChannel' />
-</ ApplicationInsights >
+    <TelemetryChannel Type= 'Microsoft.ApplicationInsights.WindowsServer.TelemetryChannel.ServerTelemetryChannel, Microsoft.AI.ServerTelemetryChannel' />
+</ApplicationInsights>
 ";
         /// <summary>
         /// Order matters here. The client is built first, then the WMI product IDs and the
@@ -604,7 +604,7 @@ namespace PrileRen
 
         public static bool IsArm64Device()
         {
-            PowerShell PowerShellInstance = PowerShell.Create();
+            using PowerShell PowerShellInstance = PowerShell.Create();
             // use "AddScript" to add the contents of a script file to the end of the execution pipeline.
             // use "AddCommand" to add individual commands/cmdlets to the end of the execution pipeline.
             PowerShellInstance.AddCommand("Get-CimInstance");
