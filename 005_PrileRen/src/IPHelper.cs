@@ -209,7 +209,7 @@ namespace PrileRen
             {
                 // A prefix length gives the mask directly; for example, "24" gives ~(0xFFFFFFFF >>
                 // 24) = 0xFFFFFF00.
-                ipMaskUint = ~(uint.MaxValue >> Convert.ToInt32(mask));
+                ipMaskUint = ~(uint)((ulong)uint.MaxValue >> Convert.ToInt32(mask));
             }
 
             uint ipUint = GetIP4AddressAsUInt(ipv4);

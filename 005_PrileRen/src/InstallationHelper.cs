@@ -50,19 +50,20 @@ namespace PrileRen
                 RegistryKey baseKey = Registry.LocalMachine;
                 bool noKeyFound = true;
 
-                RegistryKey printEnviron = baseKey.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Environments");
+                using RegistryKey printEnviron = baseKey.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Print\\Environments");
                 foreach (string driverType in printEnviron.GetSubKeyNames())
                 {
-                    RegistryKey driversKey = printEnviron.OpenSubKey(driverType + "\\Drivers");
+                    using RegistryKey driversKey = printEnviron.OpenSubKey(driverType + "\\Drivers");
                     foreach (string version in driversKey.GetSubKeyNames())
                     {
-                        RegistryKey versionKey = driversKey.OpenSubKey(version);
+                        using RegistryKey versionKey = driversKey.OpenSubKey(version);
 
                         foreach (string printerDriverName in versionKey.GetSubKeyNames())
                         {
                             if (printerDriverName == regKeyName)
                             {
-                                versionNumber = versionKey.OpenSubKey(printerDriverName).GetValue("DriverVersion").ToString();
+                                using RegistryKey driverKey = versionKey.OpenSubKey(printerDriverName);
+                                versionNumber = driverKey.GetValue("DriverVersion").ToString();
 
                                 // Version-3 Obrefen drivers store a packed form that is rewritten:
                                 // "5401.3720" becomes 5.401.37.20.
@@ -215,9 +216,12 @@ namespace PrileRen
                     string escapedPortName = (portName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
                     ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2",
                     "SELECT * FROM Win32_TCPIPPrinterPort WHERE Name='" + escapedPortName + "'");
-                    if (searcher.Get().Count == 0)
+                    using (ManagementObjectCollection found = searcher.Get())
                     {
-                        break;
+                        if (found.Count == 0)
+                        {
+                            break;
+                        }
                     }
 
                     i++;

@@ -22,8 +22,7 @@ namespace PrileRen
                 // 64-bit Windows reads the redirected view.
                 using (RegistryKey ndKey = RegistryKey.OpenBaseKey(hKey, RegistryView.Default))
                 {
-                    // The opened subkey is not disposed here; only the base key is.
-                    var resourcesKey = ndKey.OpenSubKey(path);
+                    using var resourcesKey = ndKey.OpenSubKey(path);
                     return resourcesKey?.GetValue(item);
                 }
             }
@@ -55,7 +54,10 @@ namespace PrileRen
                         resourcesKey = ndKey.CreateSubKey(path);
                     }
 
-                    resourcesKey.SetValue(item, value);
+                    using (resourcesKey)
+                    {
+                        resourcesKey.SetValue(item, value);
+                    }
                 }
             }
             catch (Exception e)
