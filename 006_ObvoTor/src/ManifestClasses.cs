@@ -240,13 +240,13 @@ namespace ObvoTor
             // we need to compare builds.
 
             // Check the minimum build for the driver
-			if (!string.IsNullOrEmpty(DriverOsBuildMin) && string.Compare(build, DriverOsBuildMin) < 0)
+			if (!string.IsNullOrEmpty(DriverOsBuildMin) && int.Parse(build) < int.Parse(DriverOsBuildMin))
 			{
 				return false;
 			}
 
             // Check the maximum build for the driver
-			if (!string.IsNullOrEmpty(DriverOsBuildMax) && string.Compare(build, DriverOsBuildMax) > 0)
+			if (!string.IsNullOrEmpty(DriverOsBuildMax) && int.Parse(build) > int.Parse(DriverOsBuildMax))
 			{
 				return false;
 			}

@@ -333,8 +333,9 @@ namespace ObvoTor
         public string GetDesktopUrl()
         {
             var node = GetDesktopNode();
+            if (node == null)
+                return null;
 
-            // GetDesktopNode can return null, and then this line throws NullReferenceException.
             var fromAttribute = node.Attribute("from");
 
             string baseDir;
@@ -364,8 +365,9 @@ namespace ObvoTor
                 desktopNodes = ManifestXML.XPathSelectElements("//DesktopApplication32");
             }
 
-            // Takes the first node with no ostype, or whose "min" build is absent or not above the
-            // current OS build. int.Parse throws when the OS build or "min" is not numeric.
+            // Takes the first node with no ostype, or whose ostype is Any or the current OS type and
+            // whose "min" build is absent or not above the current OS build. int.Parse throws when
+            // the OS build or "min" is not numeric.
             foreach (var node in desktopNodes)
             {
                 var osTypeAttrib = node.Attribute("ostype");
@@ -375,7 +377,7 @@ namespace ObvoTor
                 var ostype = osTypeAttrib.Value;
                 
                 {
-                    if(OperatingSystemHelper.GetCurrentOSType() == OperatingSystemHelper.GetCurrentOSType())
+                    if(OperatingSystemHelper.MapOsType(ostype) == OSTypes.Any || OperatingSystemHelper.GetCurrentOSType() == OperatingSystemHelper.MapOsType(ostype))
                     {
                         var attrib = node.Attribute("min");
                         if (attrib == null)
@@ -401,12 +403,12 @@ namespace ObvoTor
 
             {
                 var Value = int.Parse(osbuild);
-                // True when any XPSEx64 node's min_os is at or below the current build. A node
-                // without min_os makes int.Parse(null) throw ArgumentNullException.
+                // True when any XPSEx64 node has no min_os or a min_os at or below the current
+                // build.
                 foreach (var node in ManifestXML.XPathSelectElements("//XPSEx64"))
                 {
                     var attrib = node.Attribute("min_os");
-                    if (Value >= int.Parse(attrib?.Value ))
+                    if (attrib == null || Value >= int.Parse(attrib.Value))
                     {
 
                         return true;
@@ -608,7 +610,7 @@ namespace ObvoTor
                     return node;
 
                 var ostype = attrib.Value; 
-                if (OperatingSystemHelper.GetCurrentOSType() == OperatingSystemHelper.GetCurrentOSType()) 
+                if (OperatingSystemHelper.MapOsType(ostype) == OSTypes.Any || OperatingSystemHelper.GetCurrentOSType() == OperatingSystemHelper.MapOsType(ostype)) 
                 {
                         attrib = node.Attribute("min");
                         if (attrib == null)
@@ -627,8 +629,9 @@ namespace ObvoTor
         public string GetPSAExtensionINFUrl()
         {
             var node = GetPSAExtensionINFNode();
+            if (node == null)
+                return null;
 
-            // GetPSAExtensionINFNode can return null, and then this line throws.
             var fromAttribute = node.Attribute("from");
 
             string baseDir;
@@ -875,25 +878,20 @@ namespace ObvoTor
         private List<Tuple<string, string>> GetSupportedSysObjectIdsWithModelName()
         {
             var getNameSysObjectIds = new List<Tuple<string, string>>();
-            string sysObjectIdstr = "";
             string modelstr = "";
             var getModels = ManifestXML.Descendants("Model");
 
             foreach (var itemSysObj in getModels)
             {
-                // Only the last id under SysObjectIds survives the inner loop, so each model
-                // yields one tuple. A model with no ids reuses the id carried over from the
-                // previous model.
+                // Each id under SysObjectIds yields one tuple, so a model with no ids yields none.
                 var sysObjIds = itemSysObj.Element("SysObjectIds").Elements();
+                modelstr = itemSysObj.Element("Name")?.Value;
                 foreach (var sysItem in sysObjIds)
                 {
-                    sysObjectIdstr = sysItem.Value;
+                    // The model name is lowercased here, so callers that match against these
+                    // tuples need to lowercase their side too.
+                    getNameSysObjectIds.Add(new Tuple<string, string>(sysItem.Value, modelstr?.ToLower()));
                 }
-
-                modelstr = itemSysObj.Element("Name")?.Value;
-                // The model name is lowercased here, so callers that match against these tuples
-                // need to lowercase their side too.
-                getNameSysObjectIds.Add(new Tuple<string, string>(sysObjectIdstr, modelstr?.ToLower()));
             }
             return getNameSysObjectIds;
         }
@@ -1039,14 +1037,14 @@ namespace ObvoTor
             var slash_pos = connectScanKey.IndexOf(@"\");
             var firstPart = connectScanKey.Substring(0, slash_pos);
             connectScanKey = connectScanKey.Substring(slash_pos + 1);
-            var reg = (firstPart == "HKLM") ? (OperatingSystemHelper.Is64BitOS() ? Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64)
+            using var reg = (firstPart == "HKLM") ? (OperatingSystemHelper.Is64BitOS() ? Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64)
                                                          :Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32))
                                   : (firstPart == "HKCU") ? (OperatingSystemHelper.Is64BitOS() ? Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64)
                                                          : Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32))
                                   : null;
             if (reg == null)
                 return null;
-            var xsmKey = reg.OpenSubKey(connectScanKey);
+            using var xsmKey = reg.OpenSubKey(connectScanKey);
             if (xsmKey == null)
             {
                 si.IsInstalled = false;
@@ -1186,9 +1184,9 @@ namespace ObvoTor
         /// <returns>Returns true if there is a match found</returns>
         public bool CheckSupportedPrinterModels(string sysObjectId)
         {
-            // Unlike GetPrinterDataBySysObjectId, this compares raw strings, so "1.3.6.1.4" also
-            // accepts "1.3.6.1.41". A printer id with trailing letters still matches through
-            // StartsWith.
+            // A manifest id also matches a printer id that goes on with a further dot-part, so
+            // "1.3.6.1.4" accepts "1.3.6.1.4.1" but not "1.3.6.1.41". A printer id with trailing
+            // letters still matches through StartsWith.
             foreach (var item in GetSupportedSysObjectIds())
             {
                 if (item == sysObjectId)
@@ -1197,7 +1195,7 @@ namespace ObvoTor
                 }
 
                 //to address alphabets in last character
-                if (sysObjectId.StartsWith(item))
+                if (sysObjectId.StartsWith(item) && !char.IsDigit(sysObjectId[item.Length]))
                 {
                     return true;
                 }

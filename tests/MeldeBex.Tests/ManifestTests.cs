@@ -36,6 +36,20 @@ namespace MeldeBex.Tests
             }
         }
 
+        private static XManifest LoadWith(string nodes)
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+            File.WriteAllText(file, ManifestXml.Replace("<Models>", nodes + "<Models>"));
+            try
+            {
+                return LoadFrom(file);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
         private static void AssertAnswers(XManifest manifest)
         {
             Assert.Equal(ManifestParseResults.Success, manifest.GetManifestResult().Result);
@@ -66,6 +80,27 @@ namespace MeldeBex.Tests
             {
                 AssertAnswers(LoadFrom(server.Url + "ObvoTor.xml"));
             }
+        }
+
+        [Fact]
+        public void SkipsDesktopAndExtensionNodesForAnotherOsType()
+        {
+            var manifest = LoadWith(
+                "<DesktopApplication64 ostype=\"7\" version=\"1.0.0.0\">old64.msi</DesktopApplication64>" +
+                "<DesktopApplication64 version=\"2.0.0.0\">new64.msi</DesktopApplication64>" +
+                "<DesktopApplication32 ostype=\"7\" version=\"1.0.0.0\">old32.msi</DesktopApplication32>" +
+                "<DesktopApplication32 version=\"2.0.0.0\">new32.msi</DesktopApplication32>" +
+                "<PSAExtensionINF ostype=\"7\" version=\"1.0.0.0\">old.zip</PSAExtensionINF>" +
+                "<PSAExtensionINF version=\"2.0.0.0\">new.zip</PSAExtensionINF>");
+            Assert.Equal("2.0.0.0", manifest.GetDesktopVersion());
+            Assert.Equal("2.0.0.0", manifest.GetPSAExtensionINFVersion());
+        }
+
+        [Fact]
+        public void AllowsIppQueueInstallForXpseNodeWithoutMinOs()
+        {
+            var manifest = LoadWith("<XPSEx64 version=\"1.0.0.0\">store.msix</XPSEx64>");
+            Assert.True(manifest.GetIPPQueueInstallationSupportStatus());
         }
 
         [Fact]
