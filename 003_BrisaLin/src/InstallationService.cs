@@ -215,7 +215,7 @@ namespace BrisaLin
                         {
                             installationItem.DriverFailureStatusDesc = _dradaTiaServices.Resourcemanager?.GetString("IDS_FAILED_TO_INSTALL_PRINT_DRIVER");
                         }
-                        TalriraLogger.Instance.LogMessage("PerformInstallationOperationOnBackground Driver installation failed. name " + driver.Name);
+                        TalriraLogger.Instance.LogMessage("PerformInstallationOperationOnBackground Driver installation failed. name " + driver?.Name);
                         _allInstallationSuccessfulForPrinterItem = false;
                     }
             }
@@ -1169,7 +1169,7 @@ namespace BrisaLin
                     (installationItem.ApplicationDownloadStatusScan != DownloadStatus.COMPLETED) &&
                     (installationItem.InstallationProgressStatusScan != currentStatus))
                 {
-                    TalriraLogger.Instance.LogMessage(string.Format("Client_ScanDownloadProgressChanged DownloadStatus {0} ApplicationDownloadStatusScan {1}", currentStatus, installationItem.ApplicationDownloadStatusDesktop));
+                    TalriraLogger.Instance.LogMessage(string.Format("Client_ScanDownloadProgressChanged DownloadStatus {0} ApplicationDownloadStatusScan {1}", currentStatus, installationItem.ApplicationDownloadStatusScan));
                     installationItem.InstallationProgressValueScan = ((bytesReceived_1 / (double)totalBytesToReceive_1) * 30);
                     installationItem.ApplicationDownloadStatusScan = DownloadStatus.INPROGRESS;
                     installationItem.InstallationProgressStatusScan = currentStatus;
@@ -1314,8 +1314,7 @@ namespace BrisaLin
 
                 if (System.IO.Directory.Exists(ExDownloadPath))
                 {
-                    FileName = ExDownloadPath;
-                    return true;
+                    System.IO.Directory.Delete(ExDownloadPath, true);
                 }
                 using (var fileStream = new FileStream(ExFilePath, FileMode.Open))
                 using (var archive = new ZipArchive(fileStream, ZipArchiveMode.Update))
@@ -1536,7 +1535,7 @@ namespace BrisaLin
             //1. download driver
             SetPrinterItemState(installationItem, InstallationState.INSTALLATION_SUMMARY_INSTALLING_PRINTER_DRIVER_DOWNLOADING);
 
-            bool loadResult = GetDriver(installationItem, ref sDriverPath);
+            bool loadResult = GetDriver(installationItem, driverItem, ref sDriverPath);
             if (!loadResult)
             {
                 installationItem.DriverStatus = InstallationStatus.FAILURE;
@@ -1585,11 +1584,11 @@ namespace BrisaLin
                 {
                     installationItem.DriverStatus = InstallationStatus.FAILURE;
                     OnlyComponentsInstalled = false;
-                    installationItem.DriverStatusDescription = string.Format("pnputil failed with {0} for {1} with {2}", code, installationItem.PrinterItem.DriverToInstall.Name, infFilePath);
+                    installationItem.DriverStatusDescription = string.Format("pnputil failed with {0} for {1} with {2}", code, driverItem.Name, infFilePath);
                     installationItem.DriverStatus = InstallationStatus.FAILURE;
                     SetPrinterItemState(installationItem, InstallationState.INSTALLATION_SUMMARY_FAILED_TO_INSTALL_PRINTER_DRIVER);
                     installationItem.DriverFailureStatusDesc = _dradaTiaServices.Resourcemanager?.GetString("IDS_FAILED_TO_ADD_DRIVER_TO_STORE");
-                    TalriraLogger.Instance.LogMessage(string.Format("InstallationService::InstallDriver Pnputil failed with {0} for {1} with {2}", code, installationItem.PrinterItem.DriverToInstall.Name, infFilePath));
+                    TalriraLogger.Instance.LogMessage(string.Format("InstallationService::InstallDriver Pnputil failed with {0} for {1} with {2}", code, driverItem.Name, infFilePath));
                     TalriraLogger.Instance.LogMessage(string.Format("InstallationService::InstallDriver Failed to add driver to store"));
                     return InstallFailure(installationItem, driverItem.Name);
                 }
@@ -1598,9 +1597,9 @@ namespace BrisaLin
                     SetPrinterItemState(installationItem, InstallationState.INSTALLATION_SUMMARY_PRINTER_DRIVER_ADDED);
                 }
 
-                string NameOfDriver = installationItem.PrinterItem.DriverToInstall.Name;
+                string NameOfDriver = driverItem.Name;
                 int platformVersion;
-                if (installationItem.PrinterItem.DriverToInstall.PlatformVersion == PlatformVersion.V3)
+                if (driverItem.PlatformVersion == PlatformVersion.V3)
                 {
                     platformVersion = 3;
                 }
@@ -1617,13 +1616,13 @@ namespace BrisaLin
                     {
                         result = false;
                         _dradaTiaServices.InstallationHelperService.RefreshInstalledObrefenPrinterDrivers();
-                        if (!CheckDriverVersionisUpdateToDate(installationItem, NameOfDriver, installationItem.PrinterItem.DriverToInstall.DriverPdl.ToString()))
+                        if (!CheckDriverVersionisUpdateToDate(installationItem, NameOfDriver, driverItem.DriverPdl.ToString()))
                         {
                             TalriraLogger.Instance.LogMessage(string.Format("InstallationService::InstallDriver AddPrinterDriver success but no driver found on Drivers list {0} {1} from {2}.",
                             NameOfDriver, platformVersion, infFilePath));
                             //Driver found on system, but Get-Printerdriver doesn't list it. Adding Driver using script
-                            var pdlValue = installationItem.PrinterItem.DriverToInstall.DriverPdl;
-                            string driverScriptPath = Installation.AddPrinterDriverUsingScript(pdlValue.ToString(), installationItem.PrinterItem.DriverToInstall.Version);
+                            var pdlValue = driverItem.DriverPdl;
+                            string driverScriptPath = Installation.AddPrinterDriverUsingScript(pdlValue.ToString(), driverItem.Version);
                             if (!string.IsNullOrEmpty(driverScriptPath))
                             {
                                 var cmd = $"Add-PrinterDriver -Name {QuotePowerShellArgument(NameOfDriver)} -InfPath {QuotePowerShellArgument(driverScriptPath)}";
@@ -1660,9 +1659,9 @@ namespace BrisaLin
             }
 
 
-            string version = installationItem.PrinterItem.DriverToInstall.PlatformVersion == PlatformVersion.V4 ? "4" : "3";
-            string pdlstring = installationItem.PrinterItem.DriverToInstall.DriverPdl == PDL.PS ? "PS" :
-                installationItem.PrinterItem.DriverToInstall.DriverPdl == PDL.PCL6 ? "PCL6" : "PCLM";
+            string version = driverItem.PlatformVersion == PlatformVersion.V4 ? "4" : "3";
+            string pdlstring = driverItem.DriverPdl == PDL.PS ? "PS" :
+                driverItem.DriverPdl == PDL.PCL6 ? "PCL6" : "PCLM";
 
             if (installationItem.CurrentInstallationData.UpdateOperation && result)
             {//only refresh if result points to something that was refreshed
@@ -1671,15 +1670,15 @@ namespace BrisaLin
             else
             {
                 //Update the InstalledDrivers if it is not update 
-                ulong version1 = PrileRen.InstallationHelper.GetInstalledVersionAsUlong(installationItem.PrinterItem.DriverToInstall.Name);
-                _dradaTiaServices.InstallationHelperService.UpdateInstalledObrefenPrinterDriversList(new Tuple<string, string, string, ulong>(installationItem.PrinterItem.DriverToInstall.Name, pdlstring, version, version1), installationItem.PrinterItem.PrinterModelInfoFromManifest);
+                ulong version1 = PrileRen.InstallationHelper.GetInstalledVersionAsUlong(driverItem.Name);
+                _dradaTiaServices.InstallationHelperService.UpdateInstalledObrefenPrinterDriversList(new Tuple<string, string, string, ulong>(driverItem.Name, pdlstring, version, version1), installationItem.PrinterItem.PrinterModelInfoFromManifest);
             }
 
             installationItem.AddInstallationOperation(new InstallationItem.InstallationOperation()
             {
                 OperationType = OperationType.Driver,
-                Text = installationItem.PrinterItem.DriverToInstall.Name,
-                Version = installationItem.PrinterItem.DriverToInstall.Version,
+                Text = driverItem.Name,
+                Version = driverItem.Version,
                 OperationStatus = installationItem.DriverStatus
             });
             return true;
@@ -1928,7 +1927,7 @@ namespace BrisaLin
                             System.Version driverVersion = _dradaTiaServices.InstallationHelperService.VersionCurrentlyInstalled(driverItem.Name);
                             if ((driverVersion == null) || (driverVersion < new System.Version(driverItem.Version)))
                             {
-                                bDriverInstalled &= InstallDriver(installationItem, installationItem.PrinterItem.DriverToInstall, true);
+                                bDriverInstalled &= InstallDriver(installationItem, driverItem, true);
                             }
                         }
                     }
@@ -1962,11 +1961,10 @@ namespace BrisaLin
             return bDriverInstalled;
         }
 
-        public bool GetDriver(IInstallationItem installationItem, ref string sDriverPath)
+        public bool GetDriver(IInstallationItem installationItem, ObvoTor.IDriverItem driverToInstall, ref string sDriverPath)
         {
             string sDriverDownloadUrl = "";
 
-            ObvoTor.IDriverItem driverToInstall = installationItem.PrinterItem.DriverToInstall;
             if (driverToInstall == null)
             {
                 installationItem.DriverStatusDescription = "No driver info";
@@ -2404,12 +2402,12 @@ exit $exitCode";
                         while (installationItem.ApplicationDownloadStatusScan == DownloadStatus.INPROGRESS)
                         {
                             System.Threading.Tasks.Task.Delay(2000).Wait();
-                            TalriraLogger.Instance.LogMessage(string.Format("InstalltionService::InstallScanner Download still inprogress {0}", installationItem.ApplicationDownloadStatus));
+                            TalriraLogger.Instance.LogMessage(string.Format("InstalltionService::InstallScanner Download still inprogress {0}", installationItem.ApplicationDownloadStatusScan));
                         }
                         if (installationItem.ApplicationDownloadStatusScan.Equals(DownloadStatus.FAILURE) || installationItem.InstallationStateScan.Equals(InstallationState.SCAN_DOWNLOAD_FAILED))
                         {
                             TalriraLogger.Instance.LogMessage("InstalltionService::Installscanner Failed to download scan manager " + driverPath + " to " + filepath);
-                            installationItem.ScanStatusDescription += "Installscanner Failed to download scan manager {driverPath} to {filepath";
+                            installationItem.ScanStatusDescription += $"Installscanner Failed to download scan manager {driverPath} to {filepath}";
                             installationItem.ScanFailureStatusDesc = _dradaTiaServices.Resourcemanager?.GetString("IDS_FAILED_TO_DOWNLOAD_SCANNER");
                             installationItem.InstallationStateScan = InstallationState.SCAN_DOWNLOAD_FAILED;
                             installationItem.ScanStatus = InstallationStatus.FAILURE;
@@ -2420,7 +2418,7 @@ exit $exitCode";
                 catch (Exception exception)
                 {
                     TalriraLogger.Instance.LogMessage("InstalltionService::Installscanner Failed to download scan manager " + driverPath + " to " + filepath + ". Error " + exception.Message);
-                    installationItem.ScanStatusDescription += "Installscanner Failed to download scan manager {driverPath} to {filepath";
+                    installationItem.ScanStatusDescription += $"Installscanner Failed to download scan manager {driverPath} to {filepath}";
                     installationItem.ScanFailureStatusDesc = _dradaTiaServices.Resourcemanager?.GetString("IDS_FAILED_TO_DOWNLOAD_SCANNER");
                     installationItem.InstallationStateScan = InstallationState.SCAN_DOWNLOAD_FAILED;
                     installationItem.ScanStatus = InstallationStatus.FAILURE;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Newtonsoft.Json;
 using PrileRen;
 using PrileRen.Enums;
 
@@ -175,22 +176,22 @@ namespace BrisaLin
                 string installedComponents = string.Empty;
                 foreach (var c in components)
                 {
-                    // Values are joined into the text without escaping, so a quote inside a name
-                    // or status ends up verbatim in the payload.
-                    installedComponents += "{\"Name\":\"" + c.Item1 + "\",\"Version\":\"" + c.Item2 + "\",\"Status\":\"" + c.Item3 + "\"},";
+                    // Each value is written as an escaped JSON string (null as ""), so a quote or
+                    // backslash inside a name or status keeps the payload valid.
+                    installedComponents += "{\"Name\":" + JsonConvert.ToString(c.Item1) + ",\"Version\":" + JsonConvert.ToString(c.Item2) + ",\"Status\":" + JsonConvert.ToString(c.Item3) + "},";
                 }
                 foreach (var q in queues)
                 {
-                    installedComponents += "{\"Name\":\"" + q.Item1 + "\",\"Status\":\"" + q.Item2 + "\"},";
+                    installedComponents += "{\"Name\":" + JsonConvert.ToString(q.Item1) + ",\"Status\":" + JsonConvert.ToString(q.Item2) + "},";
                 }
-                // Removes the trailing comma; when nothing changed the result is "{}".
+                // Removes the trailing comma; when nothing changed the result is "[]".
                 if (installedComponents.EndsWith(","))
                 {
                     installedComponents = installedComponents.Remove(installedComponents.Length - 1);
                 }
-                // Entries are wrapped in one pair of braces as a comma-separated list of objects,
-                // for example {{...},{...}}.
-                installedComponents = "{" + installedComponents + "}";
+                // Entries are wrapped in brackets as a JSON array of objects, for example
+                // [{...},{...}].
+                installedComponents = "[" + installedComponents + "]";
 
                 // Offline install takes priority over custom install; update operations overwrite
                 // this value below with the queue's own action string.

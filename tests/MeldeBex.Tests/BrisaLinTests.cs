@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using BrisaLin;
 using MiviRa;
+using Newtonsoft.Json.Linq;
 using ObvoTor;
 using PrileRen;
 using PrileRen.Enums;
@@ -215,6 +219,202 @@ namespace MeldeBex.Tests
 
                 Assert.Equal(InstallationStatus.FAILURE, item.DriverStatus);
                 Assert.Equal(InstallationState.COMPLETED_WITH_ERRORS, item.InstallationState);
+            });
+        }
+
+        private const string BetaV4Pcl6 = "Obrefen Zentra Beta 5200 V4 PCL6";
+        private const string BetaFax = "Obrefen Zentra Beta 5200 V4 PCL6 Fax";
+
+        /// <summary>
+        /// Services over a copy of the stand-in manifest, changed as given, in the test's folder.
+        /// </summary>
+        private static DRADATIAServices ServicesOverManifest(string folder, Action<XDocument> change)
+        {
+            XDocument manifest = XDocument.Load(Path.Combine(Environment.GetEnvironmentVariable("STUBS"), "server", "ObvoTor.xml"));
+            change(manifest);
+            string path = Path.Combine(folder, "ObvoTor.xml");
+            manifest.Save(path);
+            string saved = Environment.GetEnvironmentVariable("OBVOTOR");
+            Environment.SetEnvironmentVariable("OBVOTOR", path);
+            try
+            {
+                return Services();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("OBVOTOR", saved);
+            }
+        }
+
+        /// <summary>
+        /// The manifest's driver entry with that name.
+        /// </summary>
+        private static XElement Driver(XDocument manifest, string name)
+        {
+            return manifest.Descendants("Name").First(n => n.Value == name).Parent;
+        }
+
+        /// <summary>
+        /// Writes a package zip holding one file and returns its address.
+        /// </summary>
+        private static string Package(string path, string fileName, string text)
+        {
+            using (var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(zip.CreateEntry(fileName).Open()))
+            {
+                writer.Write(text);
+            }
+            return new Uri(path).AbsoluteUri;
+        }
+
+        /// <summary>
+        /// Beta's V4 PCL6 driver comes in a package (a zip in the folder) whose INF also holds an
+        /// extra driver, listed in the manifest after it with the same platform, PDL and package.
+        /// </summary>
+        private static DRADATIAServices ServicesWithAnExtraDriver(string folder)
+        {
+            string package = Package(Path.Combine(folder, "fax.zip"), "ZBetaFax.inf", "[Version]\nClass=Printer\nDriverVer=11/20/2026,7.3.1.0\nClassVer=4.0\n[Obrefen.NTamd64]\n\""
+                + BetaV4Pcl6 + "\"=ZBETA,ZBETA\n\"" + BetaFax + "\"=ZBETA,ZBETA\n");
+            return ServicesOverManifest(folder, manifest =>
+            {
+                XElement main = Driver(manifest, BetaV4Pcl6);
+                main.Element("InfFile").Value = "ZBetaFax.inf";
+                main.Element("x64Driver").Value = main.Element("x86Driver").Value = package;
+                XElement extra = new XElement(main);
+                extra.SetAttributeValue("Order", 5);
+                extra.Element("Name").Value = BetaFax;
+                main.AddAfterSelf(extra);
+            });
+        }
+
+        [Fact]
+        public void QuickInstallAddsTheModelsExtraDriver()
+        {
+            InFreshWindowsState(folder =>
+            {
+                var services = ServicesWithAnExtraDriver(folder);
+                services.AutoAccept = true;
+                var printer = Printer(services, BetaOid, "127.0.0.2");
+                printer.OnQuickInstall();
+                IInstallationItem item = services.InstallationItem;
+                item.CurrentInstallationData.InstallQueue = true;
+                printer.DriverToInstall = services.DriverSelectionService.SelectChosenDriver(item);
+
+                services.InstallationService.PerformInstallationOperation(item, _ => { });
+
+                Assert.Equal(InstallationStatus.SUCCESS, item.DriverStatus);
+                Assert.Equal("7.3.1.0", InstallationHelper.GetInstalledVersion(BetaFax));
+            });
+        }
+
+        /// <summary>
+        /// An update to a new queue, as the update screen starts it, over an older main driver.
+        /// </summary>
+        [Fact]
+        public void UpdateAddsTheModelsExtraDriver()
+        {
+            InFreshWindowsState(folder =>
+            {
+                string inf = Path.Combine(folder, "old.inf");
+                File.WriteAllText(inf, "[Version]\nDriverVer=11/20/2026,7.3.0.0\n[Obrefen.NTamd64]\n\"" + BetaV4Pcl6 + "\"=ZBETA,ZBETA\n");
+                Assert.Equal(0u, Installation.AddPrinterDriver(BetaV4Pcl6, 4, inf));
+                var services = ServicesWithAnExtraDriver(folder);
+                services.AutoAccept = true;
+                var printer = Printer(services, BetaOid, "127.0.0.2");
+                printer.OnUpdate(services.InstallationService.InitializeInstallationItem(printer).CurrentInstallationData);
+
+                using (var completed = new ManualResetEventSlim())
+                {
+                    services.InstallationService.PrinterInstallationComplete += (s, a) => completed.Set();
+                    services.InstallationService.PerformUpdateOperation(services.InstallationItem);
+                    Assert.True(completed.Wait(120000));
+                }
+
+                Assert.Equal("7.3.1.0", InstallationHelper.GetInstalledVersion(BetaFax));
+            });
+        }
+
+        /// <summary>
+        /// Takes the place of the telemetry service's client: keeps the last event's properties
+        /// and sends nothing.
+        /// </summary>
+        private class RecordedTelemetry : IXTelemetry
+        {
+            public Dictionary<string, string> Properties { get; private set; }
+            public string InstallationID { get; }
+            public string SessionID { get; set; }
+            public string ApplicationName { get; set; }
+            public string ApplicationVersion { get; set; }
+            public bool WPPModeStatus { get; set; }
+            public string ConnectionString { get; }
+            public XElement Context { get; set; }
+
+            public void TrackEvent(string eventType, Dictionary<string, string> properties = null, Dictionary<string, double> metrics = null)
+            {
+                Properties = properties;
+            }
+
+            public void Flush()
+            {
+            }
+        }
+
+        /// <summary>
+        /// The Install event of a quick install whose driver package is missing, reported as the
+        /// console reports it when the installation completes.
+        /// </summary>
+        [Fact]
+        public void InstallEventListsTheFailedDriverInAJsonArray()
+        {
+            InFreshWindowsState(folder =>
+            {
+                var services = ServicesOverManifest(folder, manifest => Driver(manifest, BetaV4Pcl6).Element("x64Driver").Value = "drivers/missing.zip");
+                var sent = new RecordedTelemetry();
+                typeof(TelemetryService).GetField("xTelemetry", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(services.TelemetryService, sent);
+                services.AutoAccept = true;
+                var printer = Printer(services, BetaOid, "127.0.0.2");
+                printer.OnQuickInstall();
+                IInstallationItem item = services.InstallationItem;
+                item.CurrentInstallationData.InstallQueue = true;
+                printer.DriverToInstall = services.DriverSelectionService.SelectChosenDriver(item);
+                services.InstallationService.PerformInstallationOperation(item, _ => { });
+
+                services.TelemetryService.TrackInstallationEvent(item);
+
+                JToken driver = Assert.Single(JArray.Parse(sent.Properties["InstalledComponents"]));
+                Assert.Equal(BetaV4Pcl6, (string)driver["Name"]);
+            });
+        }
+
+        /// <summary>
+        /// The store app's extension association, run again after the extension package changed
+        /// (the manifest names a zip in the test's folder), installs the new extension. The
+        /// download folder starts without an extracted extension, as on a first run.
+        /// </summary>
+        [Fact]
+        public void ExtensionAssociationInstallsTheNewlyDownloadedExtension()
+        {
+            InFreshWindowsState(folder =>
+            {
+                string zip = Path.Combine(folder, "Extension.zip");
+                string package = Package(zip, "Obrefen_PSA_Extn.inf", "[Version]\nClass=Extension\nDriverVer=11/20/2026,1.0.0.0\n");
+                var services = ServicesOverManifest(folder, manifest => manifest.Root.Add(
+                    new XElement("XPSEx64", new XAttribute("version", "1.0.0.0"), new XAttribute("min_os", "0"), "xpse/PrintAndScan.msixbundle"),
+                    new XElement("PSAExtensionINF", new XAttribute("version", "2.0.0.0"), package)));
+                services.AutoAccept = true;
+                var printer = Printer(services, BetaOid, "127.0.0.2");
+                printer.OnQuickInstall();
+                string extracted = GlobalConstants.DownloadDirectory + "Extension";
+                if (Directory.Exists(extracted))
+                {
+                    Directory.Delete(extracted, true);
+                }
+                services.InstallationService.PerformPSAExtensionINFInstallationOperation(services.InstallationItem, _ => { });
+                Package(zip, "Obrefen_PSA_Extn.inf", "[Version]\nClass=Extension\nDriverVer=11/20/2026,2.0.0.0\n");
+
+                services.InstallationService.PerformPSAExtensionINFInstallationOperation(services.InstallationItem, _ => { });
+
+                Assert.Contains("2.0.0.0", PowerShellHelper.Instance.GetQueryResults("Get-WindowsDriver -All -Online").Select(d => Convert.ToString(d.Properties["Version"].Value)));
             });
         }
 
