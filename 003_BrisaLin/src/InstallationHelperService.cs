@@ -39,8 +39,8 @@ namespace BrisaLin
             _dradaTiaServices = services;
             // The three start-up checks run in the background so the constructor returns at once.
             // Getters that read their results poll the in-progress flags for up to about 11
-            // seconds and then return whatever has been gathered so far. The flag is raised before
-            // the task starts, so a getter called at once waits too.
+            // seconds and then return whatever has been gathered so far. The flags are raised
+            // before the tasks start, so a getter called at once waits too.
             _installedDriverQueryInprogress = true;
             Task.Run(() =>
             {
@@ -65,9 +65,9 @@ namespace BrisaLin
 
             });
 
+            _installedStoreAppQueryInprogress = true;
             Task.Run(() =>
             {
-                _installedStoreAppQueryInprogress = true;
                 CheckAndUpdateStoreAppVersion();
 
             }).ContinueWith(a =>
@@ -106,12 +106,12 @@ namespace BrisaLin
         private void CheckAndUpdateDesktopApplicationVersion()
         {
             var OSType = OperatingSystemHelper.GetCurrentOSType();
-            // On these systems the version is cleared, but the registry query below still runs and
-            // can overwrite both fields.
+            // On these systems the version is cleared and the registry query below is skipped.
             if (OSType == OSTypes.Windows81 || OSType == OSTypes.Windows7)
             {
                 _desktopApplicationDebugtext = "Desktop Application Status --> Windows 7 and 8 OSs does not support";
                 _desktopApplicationVersion = null;
+                return;
             }
 
             try
@@ -154,7 +154,7 @@ namespace BrisaLin
         {
             try
             {
-                RegistryKey WPPModeRegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\Microsoft\Windows NT\Printers\WPP");
+                using RegistryKey WPPModeRegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\Microsoft\Windows NT\Printers\WPP");
 
                 if (WPPModeRegKey != null)
                 {
@@ -193,12 +193,12 @@ namespace BrisaLin
                     return;
                 }
 
-                // The pattern is anchored at the start and the dot is unescaped, so file names
-                // such as "prnms009.inf" match. Matching is case-sensitive on "Inf".
-                Regex reg = new Regex(@"^prnms[0-9]+.Inf");
+                // The file's name, not its full path, is matched from its start and without regard
+                // to case, so file names such as "prnms009.inf" match.
+                Regex reg = new Regex(@"^prnms[0-9]+.Inf", RegexOptions.IgnoreCase);
                 foreach (PSObject output in PsOutput)
                 {
-                    if (reg.Match(output.ToString()).Success)
+                    if (reg.Match(output.Properties["Name"].Value.ToString()).Success)
                     {
                         _MSIPPDriverFound = true;
                         return;
@@ -621,8 +621,7 @@ New-Object -TypeName psobject -Property @{
                 var instanceId = obj.Members["InstanceId"].Value?.ToString();
 
                 // Network IPP devices are resolved to an address and model. USB devices with the
-                // given vendor codes return the device name and a four-character slice starting at
-                // "PID_".
+                // given vendor codes return the device name and the four characters after "PID_".
                 if (instanceId.Contains(@"\IPP\"))
                 {
                     return getPnpDevicePropertyByInstanceID(instanceId);
@@ -632,7 +631,7 @@ New-Object -TypeName psobject -Property @{
                     if (instanceId.Contains("0924") || instanceId.Contains("03A6"))
                     {
                         var name = obj.Members["Name"].Value?.ToString();
-                        var pid = instanceId.Substring(instanceId.IndexOf(@"PID_"), 4);
+                        var pid = instanceId.Substring(instanceId.IndexOf(@"PID_") + 4, 4);
 
                         return new Tuple<string, string>(name, pid);
                     }
@@ -736,12 +735,12 @@ New-Object -TypeName psobject -Property @{
             }
 
             // USB queues are added after the parallel lookups have finished, so no lock is needed.
-            // A name that is already present makes Dictionary.Add throw.
+            // A queue that the lookups already added takes its USB port and product ID.
             var usbConnectedPrinters = GetLocalMachineUSBQueuesInfos();
             foreach (var printer in usbConnectedPrinters)
             {
                 TalriraLogger.Instance.LogMessage("Installed IPP usb Queues --> CheckAndUpdateInstalledObrefenIPPPrintQueueProperties: Queue Name: '" + printer.Item4 + "' PortName:'" + printer.Item5 + "' Pid:'" + printer.Item2 + "'");
-                InstalledObrefenIPPPrintQueueProperties.Add(printer.Item4, new Tuple<string, string>(printer.Item5, printer.Item2));
+                InstalledObrefenIPPPrintQueueProperties[printer.Item4] = new Tuple<string, string>(printer.Item5, printer.Item2);
             }
         }
 
@@ -1354,9 +1353,11 @@ New-Object -TypeName psobject -Property @{
                         }
                     }
                 }
-                // The return value of AddQueue is ignored; only an exception marks this step as
-                // failed.
-                Installation.AddQueue(p.QueueToInstall.Name, driverName, portName, p.deviceInfo.PNPID);
+                // A false return from AddQueue fails this step as an exception does.
+                if (!Installation.AddQueue(p.QueueToInstall.Name, driverName, portName, p.deviceInfo.PNPID))
+                {
+                    throw new InvalidOperationException("AddQueue failed");
+                }
                 var newQInfo = new QueueStatus.QInfo();
                 newQInfo.PrinterItem = p;
                 newQInfo.DriverName = driverName;
@@ -1395,7 +1396,8 @@ New-Object -TypeName psobject -Property @{
             {
                 string queueName = qService.CreateUniqueQueueName(p.deviceInfo.Name, p.PrinterModelInfoFromManifest.Element("Name").Value, p.PrinterOptions.SelectedPDL);
                 ManagementObjectSearcher myPrinters = new ManagementObjectSearcher("SELECT * FROM Win32_Printer");
-                foreach (ManagementObject currentPrinter in myPrinters.Get())
+                using ManagementObjectCollection printers = myPrinters.Get();
+                foreach (ManagementObject currentPrinter in printers)
                 {
                     if (currentPrinter["name"].ToString() == p.QueueToInstall.Name)
                     {

@@ -29,6 +29,9 @@ namespace BrisaLin
         private IXManifest _manifest;
         private ObservableCollection<IQueueInfo> _installedSupportedPrinterQueues;
         private List<string> _namesOfAllPrintQueuesInOs = new List<string>();
+        // Guards _installedSupportedPrinterQueues and _namesOfAllPrintQueuesInOs, which the
+        // parallel queue tasks fill while other callers read them.
+        private readonly object queuesLock = new object();
         private ConcurrentDictionary<string, IPrinterItem> _prediscoveredPrinters = new ConcurrentDictionary<string, IPrinterItem>();
         private ConcurrentDictionary<string, PrinterItem> printerByKey = new ConcurrentDictionary<string, PrinterItem>();
         private string[] supportedPdls = new[] { "PS", "PCL6", "PCLm" };
@@ -36,7 +39,7 @@ namespace BrisaLin
         private static Mutex subnetGuard = new Mutex();
         private readonly List<string> subnets = new List<string>();
 
-        private static readonly Regex ip4vPattern = new Regex("^([0-9]*.[0-9]*.[0-9]*.)[0-9]*$");
+        private static readonly Regex ip4vPattern = new Regex("^([0-9]*\\.[0-9]*\\.[0-9]*\\.)[0-9]*$");
 
         // Parse the subnet from the queue ip, add the subnet to the discovery service and rebroadcast
         private bool InternSubnetOf(string ip, bool doDiscovery = true)
@@ -91,9 +94,11 @@ namespace BrisaLin
 
         public string[] GetSubnets()
         {
-            // This copies the list without taking subnetGuard, so it can run at the same time as
-            // an Add.
-            return subnets.ToArray();
+            // The copy is taken under subnetGuard, so it cannot run at the same time as an Add.
+            subnetGuard.WaitOne();
+            string[] copy = subnets.ToArray();
+            subnetGuard.ReleaseMutex();
+            return copy;
         }
 
         public QueueService(IXSSServices dradaTiaServices)
@@ -157,10 +162,13 @@ namespace BrisaLin
 
         public void AddNewlyInstalledPrintQueue(IQueueInfo q, string address)
         {
-            _installedSupportedPrinterQueues.Add(q);
-            ipByPortName[q.QueuePortName] = NormalizeIp(address);
-            InternSubnetOf(q.PrinterItem.deviceInfo.IPAddress, false);
-            _namesOfAllPrintQueuesInOs.Add(q.QueueName);
+            lock (queuesLock)
+            {
+                _installedSupportedPrinterQueues.Add(q);
+                ipByPortName[q.QueuePortName] = NormalizeIp(address);
+                InternSubnetOf(q.PrinterItem.deviceInfo.IPAddress, false);
+                _namesOfAllPrintQueuesInOs.Add(q.QueueName);
+            }
         }
 
         public void UpdateInstalledPrintQueues()
@@ -172,6 +180,11 @@ namespace BrisaLin
             // A new token source is made for each run, and the earlier one is not cancelled here.
             qsvc._cts = new CancellationTokenSource();
             qsvc.cancelToken = qsvc._cts.Token;
+            qsvc.QueueDiscoveryInProgress = true;
+            qsvc.QueueDiscoveryCompleted = false;
+            // Reset comes before the worker is queued, so a wait that follows at once blocks until
+            // this run finishes.
+            qsvc.QueueDiscoveryCompletedEvent.Reset();
             // This is fire-and-forget. Callers use WaitForQueueDiscoveryToFinish or the
             // QueueDiscoveryComplete event to learn when the run ends.
             Task.Run(() => UpdateInstalledPrintQueuesWork(), qsvc.cancelToken);
@@ -192,15 +205,12 @@ namespace BrisaLin
             {
                 qsvc.cancelToken.ThrowIfCancellationRequested();
 
-                qsvc.QueueDiscoveryInProgress = true;
-                qsvc.QueueDiscoveryCompleted = false;
-                // Reset comes before the shared state is cleared, so waiters block until this run
-                // finishes.
-                qsvc.QueueDiscoveryCompletedEvent.Reset();
-
                 TalriraLogger.Instance.LogMessage("QueueService::UpdateInstalledPrintQueues Start");
-                qsvc._installedSupportedPrinterQueues.Clear();
-                qsvc._namesOfAllPrintQueuesInOs.Clear();
+                lock (qsvc.queuesLock)
+                {
+                    qsvc._installedSupportedPrinterQueues.Clear();
+                    qsvc._namesOfAllPrintQueuesInOs.Clear();
+                }
                 // Port addresses are cleared so stale entries from an earlier run cannot satisfy
                 // ProcessQueue lookups.
                 qsvc.ipByPortName.Clear();
@@ -217,10 +227,13 @@ namespace BrisaLin
                 // This runs while map tasks may still be resolving. EnumerateQueues waits for
                 // mapTasks to drain and retries queues whose port had no address yet.
                 qsvc.EnumerateQueues(queueByQueueName, mgmtScope);
+                // The steps above end early on a cancel without throwing, so a cancelled run
+                // stops here and leaves the completion to Cancel.
+                qsvc.cancelToken.ThrowIfCancellationRequested();
                 qsvc.QueueDiscoveryInProgress = false;
                 qsvc.QueueDiscoveryCompleted = true;
-                // The event is set and the complete event raised only on normal completion. On
-                // cancel, Cancel does both itself.
+                // The event is set and the complete event raised here, or in the catch below when
+                // the run fails. On cancel, Cancel does both itself.
                 qsvc.QueueDiscoveryCompletedEvent.Set();
                 qsvc.QueueDiscoveryComplete?.Invoke(qsvc, null);
                 TalriraLogger.Instance.LogMessage("QueueService::UpdateInstalledPrintQueues Stop");
@@ -228,6 +241,15 @@ namespace BrisaLin
             catch (OperationCanceledException ex)
             {
                 TalriraLogger.Instance.LogMessage($"QueueService::UpdateInstalledPrintQueues OperationCanceledException Occurred with message: {ex.Message}");
+            }
+            catch (Exception ex)
+            {
+                // A failed run still ends, so waiters are released and the in-progress flag drops.
+                TalriraLogger.Instance.LogMessage($"QueueService::UpdateInstalledPrintQueues Exception Occurred. Error Message: {ex.GetType().Name} : {ex.Message}");
+                qsvc.QueueDiscoveryInProgress = false;
+                qsvc.QueueDiscoveryCompleted = true;
+                qsvc.QueueDiscoveryCompletedEvent.Set();
+                qsvc.QueueDiscoveryComplete?.Invoke(qsvc, null);
             }
         }
 
@@ -252,7 +274,7 @@ namespace BrisaLin
 
             ManagementObjectSearcher searcher = null;
             searcher = new ManagementObjectSearcher(mgmtScope, @"SELECT * FROM Win32_TCPIPPrinterPort");
-            ManagementObjectCollection queryCollection = searcher.Get();
+            using ManagementObjectCollection queryCollection = searcher.Get();
             try
             {
                 foreach (ManagementObject queue in queryCollection)
@@ -494,7 +516,10 @@ namespace BrisaLin
                 return false;
             }
 
-            _namesOfAllPrintQueuesInOs.Add(sQueueName);
+            lock (queuesLock)
+            {
+                _namesOfAllPrintQueuesInOs.Add(sQueueName);
+            }
             queueByQueueName[sQueueName] = queue;
             string sDriverName = queue.Properties["DriverName"].Value.ToString();
 
@@ -632,9 +657,10 @@ namespace BrisaLin
                 if (patWsd.IsMatch(sQueuePortName))
                 {
                     var ippQueueValue = _dradaTiaServices.InstallationHelperService.GetInstalledObrefenIPPPrintQueueProperties().Where(d => d.Key.Equals(sQueueName)).FirstOrDefault();
-                    // FirstOrDefault on pairs gives a default entry when no match is found, so
-                    // Value could be null here.
-                    if (ippQueueValue.Value.Item1 != string.Empty)
+                    // FirstOrDefault on pairs gives a default entry with a null Value when no match
+                    // is found; that queue is looked up through the Bidi query like one without an
+                    // address.
+                    if (!string.IsNullOrEmpty(ippQueueValue.Value?.Item1))
                     {
                         sQueueAddressFromCommandLet = ippQueueValue.Value.Item1;
                     }
@@ -741,24 +767,29 @@ namespace BrisaLin
             }
 
             var printerItem = (IPrinterItem)null;
-            // One printer item is kept per port, so several queues on the same port share it.
-            if (!_prediscoveredPrinters.TryGetValue(sQueuePortName, out printerItem))
+            // One printer item is kept per port, so several queues on the same port share it. The
+            // lock makes the check and the add one step for queues processed at the same time.
+            lock (_prediscoveredPrinters)
             {
-                if (string.IsNullOrEmpty(deviceinfo.Name))
+                if (!_prediscoveredPrinters.TryGetValue(sQueuePortName, out printerItem))
                 {
-                    deviceinfo.Name = modelName;
-                }
-                TalriraLogger.Instance.LogMessage("QueueService::ProcessQueue Prediscovered Printer " + deviceinfo.Name + " with Driver (" + sDriverName + ") on port " + sQueuePortName + ": queue (" + sQueueName + ")");
+                    if (string.IsNullOrEmpty(deviceinfo.Name))
+                    {
+                        deviceinfo.Name = modelName;
+                    }
+                    TalriraLogger.Instance.LogMessage("QueueService::ProcessQueue Prediscovered Printer " + deviceinfo.Name + " with Driver (" + sDriverName + ") on port " + sQueuePortName + ": queue (" + sQueueName + ")");
 
-                printerItem = new PrinterItem(_dradaTiaServices, deviceinfo);
-                printerItem.SetModelInfo(model, isFallBack);
-                _prediscoveredPrinters[sQueuePortName] = printerItem;
+                    printerItem = new PrinterItem(_dradaTiaServices, deviceinfo);
+                    printerItem.SetModelInfo(model, isFallBack);
+                    _prediscoveredPrinters[sQueuePortName] = printerItem;
+                }
             }
 
             QueueInfo newQueue;
-            
+            lock (queuesLock)
+            {
                 // The queue is added only once, even if it is processed both in the first pass and
-                // again in the retry pass.
+                // again in the retry pass, or by two tasks at the same time.
                 if (_installedSupportedPrinterQueues.Count(q => q.QueueName == sQueueName) == 0)
                 {
                     TalriraLogger.Instance.LogMessage("QueueService::ProcessQueue AddNewPrinterDriver:" + sQueueName + " on " + sQueuePortName);
@@ -774,6 +805,7 @@ namespace BrisaLin
                     var componentStatus = _dradaTiaServices.QueueStatus.GetComponentStatus(_dradaTiaServices.Manifest.GetDesktopVersion());
                     _dradaTiaServices.QueueStatus.CalculateQueueStatus(printerItem, newQueue, componentStatus);
                 }
+            }
 
             if (printerItem != null)
             {
@@ -799,9 +831,10 @@ namespace BrisaLin
             {
                 hklmRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
             }
-            RegistryKey hardwareIDRegistryKey =
+            using RegistryKey hardwareIDRegistryKey =
                 hklmRegistryKey.OpenSubKey(
                     @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Print\Printers\" + queueName + @"\PnpData");
+            hklmRegistryKey.Close();
             if (hardwareIDRegistryKey == null)
             {
                 TalriraLogger.Instance.LogMessage("QueueService::GetUsbPnpIdByQueueName No PnpData for " + queueName);
@@ -822,7 +855,10 @@ namespace BrisaLin
         public IEnumerable<IQueueInfo> GetCurrentlyInstalledPrintQueues()
         {
             List<IQueueInfo> currentInstalledPrintQueues;
+            lock (queuesLock)
+            {
                 currentInstalledPrintQueues = new List<IQueueInfo>(_installedSupportedPrinterQueues);
+            }
             return currentInstalledPrintQueues;
         }
 
@@ -895,12 +931,15 @@ namespace BrisaLin
         private bool IsQueueNameUsedInOS(string queueName)
         {
             bool queueNameUsed = false;
-            foreach (var printQueueName in _namesOfAllPrintQueuesInOs)
+            lock (queuesLock)
             {
-                if (string.Equals(queueName, printQueueName, System.StringComparison.OrdinalIgnoreCase))
+                foreach (var printQueueName in _namesOfAllPrintQueuesInOs)
                 {
-                    queueNameUsed = true;
-                    break;
+                    if (string.Equals(queueName, printQueueName, System.StringComparison.OrdinalIgnoreCase))
+                    {
+                        queueNameUsed = true;
+                        break;
+                    }
                 }
             }
             // The cached names come only from the last enumeration and additions, so the OS is

@@ -379,10 +379,10 @@ namespace BrisaLin
                     {
                         string printedSerialNumber = "";
                         string printerItemSerialNumber = "";
-                        // Both probes hit the same IP address with the same 2000 ms timeout, so
-                        // each serial number stays empty unless the product name matches the
-                        // installed queue's device.
-                        var deviceInfo = DeviceDiscoveryHelper.GetDeviceBasicInfo(item.deviceInfo.IPAddress, 2000);
+                        // The first probe asks the queue's address and the second the printer's,
+                        // each with a 2000 ms timeout; each serial number stays empty unless the
+                        // product name matches the installed queue's device.
+                        var deviceInfo = DeviceDiscoveryHelper.GetDeviceBasicInfo(installedQueue.Address, 2000);
                         if (deviceInfo != null)
                         {
                             if (deviceInfo.ProductName == installedQueue.DeviceInfo.ProductName)

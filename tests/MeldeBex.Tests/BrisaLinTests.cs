@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using BrisaLin;
 using MiviRa;
@@ -266,6 +267,125 @@ namespace MeldeBex.Tests
             }
 
             Assert.Contains("127.0.0.1", found);
+        }
+
+        /// <summary>
+        /// Installs the model's V3 PCL6 driver and, on a TCP/IP port to the address, the named
+        /// queues.
+        /// </summary>
+        private static void AddBetaQueues(string folder, string port, string address, params string[] queues)
+        {
+            const string driverName = "Obrefen Zentra Beta 5200 PCL6";
+            string inf = Path.Combine(folder, "zbeta.inf");
+            File.WriteAllText(inf, "[Version]\nDriverVer=11/20/2026,54.200\n[Obrefen.NTamd64]\n\"" + driverName + "\"=ZBETA,ZBETA\n");
+            Assert.Equal(0u, Installation.AddPrinterDriver(driverName, 3, inf));
+            Assert.True(Installation.AddPort(port, address, out string error), error);
+            foreach (string queue in queues)
+            {
+                Installation.AddQueue(queue, driverName, port, "");
+            }
+        }
+
+        private static IQueueService DiscoverQueues(DRADATIAServices services)
+        {
+            services.QueueService.Initialize();
+            services.QueueService.WaitForQueueDiscoveryToFinish();
+            return services.QueueService;
+        }
+
+        /// <summary>
+        /// Queue discovery started again after a run has ended: a wait that follows at once waits
+        /// for the new run, which lists the installed queue.
+        /// </summary>
+        [Fact]
+        public void QueueDiscoveryStartedAgainIsWaitedFor()
+        {
+            InFreshWindowsState(folder =>
+            {
+                AddBetaQueues(folder, "X_127_0_0_2", "127.0.0.2", "Beta 5200 office");
+                IQueueService queues = DiscoverQueues(Services());
+
+                queues.Initialize();
+                queues.WaitForQueueDiscoveryToFinish();
+
+                Assert.Contains(queues.GetCurrentlyInstalledPrintQueues(), q => q.QueueName == "Beta 5200 office");
+            });
+        }
+
+        /// <summary>
+        /// A TCP/IP port that WMI lists without a host address makes the queue scan fail: the run
+        /// still ends, so a wait for it returns.
+        /// </summary>
+        [Fact]
+        public void QueueDiscoveryThatFailsStillEnds()
+        {
+            InFreshWindowsState(folder =>
+            {
+                Assert.True(Installation.AddPort("X_unknown", null, out string error), error);
+                var services = Services();
+                services.QueueService.Initialize();
+
+                Assert.True(Task.Run(() => services.QueueService.WaitForQueueDiscoveryToFinish()).Wait(30000));
+                Assert.False(services.QueueService.QueueDiscoveryInProgress);
+            });
+        }
+
+        /// <summary>
+        /// A queue on a WSD port with the model's own driver (not the IPP class driver): its address
+        /// comes from the Bidi query (here the port's host address), and it is listed.
+        /// </summary>
+        [Fact]
+        public void QueueOnAWsdPortWithTheModelsDriverIsListed()
+        {
+            InFreshWindowsState(folder =>
+            {
+                AddBetaQueues(folder, "WSD-5e2b1c7a", "127.0.0.2", "Beta 5200 WSD");
+
+                IQueueService queues = DiscoverQueues(Services());
+
+                Assert.Contains(queues.GetCurrentlyInstalledPrintQueues(), q => q.QueueName == "Beta 5200 WSD");
+            });
+        }
+
+        /// <summary>
+        /// Two queues on one port belong to one printer.
+        /// </summary>
+        [Fact]
+        public void QueuesOnOnePortShareOnePrinter()
+        {
+            InFreshWindowsState(folder =>
+            {
+                AddBetaQueues(folder, "X_127_0_0_2", "127.0.0.2", "Beta 5200 office", "Beta 5200 lab");
+
+                IQueueInfo[] queues = DiscoverQueues(Services()).GetCurrentlyInstalledPrintQueues().ToArray();
+
+                Assert.Equal(2, queues.Length);
+                Assert.Same(queues[0].PrinterItem, queues[1].PrinterItem);
+            });
+        }
+
+        /// <summary>
+        /// A printer that only shares the device name of the queue's printer (another product at
+        /// another address) does not get the queue.
+        /// </summary>
+        [Fact]
+        public void QueueDoesNotGoToAnotherPrinterOfTheSameName()
+        {
+            InFreshWindowsState(folder =>
+            {
+                AddBetaQueues(folder, "X_127_0_0_2", "127.0.0.2", "Beta 5200 office");
+                var services = Services();
+                services.InstallationHelperService.GetInstalledObrefenIPPPrintQueueProperties();
+                services.AutoAccept = true;
+                services.IsPSAExtensionINFUpdatedNeeded = false;
+                var printer = Printer(services, BetaOid, "127.0.0.1");
+                printer.deviceInfo.Name = "ZENTRA-BETA";
+                DiscoverQueues(services);
+
+                services.QueueStatus.AssociateQueues(printer, printer.PrinterModelInfoFromManifest);
+
+                Assert.Empty(printer.AllQueues);
+            });
         }
     }
 }
