@@ -14,6 +14,7 @@ using System.Timers;
 using System.Management;
 using System.Text;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 
 namespace MeldeBex
 {
@@ -150,10 +151,10 @@ namespace MeldeBex
                     {
                         // Arguments containing ".exe" are dropped so that the executable path
                         // itself is not passed back to the new process. The remaining arguments
-                        // are joined with spaces, without quoting.
+                        // are joined with spaces, each quoted where it needs it.
                         if (!s.Contains(".exe"))
                         {
-                            args = args + s;
+                            args = args + QuoteArgument(s);
                             args = args + " ";
                         }
                     }
@@ -236,6 +237,21 @@ namespace MeldeBex
             return isAdmin;
         }
 
+        /// <summary>
+        /// Quotes one argument for a new command line when it holds a space, a tab or a quote, so
+        /// that it reaches the new process as one argument: "-model=Zentra Alpha 3100" stays one
+        /// argument. Quotes, and backslashes before a quote or the closing quote, are escaped as
+        /// the command-line parser reads them.
+        /// </summary>
+        public static string QuoteArgument(string arg)
+        {
+            if (arg.IndexOfAny(new[] { ' ', '\t', '"' }) < 0)
+            {
+                return arg;
+            }
+            return "\"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
+        }
+
         public static void RunAsAdmin(string CustomArguments = null)
         {
             ProcessStartInfo startInfo = new ProcessStartInfo();
@@ -252,7 +268,7 @@ namespace MeldeBex
                     // never duplicate it. Example: "a -autoaccept b" becomes "a b -autoaccept".
                     if (!s.Contains(".exe") && !s.Equals("-autoaccept"))
                     {
-                        args = args + s;
+                        args = args + QuoteArgument(s);
                         args = args + " ";
                     }
                 }
@@ -392,8 +408,10 @@ namespace MeldeBex
                         else //default to ContrastBlack if we cannot be certain
                             appTheme = ThemeType.ContrastBlack;
 
-                        SetTheme(appTheme,
+                        Current.Dispatcher.Invoke(new Action(() => {
+                            SetTheme(appTheme,
                             SystemParameters.WindowGlassColor);
+                        }));
                     }
                     else
                     {
@@ -566,6 +584,14 @@ namespace MeldeBex
                     X509Certificate2 x5092 = new X509Certificate2(CERT);
                     TalriraLogger.Instance.LogMessage("cert " + CERT + " " + "X509 " + x5092);
 
+                    // The certificate alone says nothing of the file: its signature must also
+                    // match the file's contents, so a file changed after signing fails here.
+                    if (!IsFileSignatureValid(DllPath))
+                    {
+                        TalriraLogger.Instance.LogMessage("IsSignedByObrefen file signature verification failed for " + DllPath);
+                        return false;
+                    }
+
                     if (!IsCodeSigningChainValid(x5092))
                     {
                         TalriraLogger.Instance.LogMessage("IsSignedByObrefen certificate chain validation failed for " + DllPath);
@@ -573,9 +599,10 @@ namespace MeldeBex
                     }
                     
                     // The name match runs only after the chain has been built. Either the subject
-                    // or the issuer can satisfy it, and the match is a case-insensitive substring
-                    // test.
-                    return x5092.Subject.ToLower().Contains("obrefen") || x5092.Issuer.ToLower().Contains("obrefen");
+                    // or the issuer can satisfy it, and the common name must be the vendor's name
+                    // itself (in any case), not merely contain it.
+                    return string.Equals(x5092.GetNameInfo(X509NameType.SimpleName, false), "Obrefen", StringComparison.OrdinalIgnoreCase)
+                        || string.Equals(x5092.GetNameInfo(X509NameType.SimpleName, true), "Obrefen", StringComparison.OrdinalIgnoreCase);
                 }
             }
             catch (Exception ex)
@@ -583,6 +610,64 @@ namespace MeldeBex
                 TalriraLogger.Instance.LogMessage("IsSignedByObrefen Got Exception " + ex.Message);
             }
             return false;
+        }
+
+        /// <summary>
+        /// WINTRUST_ACTION_GENERIC_VERIFY_V2: the Authenticode policy for a signed file.
+        /// </summary>
+        private static readonly Guid WintrustActionGenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public int cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice;
+            public int fdwRevocationChecks;
+            public int dwUnionChoice;
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
+        /// <summary>
+        /// Verifies the file's Authenticode signature against its contents, without UI.
+        /// Revocation is left to IsCodeSigningChainValid, which checks it online.
+        /// </summary>
+        private static bool IsFileSignatureValid(string filePath)
+        {
+            WinTrustFileInfo fileInfo = new WinTrustFileInfo { cbStruct = Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = filePath };
+            IntPtr pFile = Marshal.AllocHGlobal(fileInfo.cbStruct);
+            Marshal.StructureToPtr(fileInfo, pFile, false);
+            try
+            {
+                // dwUIChoice 2 is WTD_UI_NONE, dwUnionChoice 1 is WTD_CHOICE_FILE; the state
+                // action stays WTD_STATEACTION_IGNORE, so no state is left to close.
+                WinTrustData data = new WinTrustData { cbStruct = Marshal.SizeOf<WinTrustData>(), dwUIChoice = 2, dwUnionChoice = 1, pFile = pFile };
+                return WinVerifyTrust(IntPtr.Zero, WintrustActionGenericVerifyV2, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure<WinTrustFileInfo>(pFile);
+                Marshal.FreeHGlobal(pFile);
+            }
         }
 
         private static bool IsCodeSigningChainValid(X509Certificate2 certificate)

@@ -46,8 +46,10 @@ namespace MeldeBex
             }
             catch (Exception ex)
             {
-                // Any failure while building the window ends the process with exit code 0.
-                System.Environment.Exit(0);
+                // Any failure while building the window is logged and ends the process with exit
+                // code 1.
+                PrileRen.TalriraLogger.Instance.LogMessage("MainWindow::MainWindow Exception:" + ex.Message);
+                System.Environment.Exit(1);
             }
         }
         

@@ -273,8 +273,7 @@ namespace MeldeBex.View
 
         private void QueueNamePopupTextBox_KeyDown(object sender, KeyEventArgs e)
         {
-            // Enter and Space on the Save button repeat the click path, except that
-            // ADPrintQueueNameAuto is not updated here.
+            // Enter and Space on the Save button repeat the click path.
             if (e.Key == System.Windows.Input.Key.Enter || e.Key == System.Windows.Input.Key.Return || e.Key == System.Windows.Input.Key.Space)
             {
                 if (string.IsNullOrWhiteSpace(QueueNamePopupTextBox.Text))
@@ -296,6 +295,7 @@ namespace MeldeBex.View
                     if (!string.IsNullOrWhiteSpace(QueueNamePopupTextBox.Text))
                     {
                         _viewModel.ADPrintQueueName = queueName;
+                        _viewModel.ADPrintQueueNameAuto = queueName;
                         _viewModel._selectedPrinter.QueueToInstall.Name = queueName;
                         _viewModel._selectedPrinter.QueueToInstall.UserUpdatedQueueName = true;
                         _viewModel._installationItem.CurrentInstallationData.InstallQueue = true;
@@ -389,11 +389,11 @@ namespace MeldeBex.View
                     {
                         // Drops the executable path, detected by ".exe" anywhere in the argument,
                         // and any existing -autoaccept, so the flag appears exactly once after the
-                        // append below. Arguments are joined with single spaces and are not
-                        // re-quoted.
+                        // append below. Arguments are joined with single spaces, each quoted
+                        // where it needs it.
                         if (!(str.Contains(".exe") || str.Equals("-autoaccept")))
                         {
-                            args += str;
+                            args += App.QuoteArgument(str);
                             args += " ";
                         }
                     }

@@ -49,7 +49,7 @@ namespace MeldeBex.View
                 // Downloading the manifest and polling for it blocks, so it runs off the UI
                 // thread. The continuation registered through the awaiter is normally resumed on
                 // the captured UI context.
-                Task.Run(() =>
+                Task setupTask = Task.Run(() =>
                 {
                     //When Local Manifest is not found, Download the public manifest.         
                     if (mode == RUNMODE.APPLICATION && !XManifest.IsLocalManifestExist())
@@ -74,10 +74,9 @@ namespace MeldeBex.View
                         IManifestResult manifestResult = _xSSUIManager.dradaTiaServices?.Manifest?.GetManifestResult();
                         int waitCount = 0;
 
-                        // Polls once a second. An UNKNOWN result gives up after 10 checks (about
-                        // 10 seconds), but a null result has no cap and keeps the loop going until
-                        // the manifest returns something.
-                        while (manifestResult == null || (manifestResult.Result == ManifestParseResults.Unknown && waitCount != 10))
+                        // Polls once a second. A null or UNKNOWN result gives up after 10 checks
+                        // (about 10 seconds), and the continuation then shows the error page.
+                        while ((manifestResult == null || manifestResult.Result == ManifestParseResults.Unknown) && waitCount != 10)
                         {
                             TalriraLogger.Instance.LogMessage($"DownloadManifest GetManifestResult is Unkown - Recheck");
                             Task.Delay(1000).Wait();
@@ -86,8 +85,17 @@ namespace MeldeBex.View
                         }
                     }
 
-                }).GetAwaiter().OnCompleted(() =>
+                });
+                setupTask.GetAwaiter().OnCompleted(() =>
                 {
+                    // A failure while building the services goes to the same error page as a
+                    // manifest that failed to load.
+                    if (setupTask.IsFaulted)
+                    {
+                        TalriraLogger.Instance.LogMessage("ConnectivityCheckUserControl_Loaded Exception:" + setupTask.Exception.InnerException?.Message);
+                        _xSSUIManager.StateManager.GoToState(_xSSUIManager.NeedInternetAccess ? DradatiaState.CONNECTING_OBREFEN_NETWORK_ERROR : DradatiaState.MANIFEST_ERROR);
+                        return;
+                    }
                     // Decided after the task finishes, because the task itself may have set
                     // NeedInternetAccess when no local manifest exists.
                     if (_xSSUIManager.NeedInternetAccess)

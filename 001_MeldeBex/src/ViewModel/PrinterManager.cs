@@ -59,10 +59,16 @@ namespace MeldeBex.ViewModel
             InitiateDeviceDiscoveryAsync();
         }
 
+        /// <summary>
+        /// Each discovery run removes the handlers of the run before, so every event is handled
+        /// once however often discovery starts.
+        /// </summary>
         public void InitiateQueueDiscovery()
         {
-            _xSSUIManager.dradaTiaServices.QueueService.QueueDiscoveryComplete += (s, a) => { SortDiscoveredPrinters(); };
-            _xSSUIManager.dradaTiaServices.QueueService.QueueDiscovered += (s, a) => { AddDiscoveredPrinter(a.PrinterItem); };
+            _xSSUIManager.dradaTiaServices.QueueService.QueueDiscoveryComplete -= OnDiscoveryComplete;
+            _xSSUIManager.dradaTiaServices.QueueService.QueueDiscovered -= OnPrinterDiscovered;
+            _xSSUIManager.dradaTiaServices.QueueService.QueueDiscoveryComplete += OnDiscoveryComplete;
+            _xSSUIManager.dradaTiaServices.QueueService.QueueDiscovered += OnPrinterDiscovered;
             _xSSUIManager.dradaTiaServices.QueueService.Initialize();
         }
 
@@ -71,9 +77,21 @@ namespace MeldeBex.ViewModel
         /// </summary>
         public void InitiateDeviceDiscoveryAsync()
         {
-            _xSSUIManager.dradaTiaServices.DeviceDiscoveryService.PrinterDiscoveryComplete += (s, a) => { SortDiscoveredPrinters(); };
-            _xSSUIManager.dradaTiaServices.DeviceDiscoveryService.PrinterDiscovered += (s, a) => { AddDiscoveredPrinter(a.PrinterItem); };
+            _xSSUIManager.dradaTiaServices.DeviceDiscoveryService.PrinterDiscoveryComplete -= OnDiscoveryComplete;
+            _xSSUIManager.dradaTiaServices.DeviceDiscoveryService.PrinterDiscovered -= OnPrinterDiscovered;
+            _xSSUIManager.dradaTiaServices.DeviceDiscoveryService.PrinterDiscoveryComplete += OnDiscoveryComplete;
+            _xSSUIManager.dradaTiaServices.DeviceDiscoveryService.PrinterDiscovered += OnPrinterDiscovered;
             _xSSUIManager.dradaTiaServices.DeviceDiscoveryService.Initialize(DiscoveryFlag);
+        }
+
+        private void OnDiscoveryComplete(object sender, object e)
+        {
+            SortDiscoveredPrinters();
+        }
+
+        private void OnPrinterDiscovered(object sender, IPrinterDiscoveredEventArgs e)
+        {
+            AddDiscoveredPrinter(e.PrinterItem);
         }
 
         public void StopDiscovery()
@@ -133,7 +151,7 @@ namespace MeldeBex.ViewModel
             IPrinterItem offlinePrinter = null;
             // A match on either the name or the mapped IP address is enough. An online match is
             // returned at once without searching the network.
-            foreach (var printer in _discoveredPrinters)
+            foreach (var printer in _discoveredPrinters.ToArray())
             {
                 if (DoStringsMatchExactly(ManualSearchString, printer.FriendlyName) || DoStringsMatchExactly(address, printer.deviceInfo.IPAddress))
                 {
@@ -180,7 +198,7 @@ namespace MeldeBex.ViewModel
             }
 
             //Checking if already DeviceDiscoveryService found the device , if yes then return the existing item
-            foreach (var existingPrinter in _discoveredPrinters)
+            foreach (var existingPrinter in _discoveredPrinters.ToArray())
             {
                 if (existingPrinter.PrinterId == discoveredItem.PrinterId)
                 {
@@ -411,7 +429,7 @@ namespace MeldeBex.ViewModel
                                              // We can now report to the log that we have added the same printer with another queue.
                                              // This is useful for when other Sytems Administrators want to know what their queues are called.
                                              var location = string.IsNullOrEmpty(info.Location) ? "<No Location Set>" : info.Location;
-                                             string found = "Printer already Found in list, Hence adding the Queue:'" + d.AllQueues.Last().Name + "' to existing item\n\t" +
+                                             string found = "Printer already Found in list, Hence adding the Queue:'" + newQueue.Name + "' to existing item\n\t" +
                                              "NameAndLocation :" + d.ModelName + " - " + location + "\n\t" +
                                              "ModelName       :" + d.ModelName + "\n\t" +
                                              "DnsAddress      :" + info.DNSAddress + "\n\t" +
@@ -429,8 +447,9 @@ namespace MeldeBex.ViewModel
                      }
                 ));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                TalriraLogger.Instance.LogMessage("PrinterManager::AddDiscoveredPrinter Exception:" + ex.Message);
             }
 
 

@@ -21,6 +21,7 @@ namespace MeldeBex.ViewModel
         IPrinterItem _selectedPrinter;
         IInstallationItem _InstallationItem;
         CancellationTokenSource _StoreAppTaskCTS;
+        EventHandler<IPrinterInstallationCompleteEventArgs> _installationComplete;
 
         public RepairVM(XSSUIManager xSSUIManager)
         {
@@ -32,6 +33,9 @@ namespace MeldeBex.ViewModel
         /// </summary>
         public void InitializeControlsWithPrinterItem()
         {
+            // A repeated Loaded runs this again: the handlers of the earlier run are removed
+            // before they are added anew.
+            OnClose();
             _selectedPrinter = _xSSUIManager.dradaTiaServices.GetSelectedPrinter();
             ImageLarge = _selectedPrinter.LargeImageName;
             FriendlyName = _selectedPrinter.FriendlyName;
@@ -66,7 +70,7 @@ namespace MeldeBex.ViewModel
             // The completion event may arrive off the UI thread, so the selection reset, sort and
             // navigation go through the dispatcher. Invoke blocks the raising thread until they
             // have run.
-            _xSSUIManager.dradaTiaServices.InstallationService.PrinterInstallationComplete += new EventHandler<IPrinterInstallationCompleteEventArgs>((s, a) =>
+            _installationComplete = new EventHandler<IPrinterInstallationCompleteEventArgs>((s, a) =>
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -75,6 +79,7 @@ namespace MeldeBex.ViewModel
                     _xSSUIManager.StateManager.GoToState(DradatiaState.INSTALL_COMPLETE, false);
                 });
             });
+            _xSSUIManager.dradaTiaServices.InstallationService.PrinterInstallationComplete += _installationComplete;
             InstallStoreAppVisibility = Visibility.Visible;
 
             // An auto-accepted relaunch carries the app result as "status\version\description".
@@ -325,6 +330,14 @@ namespace MeldeBex.ViewModel
         #endregion
         public void OnClose()
         {
+            if (_InstallationItem != null)
+            {
+                _InstallationItem.PropertyChanged -= OnInstallationPropertyChanged;
+            }
+            if (_installationComplete != null)
+            {
+                _xSSUIManager.dradaTiaServices.InstallationService.PrinterInstallationComplete -= _installationComplete;
+            }
         }
 
         public void Refresh()
