@@ -1395,7 +1395,7 @@ New-Object -TypeName psobject -Property @{
             if (qService.IsUnsupportedDriver(p.QueueToInstall.Name))
             {
                 string queueName = qService.CreateUniqueQueueName(p.deviceInfo.Name, p.PrinterModelInfoFromManifest.Element("Name").Value, p.PrinterOptions.SelectedPDL);
-                ManagementObjectSearcher myPrinters = new ManagementObjectSearcher("SELECT * FROM Win32_Printer");
+                using ManagementObjectSearcher myPrinters = new ManagementObjectSearcher("SELECT * FROM Win32_Printer");
                 using ManagementObjectCollection printers = myPrinters.Get();
                 foreach (ManagementObject currentPrinter in printers)
                 {

@@ -272,8 +272,7 @@ namespace BrisaLin
             // Ports from an earlier run are dropped, so only ports that exist now are mapped.
             addressByPortName.Clear();
 
-            ManagementObjectSearcher searcher = null;
-            searcher = new ManagementObjectSearcher(mgmtScope, @"SELECT * FROM Win32_TCPIPPrinterPort");
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher(mgmtScope, @"SELECT * FROM Win32_TCPIPPrinterPort");
             using ManagementObjectCollection queryCollection = searcher.Get();
             try
             {

@@ -214,7 +214,7 @@ namespace PrileRen
                     // Backslashes and quotes are escaped so the name stays inside the WQL string
                     // literal.
                     string escapedPortName = (portName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2",
+                    using ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2",
                     "SELECT * FROM Win32_TCPIPPrinterPort WHERE Name='" + escapedPortName + "'");
                     using (ManagementObjectCollection found = searcher.Get())
                     {

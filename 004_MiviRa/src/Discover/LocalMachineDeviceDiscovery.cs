@@ -103,7 +103,8 @@ namespace MiviRa.Discover
                                 // Backslashes and single quotes are escaped so the port name stays
                                 // inside the quoted WQL literal, for example "a\b" becomes "a\\b".
                                 string wqlPortName = portName.Replace("\\", "\\\\").Replace("'", "\\'");
-                                using var hostAddress = new ManagementObjectSearcher("SELECT * FROM Win32_TCPIPPrinterPort where Name LIKE '" + wqlPortName + "'").Get();
+                                using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_TCPIPPrinterPort where Name LIKE '" + wqlPortName + "'");
+                                using var hostAddress = searcher.Get();
                                 // If several ports match the LIKE, the last one's host address
                                 // wins.
                                 foreach (var mo in hostAddress)
