@@ -82,11 +82,6 @@ namespace MeldeBex.Console
             // starts are not missed. Each call adds another set of handlers.
             this._dradaTiaServices.DeviceDiscoveryService.PrinterDiscoveryComplete += delegate (object s, IPrinterDiscoveryCompleteEventArgs a) {
                 System.Console.WriteLine ( string.Format ( "PrinterDiscoveryCompleted Callback with status: {0}" , a.Status ) );
-                // Completion cancels the shared token, which also blocks later
-                // AddDiscoveredPrinter tasks that have not started. The check avoids cancelling
-                // twice when StopDiscovery got there first.
-                if ( !_token.IsCancellationRequested )
-                    _cts.Cancel ();
             };
             this._dradaTiaServices.DeviceDiscoveryService.PrinterDiscovered += delegate (object s , IPrinterDiscoveredEventArgs a ) {
                 TalriraLogger.Instance.LogMessage ( "Device Discovered=" + a.PrinterItem?.deviceInfo.Name );
@@ -147,8 +142,8 @@ namespace MeldeBex.Console
             // queue names already filled from the manifest.
             discoveredPrinter.SetModelInfo ( printerDefinition , false );
 
-            // The task is started with the shared token. Once discovery completes or is stopped,
-            // tasks that have not yet begun are cancelled and those printers are never listed.
+            // The task is started with the shared token. Once discovery is stopped, tasks that
+            // have not yet begun are cancelled and those printers are never listed.
             Task.Run (
                 () =>
                 {

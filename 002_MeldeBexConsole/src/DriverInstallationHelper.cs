@@ -236,9 +236,9 @@ namespace MeldeBex.Console
                         System.Console.WriteLine("Queue Name Already exist, Do you want to rename it? <yes> or <no>");
                         while (true)
                         {
-                            string queueRenameOption = System.Console.ReadLine();
-                            // ReadLine returns null at end of input, so ToLower would throw when
-                            // stdin is redirected and already exhausted.
+                            // ReadLine returns null at end of input (stdin redirected and
+                            // exhausted, or closed), which counts as "no".
+                            string queueRenameOption = System.Console.ReadLine() ?? "no";
                             if (queueRenameOption.ToLower().Equals("yes"))
                             {
                                 queueName = System.Console.ReadLine();
@@ -374,12 +374,13 @@ namespace MeldeBex.Console
                                     break;
                                 case InstallationState.DesktopAppInstalling:
                                     if (IsDesktopAppUpdateRequired)
-                                        userMessage = "Uninstalling Previous Version";
+                                    {
+                                        TalriraLogger.Instance.LogMessage("OnInstallationPropertyChanged Uninstalling Previous Version");
+                                        System.Console.WriteLine("Uninstalling Previous Version");
+                                    }
 
                                     // Blocks the event handler for 5 seconds on every
-                                    // DesktopAppInstalling event. The "Uninstalling Previous
-                                    // Version" text set above is replaced before it is ever
-                                    // printed.
+                                    // DesktopAppInstalling event.
                                     Task.Delay(5000).Wait(); //Giving wait time for previous version to uninstall 
 
                                     userMessage = "Installing App";

@@ -23,18 +23,19 @@ namespace MeldeBex.Console
         private static CancellationToken _cancelToken;
         private static string _arguments = "/ARGS=";
 
-        static void Main(string[] args)
+        static int Main(string[] args)
         {
             try
             {
-                // If the run throws, the tool runs again with "-h" so help is shown. Wait()
-                // surfaces the failure wrapped in an AggregateException, which this catch also
-                // takes.
-                Task.Run(async () => await Mainasync(args)).Wait();
+                // If the run throws, the tool runs again with "-h" so help is shown and exits
+                // with 1. Result surfaces the failure wrapped in an AggregateException, which
+                // this catch also takes.
+                return Task.Run(async () => await Mainasync(args)).Result;
 
             } catch
             {
                 Task.Run(async () => await Mainasync(new string[] {"-h"})).Wait();
+                return 1;
             }
         }
         private static Task<int> Mainasync(string[] args)

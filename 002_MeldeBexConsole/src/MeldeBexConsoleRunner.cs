@@ -18,23 +18,25 @@ namespace MeldeBex.Console
         private static string _arguments = "/ARGS=";
 
         /// <summary>
-        /// Always returns 0, so callers never see a failure exit code; any exception thrown while
-        /// parsing or running a command falls back to printing the help text.
+        /// Returns the command's exit code, non-zero when parsing fails. Any exception thrown while
+        /// parsing or running a command is printed to the error output, falls back to printing
+        /// the help text and returns 1.
         /// </summary>
         public static int Run(string[] args)
         {
             try
             {
-                // Wait() blocks the calling thread until the async pipeline finishes, and wraps
+                // Result blocks the calling thread until the async pipeline finishes, and wraps
                 // any fault in an AggregateException that the catch below handles.
-                Task.Run(async () => await Mainasync(args)).Wait();
+                return Task.Run(async () => await Mainasync(args)).Result;
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                System.Console.Error.WriteLine(exception.GetBaseException().Message);
                 // If this help run also throws, the exception leaves Run uncaught.
                 Task.Run(async () => await Mainasync(new[] { "-h" })).Wait();
+                return 1;
             }
-            return 0;
         }
         private async static Task<int> Mainasync(string[] args)
         {
@@ -63,7 +65,7 @@ namespace MeldeBex.Console
             AddAdvacnedInstallCommand(ref rootcmd);
             AddVersionCommand(ref rootcmd);
             var command = rootcmd.Parse(args);
-            // The exit code returned here is discarded by Run.
+            // Run returns the exit code given here.
             return await command.InvokeAsync(new InvocationConfiguration { EnableDefaultExceptionHandler = false });
         }
         /// <summary>

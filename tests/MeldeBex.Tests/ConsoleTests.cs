@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
+using System.Threading;
+using BrisaLin;
 using MeldeBex.Console;
 using PrileRen;
+using PrileRen.Enums;
 using Xunit;
 
 namespace MeldeBex.Tests
@@ -29,7 +32,7 @@ namespace MeldeBex.Tests
             Directory.Delete(_state, true);
         }
 
-        internal static string RunWithInput(string input, params string[] args)
+        internal static string RunWithInput(string input, out int exitCode, params string[] args)
         {
             var output = new StringWriter();
             TextWriter previous = System.Console.Out;
@@ -40,7 +43,7 @@ namespace MeldeBex.Tests
             System.Console.SetIn(new StringReader(input));
             try
             {
-                MeldeBexConsoleRunner.Run(args);
+                exitCode = MeldeBexConsoleRunner.Run(args);
             }
             finally
             {
@@ -51,7 +54,7 @@ namespace MeldeBex.Tests
             return output.ToString();
         }
 
-        internal static string Run(params string[] args) => RunWithInput("", args);
+        internal static string Run(params string[] args) => RunWithInput("", out _, args);
 
         private static PSObject Queue(string name)
         {
@@ -89,13 +92,7 @@ namespace MeldeBex.Tests
         [Fact]
         public void DiscoveryPrintsBothPrintersAndTheInstalledQueue()
         {
-            // A queue for the second printer, on a port for its address, as an earlier install
-            // leaves it.
-            string inf = Path.Combine(_state, "zbeta.inf");
-            File.WriteAllText(inf, "[Version]\r\nClass=Printer\r\nClassVer=4.0\r\nDriverVer=11/20/2026,7.3.1.0\r\n\r\n[Obrefen.NTamd64]\r\n\"Obrefen Zentra Beta 5200 V4 PCL6\" = Install, USBPRINT\\ZentraBeta\r\n");
-            Assert.Equal(0u, Installation.AddPrinterDriver("Obrefen Zentra Beta 5200 V4 PCL6", 4, inf));
-            Assert.True(Installation.AddPort("IP_127.0.0.2", "127.0.0.2", out string error), error);
-            Assert.True(Installation.AddQueue("Beta Office", "Obrefen Zentra Beta 5200 V4 PCL6", "IP_127.0.0.2", "ZentraBeta"));
+            AddBetaOfficeQueue();
 
             string output = Run("d");
 
@@ -104,6 +101,48 @@ namespace MeldeBex.Tests
             Assert.Contains("- Beta Office", output);
             Assert.Contains("ModelName       :Zentra Beta 5200", output);
             Assert.EndsWith("Discovery Completed...!", output.Trim());
+        }
+
+        /// <summary>
+        /// A queue for the second printer, on a port for its address, as an earlier install
+        /// leaves it.
+        /// </summary>
+        private void AddBetaOfficeQueue()
+        {
+            string inf = Path.Combine(_state, "zbeta.inf");
+            File.WriteAllText(inf, "[Version]\r\nClass=Printer\r\nClassVer=4.0\r\nDriverVer=11/20/2026,7.3.1.0\r\n\r\n[Obrefen.NTamd64]\r\n\"Obrefen Zentra Beta 5200 V4 PCL6\" = Install, USBPRINT\\ZentraBeta\r\n");
+            Assert.Equal(0u, Installation.AddPrinterDriver("Obrefen Zentra Beta 5200 V4 PCL6", 4, inf));
+            Assert.True(Installation.AddPort("IP_127.0.0.2", "127.0.0.2", out string error), error);
+            Assert.True(Installation.AddQueue("Beta Office", "Obrefen Zentra Beta 5200 V4 PCL6", "IP_127.0.0.2", "ZentraBeta"));
+        }
+
+        [Fact]
+        public void DiscoveryListsQueuesFoundAfterDeviceDiscoveryEnds()
+        {
+            AddBetaOfficeQueue();
+            var services = new DRADATIAServices(RUNMODE.ConsoleMode, null, null);
+            var helper = new DeviceDiscoveryHelper(services);
+            var output = new StringWriter();
+            TextWriter console = TextWriter.Synchronized(output);
+            TextWriter previous = System.Console.Out;
+            System.Console.SetOut(console);
+            try
+            {
+                using (var ended = new ManualResetEventSlim())
+                {
+                    helper.InitiateDeviceDiscoveryAsync();
+                    services.DeviceDiscoveryService.PrinterDiscoveryComplete += (s, a) => ended.Set();
+                    Assert.True(ended.Wait(60000));
+                }
+                helper.InitiateQueueDiscovery();
+
+                // The synchronized writer locks on itself while it writes.
+                Assert.True(SpinWait.SpinUntil(() => { lock (console) { return output.ToString().Contains("- Beta Office"); } }, 10000), output.ToString());
+            }
+            finally
+            {
+                System.Console.SetOut(previous);
+            }
         }
 
         [Fact]
@@ -124,7 +163,8 @@ namespace MeldeBex.Tests
         [Fact]
         public void QuickInstallRefusesBadAddresses()
         {
-            Assert.Contains("Invalid form of address.", Run("qi", "-target", "printer..x"));
+            Assert.Contains("Invalid form of address.", RunWithInput("", out int exitCode, "qi", "-target", "printer..x"));
+            Assert.NotEqual(0, exitCode);
             Assert.Contains("Unable to find any printer associated with 127.0.0.9", Run("qi", "-target", "127.0.0.9"));
             Assert.Empty(InstallationHelper.GetInstalledPrinterQueues());
         }
@@ -142,13 +182,24 @@ namespace MeldeBex.Tests
         {
             Run("adi", "-target", "127.0.0.2", "-type", "v3", "-pdl", "pcl6", "-name", "Office");
 
-            string output = RunWithInput("no\n", "adi", "-target", "127.0.0.1", "-type", "v4", "-pdl", "pclm", "-name", "Office", "-s");
+            string output = RunWithInput("no\n", out _, "adi", "-target", "127.0.0.1", "-type", "v4", "-pdl", "pclm", "-name", "Office", "-s");
 
             Assert.Contains("Queue Name Already exist", output);
             Assert.Contains("shall not support PDL option 'pclm'", output);
             Assert.Contains("Scanner Name       :Obrefen Scanner Management Utility", output);
             PSObject queue = InstallationHelper.GetInstalledPrinterQueues().Single(q => q.Properties["Name"].Value.ToString() != "Office");
             Assert.Equal("Obrefen Zentra Alpha 3100 V4 PCL6", queue.Properties["DriverName"].Value);
+        }
+
+        [Fact]
+        public void AdvancedInstallMakesANameWhenATakenNameMeetsTheEndOfInput()
+        {
+            Run("adi", "-target", "127.0.0.2", "-type", "v3", "-pdl", "pcl6", "-name", "Office");
+
+            string output = Run("adi", "-target", "127.0.0.1", "-type", "v4", "-pdl", "pcl6", "-name", "Office");
+
+            Assert.Contains("Application shall automatically generate valid queuename", output);
+            Assert.Equal(2, InstallationHelper.GetInstalledPrinterQueues().Count());
         }
     }
 }
