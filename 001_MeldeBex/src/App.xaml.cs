@@ -80,9 +80,10 @@ namespace MeldeBex
                         }
 
                         // A WPF process has no console of its own, so one must be allocated before
-                        // the runner writes output.
+                        // the runner writes output. No window opens, so the process ends here with
+                        // the runner's exit code.
                         AllocConsole();
-                        MeldeBexConsoleRunner.Run(ConsoleArgs.ToArray());
+                        Current.Shutdown(MeldeBexConsoleRunner.Run(ConsoleArgs.ToArray()));
                         return;
 
                     }
