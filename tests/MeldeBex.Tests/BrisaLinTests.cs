@@ -209,18 +209,26 @@ namespace MeldeBex.Tests
                 {
                     Environment.SetEnvironmentVariable("OBVOTOR", saved);
                 }
-                services.AutoAccept = true;
-                var printer = Printer(services, BetaOid, "127.0.0.2");
-                printer.OnQuickInstall();
-                IInstallationItem item = services.InstallationItem;
-                item.CurrentInstallationData.InstallQueue = true;
-                printer.DriverToInstall = services.DriverSelectionService.SelectChosenDriver(item);
-
-                services.InstallationService.PerformInstallationOperation(item, _ => { });
+                IInstallationItem item = QuickInstallBeta(services);
 
                 Assert.Equal(InstallationStatus.FAILURE, item.DriverStatus);
                 Assert.Equal(InstallationState.COMPLETED_WITH_ERRORS, item.InstallationState);
             });
+        }
+
+        /// <summary>
+        /// A quick install of Beta at 127.0.0.2, set up as the console's qi sets it up.
+        /// </summary>
+        private static IInstallationItem QuickInstallBeta(DRADATIAServices services)
+        {
+            services.AutoAccept = true;
+            var printer = Printer(services, BetaOid, "127.0.0.2");
+            printer.OnQuickInstall();
+            IInstallationItem item = services.InstallationItem;
+            item.CurrentInstallationData.InstallQueue = true;
+            printer.DriverToInstall = services.DriverSelectionService.SelectChosenDriver(item);
+            services.InstallationService.PerformInstallationOperation(item, _ => { });
+            return item;
         }
 
         private const string BetaV4Pcl6 = "Obrefen Zentra Beta 5200 V4 PCL6";
@@ -294,14 +302,7 @@ namespace MeldeBex.Tests
             InFreshWindowsState(folder =>
             {
                 var services = ServicesWithAnExtraDriver(folder);
-                services.AutoAccept = true;
-                var printer = Printer(services, BetaOid, "127.0.0.2");
-                printer.OnQuickInstall();
-                IInstallationItem item = services.InstallationItem;
-                item.CurrentInstallationData.InstallQueue = true;
-                printer.DriverToInstall = services.DriverSelectionService.SelectChosenDriver(item);
-
-                services.InstallationService.PerformInstallationOperation(item, _ => { });
+                IInstallationItem item = QuickInstallBeta(services);
 
                 Assert.Equal(InstallationStatus.SUCCESS, item.DriverStatus);
                 Assert.Equal("7.3.1.0", InstallationHelper.GetInstalledVersion(BetaFax));
@@ -372,13 +373,7 @@ namespace MeldeBex.Tests
                 var services = ServicesOverManifest(folder, manifest => Driver(manifest, BetaV4Pcl6).Element("x64Driver").Value = "drivers/missing.zip");
                 var sent = new RecordedTelemetry();
                 typeof(TelemetryService).GetField("xTelemetry", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(services.TelemetryService, sent);
-                services.AutoAccept = true;
-                var printer = Printer(services, BetaOid, "127.0.0.2");
-                printer.OnQuickInstall();
-                IInstallationItem item = services.InstallationItem;
-                item.CurrentInstallationData.InstallQueue = true;
-                printer.DriverToInstall = services.DriverSelectionService.SelectChosenDriver(item);
-                services.InstallationService.PerformInstallationOperation(item, _ => { });
+                IInstallationItem item = QuickInstallBeta(services);
 
                 services.TelemetryService.TrackInstallationEvent(item);
 
