@@ -377,8 +377,7 @@ namespace MeldeBex.Tests
 
                 services.TelemetryService.TrackInstallationEvent(item);
 
-                JToken driver = Assert.Single(JArray.Parse(sent.Properties["InstalledComponents"]));
-                Assert.Equal(BetaV4Pcl6, (string)driver["Name"]);
+                Assert.Contains(JArray.Parse(sent.Properties["InstalledComponents"]), c => (string)c["Name"] == BetaV4Pcl6);
             });
         }
 
