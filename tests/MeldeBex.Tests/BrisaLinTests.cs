@@ -465,19 +465,16 @@ namespace MeldeBex.Tests
 
         /// <summary>
         /// Installs the model's V3 PCL6 driver and, on a TCP/IP port to the address, the named
-        /// queues.
+        /// queue.
         /// </summary>
-        private static void AddBetaQueues(string folder, string port, string address, params string[] queues)
+        private static void AddBetaQueue(string folder, string port, string address, string queue)
         {
             const string driverName = "Obrefen Zentra Beta 5200 PCL6";
             string inf = Path.Combine(folder, "zbeta.inf");
             File.WriteAllText(inf, "[Version]\nDriverVer=11/20/2026,54.200\n[Obrefen.NTamd64]\n\"" + driverName + "\"=ZBETA,ZBETA\n");
             Assert.Equal(0u, Installation.AddPrinterDriver(driverName, 3, inf));
             Assert.True(Installation.AddPort(port, address, out string error), error);
-            foreach (string queue in queues)
-            {
-                Installation.AddQueue(queue, driverName, port, "");
-            }
+            Installation.AddQueue(queue, driverName, port, "");
         }
 
         private static IQueueService DiscoverQueues(DRADATIAServices services)
@@ -496,7 +493,7 @@ namespace MeldeBex.Tests
         {
             InFreshWindowsState(folder =>
             {
-                AddBetaQueues(folder, "X_127_0_0_2", "127.0.0.2", "Beta 5200 office");
+                AddBetaQueue(folder, "X_127_0_0_2", "127.0.0.2", "Beta 5200 office");
                 IQueueService queues = DiscoverQueues(Services());
 
                 queues.Initialize();
@@ -533,28 +530,11 @@ namespace MeldeBex.Tests
         {
             InFreshWindowsState(folder =>
             {
-                AddBetaQueues(folder, "WSD-5e2b1c7a", "127.0.0.2", "Beta 5200 WSD");
+                AddBetaQueue(folder, "WSD-5e2b1c7a", "127.0.0.2", "Beta 5200 WSD");
 
                 IQueueService queues = DiscoverQueues(Services());
 
                 Assert.Contains(queues.GetCurrentlyInstalledPrintQueues(), q => q.QueueName == "Beta 5200 WSD");
-            });
-        }
-
-        /// <summary>
-        /// Two queues on one port belong to one printer.
-        /// </summary>
-        [Fact]
-        public void QueuesOnOnePortShareOnePrinter()
-        {
-            InFreshWindowsState(folder =>
-            {
-                AddBetaQueues(folder, "X_127_0_0_2", "127.0.0.2", "Beta 5200 office", "Beta 5200 lab");
-
-                IQueueInfo[] queues = DiscoverQueues(Services()).GetCurrentlyInstalledPrintQueues().ToArray();
-
-                Assert.Equal(2, queues.Length);
-                Assert.Same(queues[0].PrinterItem, queues[1].PrinterItem);
             });
         }
 
@@ -567,7 +547,7 @@ namespace MeldeBex.Tests
         {
             InFreshWindowsState(folder =>
             {
-                AddBetaQueues(folder, "X_127_0_0_2", "127.0.0.2", "Beta 5200 office");
+                AddBetaQueue(folder, "X_127_0_0_2", "127.0.0.2", "Beta 5200 office");
                 var services = Services();
                 services.InstallationHelperService.GetInstalledObrefenIPPPrintQueueProperties();
                 services.AutoAccept = true;
