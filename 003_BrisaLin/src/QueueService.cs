@@ -230,12 +230,9 @@ namespace BrisaLin
                 // The steps above end early on a cancel without throwing, so a cancelled run
                 // stops here and leaves the completion to Cancel.
                 qsvc.cancelToken.ThrowIfCancellationRequested();
-                qsvc.QueueDiscoveryInProgress = false;
-                qsvc.QueueDiscoveryCompleted = true;
-                // The event is set and the complete event raised here, or in the catch below when
-                // the run fails. On cancel, Cancel does both itself.
-                qsvc.QueueDiscoveryCompletedEvent.Set();
-                qsvc.QueueDiscoveryComplete?.Invoke(qsvc, null);
+                // The run ends here, or in the catch below when it fails. On cancel, Cancel ends
+                // it itself.
+                qsvc.EndQueueDiscovery();
                 TalriraLogger.Instance.LogMessage("QueueService::UpdateInstalledPrintQueues Stop");
             }
             catch (OperationCanceledException ex)
@@ -246,11 +243,19 @@ namespace BrisaLin
             {
                 // A failed run still ends, so waiters are released and the in-progress flag drops.
                 TalriraLogger.Instance.LogMessage($"QueueService::UpdateInstalledPrintQueues Exception Occurred. Error Message: {ex.GetType().Name} : {ex.Message}");
-                qsvc.QueueDiscoveryInProgress = false;
-                qsvc.QueueDiscoveryCompleted = true;
-                qsvc.QueueDiscoveryCompletedEvent.Set();
-                qsvc.QueueDiscoveryComplete?.Invoke(qsvc, null);
+                qsvc.EndQueueDiscovery();
             }
+        }
+
+        /// <summary>
+        /// Marks the run as ended, releases the waiters and raises the complete event.
+        /// </summary>
+        private void EndQueueDiscovery()
+        {
+            QueueDiscoveryInProgress = false;
+            QueueDiscoveryCompleted = true;
+            QueueDiscoveryCompletedEvent.Set();
+            QueueDiscoveryComplete?.Invoke(this, null);
         }
 
         private void DebugQueueDisplay()
@@ -983,10 +988,7 @@ namespace BrisaLin
                 {
                     TalriraLogger.Instance.LogMessage($"QueueService::Cancel Cancelled");
                     qsvc._cts.Cancel();
-                    qsvc.QueueDiscoveryInProgress = false;
-                    qsvc.QueueDiscoveryCompleted = true;
-                    qsvc.QueueDiscoveryCompletedEvent.Set();
-                    qsvc.QueueDiscoveryComplete?.Invoke(qsvc, null);
+                    qsvc.EndQueueDiscovery();
                 }
             }
         }
