@@ -143,9 +143,9 @@ namespace PrileRen
             List<Task<string>> tempTasks = new List<Task<string>>();
             bool filterUsable = true;
 
-            // A /32 mask covers a single host, so the network and broadcast addresses are not
-            // trimmed.
-            if (sSubnet.Equals("255.255.255.255"))
+            // A /32 mask, given as an address or as a prefix length, covers a single host, so
+            // the network and broadcast addresses are not trimmed.
+            if (sSubnet.Equals("255.255.255.255") || sSubnet.Trim().Equals("32"))
             {
                 filterUsable = false;
             }
