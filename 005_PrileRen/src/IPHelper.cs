@@ -143,9 +143,9 @@ namespace PrileRen
             List<Task<string>> tempTasks = new List<Task<string>>();
             bool filterUsable = true;
 
-            // A /32 mask, given as an address or as a prefix length, covers a single host, so
-            // the network and broadcast addresses are not trimmed.
-            if (sSubnet.Equals("255.255.255.255") || sSubnet.Trim().Equals("32"))
+            // A /32 mask covers a single host, so the network and broadcast addresses are not
+            // trimmed.
+            if (sSubnet.Equals("255.255.255.255"))
             {
                 filterUsable = false;
             }
@@ -216,7 +216,8 @@ namespace PrileRen
             uint ipAddrStart = (ipUint & ipMaskUint);
             uint ipAddrEnd = (ipAddrStart | (uint.MaxValue & ~ipMaskUint));
 
-            if (filterUsable)
+            // A full (/32) mask covers a single host, with no network or broadcast address to trim.
+            if (filterUsable && ipMaskUint != uint.MaxValue)
             {
                 ipAddrStart += 1;
                 ipAddrEnd -= 1;
