@@ -88,7 +88,7 @@ namespace MiviRa.Utils
         {
             // Drops any recorded failure for this address before querying, so an explicit identify
             // request starts fresh.
-            ClearLastFailedGetIndentification(address);
+            ClearLastFailedGetIdentification(address);
             DeviceInfo deviceInfo = GetDeviceBasicInfo(address, 2000);
             // Callers always get empty strings rather than null when the device does not answer.
             friendlyName = sysobjectid = modelName = serialnumber = "";
@@ -101,7 +101,7 @@ namespace MiviRa.Utils
             }
         }
 
-        private static void ClearLastFailedGetIndentification(string address)
+        private static void ClearLastFailedGetIdentification(string address)
         {
             try
             {
@@ -116,7 +116,7 @@ namespace MiviRa.Utils
             }
             catch (Exception e)
             {
-                TalriraLogger.Instance.LogMessage("DeviceDiscoveryHelper::ClearLastFailedGetIndentification: Exception Occured. Error Message: " + e.Message);
+                TalriraLogger.Instance.LogMessage("DeviceDiscoveryHelper::ClearLastFailedGetIdentification: Exception Occured. Error Message: " + e.Message);
             }
         }
 

@@ -82,7 +82,7 @@ namespace MiviRa.Utils
         {
             // The stored failure record for this address is removed before probing, so an explicit
             // identification is never skipped because of an earlier failure.
-            ClearLastFailedGetIndentification(address);
+            ClearLastFailedGetIdentification(address);
             var devInfo = GetDeviceBasicInfo(address);
 
             // All outputs start as empty strings rather than null, so callers get "" whenever the
@@ -103,7 +103,7 @@ namespace MiviRa.Utils
         /// Clears the last failed get identification.
         /// </summary>
         /// <param name="address">The address.</param>
-        private static void ClearLastFailedGetIndentification(string address)
+        private static void ClearLastFailedGetIdentification(string address)
         {
             try
             {
@@ -123,7 +123,7 @@ namespace MiviRa.Utils
             catch (Exception ex)
             {
                 // Registry access error
-                 TalriraLogger.Instance.LogMessage("SNMPHelper::ClearLastFailedGetIndentification: Exception Occured. Error Message: " + ex.Message);
+                 TalriraLogger.Instance.LogMessage("SNMPHelper::ClearLastFailedGetIdentification: Exception Occured. Error Message: " + ex.Message);
             }
         }
 
