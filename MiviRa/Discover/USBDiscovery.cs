@@ -68,17 +68,17 @@ namespace MiviRa.Discover
         }
 
         /// <summary>
-        /// Matches device2Search against queue names exactly and case-sensitively; a null argument
+        /// Matches queueName against queue names exactly and case-sensitively; a null argument
         /// throws. When several queues match, the last one wins, and null is returned when none
         /// match.
         /// </summary>
-        public DeviceInfo GetDeviceBasicInfo(string device2Search)
+        public DeviceInfo GetDeviceBasicInfo(string queueName)
         {
             List<(string, string, string, string)> usbDeviceInfos = GetLocalMachineUSBQueuesInfos();
             DeviceInfo usbDeviceInfo = null;
             foreach (var usbDevice in usbDeviceInfos)
             {
-                if(device2Search.Equals(usbDevice.Item4))
+                if(queueName.Equals(usbDevice.Item4))
                 {
                     usbDeviceInfo = new DeviceInfo(DiscoveryTypes.DT_USB);
                     usbDeviceInfo.VID = "0924";

@@ -10,13 +10,13 @@ namespace MiviRa.Utils
         /// <summary>
         /// Gets the summary information of a USB attached device.
         /// </summary>
-        /// <param name="ipAddress">Workstation Ip Address</param>
+        /// <param name="queueName">Print queue name</param>
         /// <returns>Return DeviceInfo object containing device info.</returns>
-        public static DeviceInfo GetDeviceBasicInfo(string ipAddress)
+        public static DeviceInfo GetDeviceBasicInfo(string queueName)
         {
             // A fresh discovery object is created on every call; nothing is cached between calls.
             USBDiscovery discovery = new USBDiscovery(null);
-            return discovery.GetDeviceBasicInfo(ipAddress);
+            return discovery.GetDeviceBasicInfo(queueName);
         }
     }
 }
