@@ -148,7 +148,7 @@ namespace MiviRa.Discover
 
                 // Create a new device object to discover data
                 DeviceInfo printerInfo;
-                string device2Search = ipAddrOrHostName;
+                string deviceIpAddress = ipAddrOrHostName;
                 IPVersion ipType = PrileRen.NetworkHelper.GetIpAddressFamily(ipAddrOrHostName);
 
                 // Hostname case, change to IP address
@@ -164,14 +164,14 @@ namespace MiviRa.Discover
 
                     // Hostname to ip address
                     ipType = IPVersion.IPV4;
-                    device2Search = printerIpAddress;
+                    deviceIpAddress = printerIpAddress;
                 }
 
                 // End point for printer
-                IPEndPoint i_PrinterEP = new IPEndPoint(IPAddress.Parse(device2Search), 161);
+                IPEndPoint printerIPEndPoint = new IPEndPoint(IPAddress.Parse(deviceIpAddress), 161);
 
                 // Check if device is SNMP Brivotix or Obrefen device.
-                var oidSysObjId = this.Get(SnmpConstants.SNMP_PING_OID, ref i_PrinterEP, useDefaultTimeout ? SNMP_GET_TIMEOUT : SNMP_GET_PING_TIMEOUT);
+                var oidSysObjId = this.Get(SnmpConstants.SNMP_PING_OID, ref printerIPEndPoint, useDefaultTimeout ? SNMP_GET_TIMEOUT : SNMP_GET_PING_TIMEOUT);
                 // Devices not answering sysObjectID, or outside both enterprise prefixes, are
                 // dropped, so this method returns null for other printers.
                 if (oidSysObjId == string.Empty ||
@@ -182,7 +182,7 @@ namespace MiviRa.Discover
                 }
                 printerInfo = new DeviceInfo(DiscoveryTypes.DT_SNMP);
                 printerInfo.SysObjId = oidSysObjId;
-                printerInfo.IPAddress = device2Search;
+                printerInfo.IPAddress = deviceIpAddress;
                 // Query system basic print variables
                 List<string> lstValues = new List<string>();
                 lstValues.Add(SnmpConstants.SNMP_DEVICE_NAME);
@@ -193,7 +193,7 @@ namespace MiviRa.Discover
                 // The four values are read in one request; GetList drops NoSuch replies, so any
                 // missing value leaves fewer than four results and the device is rejected. This
                 // keeps the index order below valid.
-                var snmpResponse = this.GetList(lstValues, ref i_PrinterEP);
+                var snmpResponse = this.GetList(lstValues, ref printerIPEndPoint);
 
                 // Incomplete response, return null.
                 if (snmpResponse == null || snmpResponse.Count < lstValues.Count)
@@ -228,10 +228,10 @@ namespace MiviRa.Discover
                     lstColorIndicator.Add("yellow");
                     lstColorIndicator.Add("magenta");
 
-                    var snmpResult = this.Walk(SnmpConstants.SNMP_OID_COLOR_PRINTER, ref i_PrinterEP, SNMP_GET_TIMEOUT);
+                    var snmpResult = this.Walk(SnmpConstants.SNMP_OID_COLOR_PRINTER, ref printerIPEndPoint, SNMP_GET_TIMEOUT);
                     bool isColor = lstColorIndicator.Any(item => snmpResult.Contains(item));
 
-                    snmpResult = this.Walk(SnmpConstants.SNMP_OID_DUPLEX, ref i_PrinterEP, SNMP_GET_TIMEOUT);
+                    snmpResult = this.Walk(SnmpConstants.SNMP_OID_DUPLEX, ref printerIPEndPoint, SNMP_GET_TIMEOUT);
                     // Duplex is assumed when any walked value equals "Duplexor", ignoring case.
                     bool isDuplexer = snmpResult.Any(item => item.Equals("Duplexor", StringComparison.CurrentCultureIgnoreCase));
 
@@ -243,7 +243,7 @@ namespace MiviRa.Discover
                     lstPunch.Add("8192");
                     lstPunch.Add("16384");
 
-                    snmpResult = this.Walk(SnmpConstants.SNMP_OID_PUNCH, ref i_PrinterEP, SNMP_GET_TIMEOUT);
+                    snmpResult = this.Walk(SnmpConstants.SNMP_OID_PUNCH, ref printerIPEndPoint, SNMP_GET_TIMEOUT);
                     // Contains on the list tests exact value matches, so a value must equal one of
                     // these numbers exactly to count.
                     bool canPunch = lstPunch.Any(item => snmpResult.Contains(item));
@@ -253,12 +253,12 @@ namespace MiviRa.Discover
                     lstFold.Add("36864");
                     lstFold.Add("4096");
                     lstFold.Add("16384");
-                    snmpResult = this.Walk(SnmpConstants.SNMP_OID_FOLD, ref i_PrinterEP, SNMP_GET_TIMEOUT);
+                    snmpResult = this.Walk(SnmpConstants.SNMP_OID_FOLD, ref printerIPEndPoint, SNMP_GET_TIMEOUT);
                     bool isFolder = lstFold.Any(item => snmpResult.Contains(item));
 
                     var lstStapler = new List<string>();
                     lstStapler.Add("32768");
-                    snmpResult = this.Walk(SnmpConstants.SNMP_OID_STAPLE, ref i_PrinterEP, SNMP_GET_TIMEOUT);
+                    snmpResult = this.Walk(SnmpConstants.SNMP_OID_STAPLE, ref printerIPEndPoint, SNMP_GET_TIMEOUT);
                     bool isStapler = lstStapler.Any(item => snmpResult.Contains(item));
 
                     // Capabilities is a newline-terminated list that always starts with Color or
