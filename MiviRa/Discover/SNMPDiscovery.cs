@@ -418,12 +418,12 @@ namespace MiviRa.Discover
             {
                 // Walks only within the subtree of oid; an error part way through discards the
                 // whole result and yields an empty list.
-                List<Variable> results1 = new List<Variable>();
+                List<Variable> variables = new List<Variable>();
 
                 //Execute SNMP Walk
-                Messenger.Walk(VersionCode.V2, printerIPEndPoint, new OctetString(m_CommunityString), new ObjectIdentifier(oid), results1, timeout, WalkMode.WithinSubtree);
+                Messenger.Walk(VersionCode.V2, printerIPEndPoint, new OctetString(m_CommunityString), new ObjectIdentifier(oid), variables, timeout, WalkMode.WithinSubtree);
 
-                foreach (Variable variable in results1)
+                foreach (Variable variable in variables)
                 {
                     string tempResult = variable.Data.ToString();
                     if (tempResult != "NoSuchInstance" && tempResult != "NoSuchObject")
