@@ -225,8 +225,8 @@ namespace MiviRa.Utils
                         }
                         // The failure is cached with no addresses, so the same input is not
                         // retried until ClearCache runs.
-                        var entry1 = new IPHostEntry { HostName = input, Aliases = new string[] { }, AddressList = new IPAddress[] { } };
-                        AddressMap[input] = entry1;
+                        var failedEntry = new IPHostEntry { HostName = input, Aliases = new string[] { }, AddressList = new IPAddress[] { } };
+                        AddressMap[input] = failedEntry;
                         return false;
                     }
                 }
