@@ -37,7 +37,7 @@ namespace MiviRa.Utils
         {
             try
             {
-                var res = Task.Run(() =>
+                return Task.Run(() =>
                 {
                     // Covers the case where the task starts after cancellation; once
                     // GetDeviceBasicInfo is running the token is not observed.
@@ -45,8 +45,6 @@ namespace MiviRa.Utils
                     return GetDeviceBasicInfo(ipAddress, pTimeout, pCommunityStr, discoveryMethod);
 
                 }, token);
-
-                return res;
             }
             catch (OperationCanceledException e)
             {
