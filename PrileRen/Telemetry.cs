@@ -328,10 +328,10 @@ namespace PrileRen
                 // no dashes.
                 InstallationInt = Convert.ToUInt32(InstallationID.Substring(InstallationID.Length - 8), 16);
 
-                var heresome = (Environment.UserName + " : " + Fqdn).ToLowerInvariant();
-                DebugInfo.AppendLine("user_Id fields:" + heresome);
+                var userIdFields = (Environment.UserName + " : " + Fqdn).ToLowerInvariant();
+                DebugInfo.AppendLine("user_Id fields:" + userIdFields);
                 DebugUserName = Environment.UserName;
-                result = SHA256Hash(heresome);
+                result = SHA256Hash(userIdFields);
                 DebugInfo.AppendLine("hashed user_Id:" + result);
                 OperatorId = result;
             }
