@@ -62,8 +62,8 @@ namespace PrileRen
         {
             try
             {
-                var jsonFileCntents = File.ReadAllText(uri);
-                dynamic o = JsonConvert.DeserializeObject(jsonFileCntents);
+                var jsonFileContents = File.ReadAllText(uri);
+                dynamic o = JsonConvert.DeserializeObject(jsonFileContents);
                 string eulatext = (string)o.localizedEulaText;
 
 
