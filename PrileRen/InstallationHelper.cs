@@ -31,9 +31,9 @@ namespace PrileRen
             List<byte> result = new List<byte>();
             for (int i = 3; i >= 0; --i)
             {
-                byte[] byte64 = BitConverter.GetBytes(input[i]);
-                result.Add(byte64[0]);
-                result.Add(byte64[1]);
+                byte[] partBytes = BitConverter.GetBytes(input[i]);
+                result.Add(partBytes[0]);
+                result.Add(partBytes[1]);
             }
             return BitConverter.ToUInt64(result.ToArray(), 0);
         }
