@@ -460,8 +460,8 @@ namespace PrileRen
         {
             try
             {
-                ManagementObjectSearcher printerObjectSearcher1 = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_Printer");
-                foreach (ManagementObject printer in printerObjectSearcher1.Get())
+                ManagementObjectSearcher printerSearcher = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_Printer");
+                foreach (ManagementObject printer in printerSearcher.Get())
                 {
                     // The name match is exact and case-sensitive, and only the first matching
                     // queue is changed.
@@ -492,9 +492,9 @@ namespace PrileRen
 
             try
             {
-                ManagementObjectSearcher printerObjectSearcher1 = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_Printer");
+                ManagementObjectSearcher printerSearcher = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_Printer");
 
-                foreach (ManagementObject printer in printerObjectSearcher1.Get())
+                foreach (ManagementObject printer in printerSearcher.Get())
                 {
                     if (printer["name"].ToString() == queueName)
                     {
