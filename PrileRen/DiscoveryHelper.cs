@@ -156,7 +156,7 @@ namespace PrileRen
             {
                 TalriraLogger.Instance.LogMessage("DiscoveryHelper::GetUSBInfoByPNPID Exception Occurred.Error Message: " + ex.GetType().Name + ": " + ex.Message);
             }
-            return ((string)null, (string)null, (string)null);
+            return (null, null, null);
         }
 
 
