@@ -181,15 +181,15 @@ namespace PrileRen
                         var key = psObject.Members["pnpdeviceid"].Value?.ToString();
 
 
-                        string query1 = string.Format("Get-PnpDeviceProperty -InstanceID {0}| where-object {{$_.keyname -like \"*device_busreporteddeviceDesc*\"}}", QuotePowerShell(key));
+                        string descriptionQuery = string.Format("Get-PnpDeviceProperty -InstanceID {0}| where-object {{$_.keyname -like \"*device_busreporteddeviceDesc*\"}}", QuotePowerShell(key));
 
-                        var psObjects1 = PowerShellHelper.Instance.GetQueryResults(query1);
+                        var descriptionObjects = PowerShellHelper.Instance.GetQueryResults(descriptionQuery);
 
-                        if (psObjects1 != null && psObjects1.Count() > 0)
+                        if (descriptionObjects != null && descriptionObjects.Count() > 0)
                         {
-                            foreach (var psObject1 in psObjects1)
+                            foreach (var descriptionObject in descriptionObjects)
                             {
-                                var model = psObject1.Members["Data"].Value.ToString();
+                                var model = descriptionObject.Members["Data"].Value.ToString();
                                 // The four characters after "PID_" are taken as the product ID, so
                                 // "...VID_0924&PID_42A1\..." gives "42A1"; an ID without "PID_"
                                 // throws, abandoning the rest of the scan.
