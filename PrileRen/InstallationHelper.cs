@@ -161,12 +161,12 @@ namespace PrileRen
 
             foreach (var driver in GetInstalledPrinterDriver())
             {
-                string Name = ((dynamic)driver.Properties["Name"]).Value.ToString();
-                string DriverPath = ((dynamic)driver.Properties["DriverPath"]).Value.ToString();
+                string Name = driver.Properties["Name"].Value.ToString();
+                string DriverPath = driver.Properties["DriverPath"].Value.ToString();
                 var version = GetInstalledVersionAsUlong(Name);
                 TalriraLogger.Instance.LogMessage(
                     string.Format("InstallationHelper:GetInstalledPrinterDrivers: {0} has version {1}", Name, version));
-                string versionString = ((dynamic)driver.Properties["Version"]).Value.ToString();
+                string versionString = driver.Properties["Version"].Value.ToString();
                 drivers.Add(new Tuple<string, ulong, bool>(Name, version, versionString.CompareTo("4") == 0));
             }
             return drivers;
