@@ -63,8 +63,8 @@ namespace PrileRen
             try
             {
                 var jsonFileContents = File.ReadAllText(uri);
-                dynamic o = JsonConvert.DeserializeObject(jsonFileContents);
-                string eulatext = (string)o.localizedEulaText;
+                dynamic eulaJson = JsonConvert.DeserializeObject(jsonFileContents);
+                string eulatext = (string)eulaJson.localizedEulaText;
 
 
                 if (!string.IsNullOrEmpty(eulatext))
