@@ -20,10 +20,10 @@ namespace PrileRen
             {
                 // RegistryView.Default follows the bitness of the process, so a 32-bit process on
                 // 64-bit Windows reads the redirected view.
-                using (RegistryKey ndKey = RegistryKey.OpenBaseKey(hKey, RegistryView.Default))
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hKey, RegistryView.Default))
                 {
-                    using var resourcesKey = ndKey.OpenSubKey(path);
-                    return resourcesKey?.GetValue(item);
+                    using var subKey = baseKey.OpenSubKey(path);
+                    return subKey?.GetValue(item);
                 }
             }
             catch (Exception e)
@@ -43,20 +43,20 @@ namespace PrileRen
         {
             try
             {
-                using (RegistryKey ndKey = RegistryKey.OpenBaseKey(hKey, RegistryView.Default))
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hKey, RegistryView.Default))
                 {
                     // Opened writable, because SetValue on a read-only key throws.
-                    var resourcesKey = ndKey.OpenSubKey(path, true);
-                    if (resourcesKey == null)
+                    var subKey = baseKey.OpenSubKey(path, true);
+                    if (subKey == null)
                     {
                         // CreateSubKey returns the key opened for writing, so the SetValue below
                         // works on either branch.
-                        resourcesKey = ndKey.CreateSubKey(path);
+                        subKey = baseKey.CreateSubKey(path);
                     }
 
-                    using (resourcesKey)
+                    using (subKey)
                     {
-                        resourcesKey.SetValue(item, value);
+                        subKey.SetValue(item, value);
                     }
                 }
             }
