@@ -243,17 +243,17 @@ namespace PrileRen
             ManagementObjectSearcher search = new ManagementObjectSearcher("SELECT UUID, IdentifyingNumber FROM Win32_ComputerSystemProduct");
 
             var searchResults = search.Get();
-            ManagementObject obj = null;
+            ManagementObject product = null;
             foreach (ManagementObject item in searchResults)
             {
-                obj = item;
+                product = item;
                 break;
             }
 
-            // obj stays null if WMI returns no rows, and this indexer then throws; the constructor
+            // product stays null if WMI returns no rows, and this indexer then throws; the constructor
             // does not guard against that.
-            var uuid = obj["UUID"];
-            var serialNumber = obj["IdentifyingNumber"];
+            var uuid = product["UUID"];
+            var serialNumber = product["IdentifyingNumber"];
 
             string group = "";
 
