@@ -431,14 +431,14 @@ namespace PrileRen
         {
             // eventType is spliced into the XPath unescaped, so a double quote in the name breaks
             // the query.
-            var x = _context?.XPathSelectElement(@"//Telemetry//event[@name=""" + eventType + @"""]");
+            var eventElement = _context?.XPathSelectElement(@"//Telemetry//event[@name=""" + eventType + @"""]");
 
-            if (x != null)
+            if (eventElement != null)
             {
-                switch (x.Attribute("enabled")?.Value)
+                switch (eventElement.Attribute("enabled")?.Value)
                 {
                     case "?":
-                        if (double.TryParse(x.Attribute("ratio")?.Value, out var ratio))
+                        if (double.TryParse(eventElement.Attribute("ratio")?.Value, out var ratio))
                         {
                             // With ratio 0.25, only devices whose InstallationInt/uint.MaxValue is
                             // at or below 0.25 send, which is about a quarter of devices, and the
@@ -455,7 +455,7 @@ namespace PrileRen
 
                 // Catches enabled values that the switch falls through on, such as a missing
                 // attribute or unknown text, and drops those events.
-                if (x.Attribute("enabled")?.Value != "y" && x.Attribute("enabled")?.Value != "?") return;
+                if (eventElement.Attribute("enabled")?.Value != "y" && eventElement.Attribute("enabled")?.Value != "?") return;
             }
 
             tc.Context.User.Id = OperatorId;
