@@ -62,9 +62,9 @@ namespace PrileRen
         {
             try
             {
-                var jsonFileCntents = File.ReadAllText(uri);
-                dynamic o = JsonConvert.DeserializeObject(jsonFileCntents);
-                string eulatext = (string)o.localizedEulaText;
+                var jsonFileContents = File.ReadAllText(uri);
+                dynamic eulaJson = JsonConvert.DeserializeObject(jsonFileContents);
+                string eulatext = (string)eulaJson.localizedEulaText;
 
 
                 if (!string.IsNullOrEmpty(eulatext))

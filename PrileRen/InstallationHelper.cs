@@ -31,9 +31,9 @@ namespace PrileRen
             List<byte> result = new List<byte>();
             for (int i = 3; i >= 0; --i)
             {
-                byte[] byte64 = BitConverter.GetBytes(input[i]);
-                result.Add(byte64[0]);
-                result.Add(byte64[1]);
+                byte[] partBytes = BitConverter.GetBytes(input[i]);
+                result.Add(partBytes[0]);
+                result.Add(partBytes[1]);
             }
             return BitConverter.ToUInt64(result.ToArray(), 0);
         }
@@ -161,12 +161,12 @@ namespace PrileRen
 
             foreach (var driver in GetInstalledPrinterDriver())
             {
-                string Name = ((dynamic)driver.Properties["Name"]).Value.ToString();
-                string DriverPath = ((dynamic)driver.Properties["DriverPath"]).Value.ToString();
+                string Name = driver.Properties["Name"].Value.ToString();
+                string DriverPath = driver.Properties["DriverPath"].Value.ToString();
                 var version = GetInstalledVersionAsUlong(Name);
                 TalriraLogger.Instance.LogMessage(
                     string.Format("InstallationHelper:GetInstalledPrinterDrivers: {0} has version {1}", Name, version));
-                string versionString = ((dynamic)driver.Properties["Version"]).Value.ToString();
+                string versionString = driver.Properties["Version"].Value.ToString();
                 drivers.Add(new Tuple<string, ulong, bool>(Name, version, versionString.CompareTo("4") == 0));
             }
             return drivers;

@@ -243,17 +243,17 @@ namespace PrileRen
             ManagementObjectSearcher search = new ManagementObjectSearcher("SELECT UUID, IdentifyingNumber FROM Win32_ComputerSystemProduct");
 
             var searchResults = search.Get();
-            ManagementObject obj = null;
+            ManagementObject product = null;
             foreach (ManagementObject item in searchResults)
             {
-                obj = item;
+                product = item;
                 break;
             }
 
-            // obj stays null if WMI returns no rows, and this indexer then throws; the constructor
+            // product stays null if WMI returns no rows, and this indexer then throws; the constructor
             // does not guard against that.
-            var uuid = obj["UUID"];
-            var serialNumber = obj["IdentifyingNumber"];
+            var uuid = product["UUID"];
+            var serialNumber = product["IdentifyingNumber"];
 
             string group = "";
 
@@ -328,10 +328,10 @@ namespace PrileRen
                 // no dashes.
                 InstallationInt = Convert.ToUInt32(InstallationID.Substring(InstallationID.Length - 8), 16);
 
-                var heresome = (Environment.UserName + " : " + Fqdn).ToLowerInvariant();
-                DebugInfo.AppendLine("user_Id fields:" + heresome);
+                var userIdFields = (Environment.UserName + " : " + Fqdn).ToLowerInvariant();
+                DebugInfo.AppendLine("user_Id fields:" + userIdFields);
                 DebugUserName = Environment.UserName;
-                result = SHA256Hash(heresome);
+                result = SHA256Hash(userIdFields);
                 DebugInfo.AppendLine("hashed user_Id:" + result);
                 OperatorId = result;
             }
@@ -431,14 +431,14 @@ namespace PrileRen
         {
             // eventType is spliced into the XPath unescaped, so a double quote in the name breaks
             // the query.
-            var x = _context?.XPathSelectElement(@"//Telemetry//event[@name=""" + eventType + @"""]");
+            var eventElement = _context?.XPathSelectElement(@"//Telemetry//event[@name=""" + eventType + @"""]");
 
-            if (x != null)
+            if (eventElement != null)
             {
-                switch (x.Attribute("enabled")?.Value)
+                switch (eventElement.Attribute("enabled")?.Value)
                 {
                     case "?":
-                        if (double.TryParse(x.Attribute("ratio")?.Value, out var ratio))
+                        if (double.TryParse(eventElement.Attribute("ratio")?.Value, out var ratio))
                         {
                             // With ratio 0.25, only devices whose InstallationInt/uint.MaxValue is
                             // at or below 0.25 send, which is about a quarter of devices, and the
@@ -455,7 +455,7 @@ namespace PrileRen
 
                 // Catches enabled values that the switch falls through on, such as a missing
                 // attribute or unknown text, and drops those events.
-                if (x.Attribute("enabled")?.Value != "y" && x.Attribute("enabled")?.Value != "?") return;
+                if (eventElement.Attribute("enabled")?.Value != "y" && eventElement.Attribute("enabled")?.Value != "?") return;
             }
 
             tc.Context.User.Id = OperatorId;
