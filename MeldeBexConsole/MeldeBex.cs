@@ -66,7 +66,7 @@ namespace MeldeBex.Console
             AddEulaCommand(ref rootcmd);
             AddDiscoveryCommand(ref rootcmd);
             AddQuickInstallCommand(ref rootcmd);
-            AddAdvacnedInstallCommand(ref rootcmd);
+            AddAdvancedInstallCommand(ref rootcmd);
             AddVersionCommand(ref rootcmd);
 
             return rootcmd.InvokeAsync(args);
@@ -175,7 +175,7 @@ namespace MeldeBex.Console
             // Add the command to root Command.
             rootcmd.AddCommand(quickinstallCmd);
         }
-        private static void AddAdvacnedInstallCommand(ref RootCommand rootcmd)
+        private static void AddAdvancedInstallCommand(ref RootCommand rootcmd)
         {
             var advanceInstall = new Command("-adi", "Install the print queue with custom options.");
 

@@ -62,7 +62,7 @@ namespace MeldeBex.Console
             AddEulaCommand(ref rootcmd);
             AddDiscoveryCommand(ref rootcmd);
             AddQuickInstallCommand(ref rootcmd);
-            AddAdvacnedInstallCommand(ref rootcmd);
+            AddAdvancedInstallCommand(ref rootcmd);
             AddVersionCommand(ref rootcmd);
             var command = rootcmd.Parse(args);
             // Run returns the exit code given here.
@@ -156,7 +156,7 @@ namespace MeldeBex.Console
             });
             rootcmd.Subcommands.Add(quickInstallCmd);
         }
-        private static void AddAdvacnedInstallCommand(ref RootCommand rootcmd)
+        private static void AddAdvancedInstallCommand(ref RootCommand rootcmd)
         {
             var advanceInstallCmd = new Command("adi", "Install the print queue with custom options.");
             var ipOpt = new Option<string>("-target") { Description = "Ipaddress or hostname of the printer.", Required = true };
