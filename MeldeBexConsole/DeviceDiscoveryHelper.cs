@@ -115,7 +115,7 @@ namespace MeldeBex.Console
         /// counted. "Installed" applies only when none are counted but the printer still has
         /// queues. Otherwise the result is "Install".
         /// </summary>
-        private string GetUserAsctionDisplay ( IPrinterItem discoveredPrinter )
+        private string GetUserActionDisplay ( IPrinterItem discoveredPrinter )
         {
             _dradaTiaServices.QueueStatus.CountQueues ( discoveredPrinter , out int qFullyInstalled , out int qSupporting , out int qFullyInstalledIncompatibledrivers , out int qLprOnly , out bool discoveredViaHuron , out bool duplicate );
             string queueStatus = "Install";
@@ -189,7 +189,7 @@ namespace MeldeBex.Console
                                 $"NameAndLocation :{ discoveredPrinter.ModelName} - { location}\n\t" +
                                 $"ModelName       :{ discoveredPrinter.ModelName}\n\t" +
                                 $"DnsAddress      :{ devInfo.DNSAddress}\n\t" +
-                                $"Status          :{ GetUserAsctionDisplay ( discoveredPrinter )}\n\t" +
+                                $"Status          :{ GetUserActionDisplay ( discoveredPrinter )}\n\t" +
                                 $"IpAndQueueNames :{ ipAndQueueNames}\n\t" +
                                 $"Capabilities    :{ capabilitiesDisplay}\n";
                             System.Console.WriteLine ( "AddDiscoveredPrinter " + parameterMessage );
@@ -234,7 +234,7 @@ namespace MeldeBex.Console
                                             $"NameAndLocation :{ discoveredPrinterInList.ModelName} - { location}\n\t" +
                                             $"ModelName       :{ discoveredPrinterInList.ModelName}\n\t" +
                                             $"DnsAddress      :{ devInfo.DNSAddress}\n\t" +
-                                            $"Status          :{ GetUserAsctionDisplay ( discoveredPrinterInList )}\n\t" +
+                                            $"Status          :{ GetUserActionDisplay ( discoveredPrinterInList )}\n\t" +
                                             $"IpAndQueueNames :{ ipQueueNames}\n\t" +
                                             $"Capabilities    :{ capabilitiesDisplay}\n";
                                         System.Console.WriteLine ( "AddDiscoveredPrinter " + parameterMessage );

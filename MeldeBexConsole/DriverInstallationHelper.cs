@@ -33,7 +33,7 @@ namespace MeldeBex.Console
                 return;
             }
 
-            if (!CheckIfOkToProcceedInstallation())
+            if (!CheckIfOkToProceedInstallation())
             {
                 return;
             }
@@ -86,7 +86,7 @@ namespace MeldeBex.Console
                 return;
             }
 
-            if (!CheckIfOkToProcceedInstallation(installscan))
+            if (!CheckIfOkToProceedInstallation(installscan))
             {
                 return;
             }
@@ -286,7 +286,7 @@ namespace MeldeBex.Console
             return true;
         }
 
-        private bool CheckIfOkToProcceedInstallation(bool installscan = false)
+        private bool CheckIfOkToProceedInstallation(bool installscan = false)
         {
             bool isAdmin = ProcessHelper.IsAppRunningAsAdmin();
             if (!isAdmin)
@@ -296,7 +296,7 @@ namespace MeldeBex.Console
                 // already present.
                 if (installscan || !_dradaTiaServices.GetSelectedPrinter().installedDriverPDLQueueData.RecommendedDriverFound)
                 {
-                    TalriraLogger.Instance.LogMessage("CheckIfOkToProcceedInstallation Error: Please Run the application as admin for driver and scanner installations...!");
+                    TalriraLogger.Instance.LogMessage("CheckIfOkToProceedInstallation Error: Please Run the application as admin for driver and scanner installations...!");
                     System.Console.WriteLine("Error: Please Run the application as admin for driver and scanner installations...!");
                     return false;                   
                 }
