@@ -64,9 +64,9 @@ namespace MeldeBex.Console
             AddQuickInstallCommand(ref rootcmd);
             AddAdvancedInstallCommand(ref rootcmd);
             AddVersionCommand(ref rootcmd);
-            var command = rootcmd.Parse(args);
+            var parseResult = rootcmd.Parse(args);
             // Run returns the exit code given here.
-            return await command.InvokeAsync(new InvocationConfiguration { EnableDefaultExceptionHandler = false });
+            return await parseResult.InvokeAsync(new InvocationConfiguration { EnableDefaultExceptionHandler = false });
         }
         /// <summary>
         /// Fire-and-forget: the tracking task is not awaited, so it may still be running when
@@ -92,14 +92,14 @@ namespace MeldeBex.Console
         }
         private static void AddVersionCommand(ref RootCommand rootcmd)
         {
-            var eulaCmd = new Command("v", "Display the Application Version.");
-            eulaCmd.SetAction(async eula =>
+            var versionCmd = new Command("v", "Display the Application Version.");
+            versionCmd.SetAction(async parseResult =>
             {
                 await DisplayApplicationVersion();
                 await Cleanup();
                 return 0;
             });
-            rootcmd.Subcommands.Add(eulaCmd);
+            rootcmd.Subcommands.Add(versionCmd);
         }
         private static void AddEulaCommand(ref RootCommand rootcmd)
         {
@@ -188,8 +188,8 @@ namespace MeldeBex.Console
             advanceInstallCmd.Add(queuenameOpt);
             var installscanOpt = new Option<bool>("-s") { Description = "Install scan driver.", DefaultValueFactory = _ => false };
             advanceInstallCmd.Add(installscanOpt);
-            var quickRegistrationOpt = new Option<bool>("-r") { Description = "Register the installed printer.", DefaultValueFactory = _ => false };
-            advanceInstallCmd.Add(quickRegistrationOpt);
+            var registerOpt = new Option<bool>("-r") { Description = "Register the installed printer.", DefaultValueFactory = _ => false };
+            advanceInstallCmd.Add(registerOpt);
             advanceInstallCmd.SetAction(async parseResult =>
             {
                 string ipaddress = parseResult.GetValue(ipOpt);
@@ -197,7 +197,7 @@ namespace MeldeBex.Console
                 string platformVersion = parseResult.GetValue(platformVersionOpt);
                 string pdl = parseResult.GetValue(pdlOpt);
                 bool installscan = parseResult.GetValue(installscanOpt);
-                bool register = parseResult.GetValue(quickRegistrationOpt);
+                bool register = parseResult.GetValue(registerOpt);
                 await StartAdvancedInstall(ipaddress, queuename, platformVersion, pdl, installscan, register);
                 await Cleanup();
                 return 0;
@@ -212,10 +212,10 @@ namespace MeldeBex.Console
         {
             _dradaTiaServices = new BrisaLin.DRADATIAServices(RUNMODE.ConsoleMode, null, null);
             SendRunEvent();
-            var discoverdevice = new DeviceDiscoveryHelper(_dradaTiaServices);
+            var discoveryHelper = new DeviceDiscoveryHelper(_dradaTiaServices);
             System.Console.WriteLine("Discovering...!");
             TalriraLogger.Instance.LogMessage("MeldeBexConsole StartDiscovery");
-            discoverdevice.StartDeviceDiscovery();
+            discoveryHelper.StartDeviceDiscovery();
             // The token comes from a source that is never cancelled, so the full delay always
             // elapses.
             await Task.Delay(TimeSpan.FromSeconds(30), _cancelToken);
