@@ -62,10 +62,9 @@ namespace MeldeBex.Console
                 IsDriverInstallationRequired = false;
             }
 
-            // The lambda's parameter hides the _token field, and the field's 30-second token is
-            // not passed to the service. The state check below assumes this call has finished by
-            // the time it returns.
-            _dradaTiaServices.InstallationService.PerformInstallationOperation(_dradaTiaServices.InstallationItem, _token => { System.Console.WriteLine("PerformInstallationOperation completed");  });
+            // The field's 30-second token is not passed to the service. The state check below
+            // assumes this call has finished by the time it returns.
+            _dradaTiaServices.InstallationService.PerformInstallationOperation(_dradaTiaServices.InstallationItem, _ => { System.Console.WriteLine("PerformInstallationOperation completed");  });
 
             // Registration happens only when the final state is Completed.
             if (_dradaTiaServices.InstallationItem.InstallationState == InstallationState.Completed)
@@ -105,7 +104,7 @@ namespace MeldeBex.Console
 
             CheckAndUpdateDesktopApplicationStatus();
 
-            _dradaTiaServices.InstallationService.PerformInstallationOperation(_dradaTiaServices.InstallationItem, _token => { System.Console.WriteLine("PerformInstallationOperation completed"); });
+            _dradaTiaServices.InstallationService.PerformInstallationOperation(_dradaTiaServices.InstallationItem, _ => { System.Console.WriteLine("PerformInstallationOperation completed"); });
 
             if (_dradaTiaServices.InstallationItem.InstallationState == InstallationState.Completed)
             {
