@@ -466,20 +466,20 @@ namespace MeldeBex.Console
 
 
                 case "InstallationProgressStatus":
-                    string InstallationProgressStatus = null;
+                    string progressStatus = null;
                     if (string.IsNullOrEmpty(installationItem.InstallationProgressStatus))
-                        InstallationProgressStatus = "Verifying";
+                        progressStatus = "Verifying";
                     else
-                        InstallationProgressStatus = installationItem.InstallationProgressStatus;
+                        progressStatus = installationItem.InstallationProgressStatus;
 
                     switch (installationItem.InstallationState)
                     {
                         case InstallationState.DesktopAppVerifyingInstall:
-                            userMessage = InstallationProgressStatus;
+                            userMessage = progressStatus;
                             break;
 
                         case InstallationState.FindingRightDriver:
-                            userMessage = InstallationProgressStatus;
+                            userMessage = progressStatus;
                             break;
                     }
                     break;
