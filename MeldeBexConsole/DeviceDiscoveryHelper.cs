@@ -199,8 +199,8 @@ namespace MeldeBex.Console
                         {
                             // A repeat sighting with no queues adds nothing to the existing entry,
                             // so it is silently ignored.
-                            IQueueItem q = discoveredPrinter.AllQueues?.FirstOrDefault ( );
-                            if ( q == null ) return;
+                            IQueueItem firstQueue = discoveredPrinter.AllQueues?.FirstOrDefault ( );
+                            if ( firstQueue == null ) return;
 
                             foreach ( IPrinterItem discoveredPrinterInList in _discoveredPrinters )
                             {
@@ -209,9 +209,9 @@ namespace MeldeBex.Console
                                     // Queues are matched by name, so a queue whose name is already
                                     // on the existing entry is dropped and nothing is printed for
                                     // it. Only the first queue of the new item is considered.
-                                    if ( !discoveredPrinterInList.AllQueues.Select ( queue => queue.Name ).Contains ( q.Name ) )
+                                    if ( !discoveredPrinterInList.AllQueues.Select ( queue => queue.Name ).Contains ( firstQueue.Name ) )
                                     {
-                                        discoveredPrinterInList.AllQueues.Add ( q );
+                                        discoveredPrinterInList.AllQueues.Add ( firstQueue );
                                         // The entry is removed and reinserted at index 0 so the
                                         // most recently updated printer is first. The loop breaks
                                         // right after, so changing the collection mid-iteration
