@@ -115,7 +115,7 @@ namespace MeldeBex.Console
         /// counted. "Installed" applies only when none are counted but the printer still has
         /// queues. Otherwise the result is "Install".
         /// </summary>
-        private string GetUserAsctionDisplay ( IPrinterItem discoveredPrinter )
+        private string GetUserActionDisplay ( IPrinterItem discoveredPrinter )
         {
             _dradaTiaServices.QueueStatus.CountQueues ( discoveredPrinter , out int qFullyInstalled , out int qSupporting , out int qFullyInstalledIncompatibledrivers , out int qLprOnly , out bool discoveredViaHuron , out bool duplicate );
             string queueStatus = "Install";
@@ -189,7 +189,7 @@ namespace MeldeBex.Console
                                 $"NameAndLocation :{ discoveredPrinter.ModelName} - { location}\n\t" +
                                 $"ModelName       :{ discoveredPrinter.ModelName}\n\t" +
                                 $"DnsAddress      :{ devInfo.DNSAddress}\n\t" +
-                                $"Status          :{ GetUserAsctionDisplay ( discoveredPrinter )}\n\t" +
+                                $"Status          :{ GetUserActionDisplay ( discoveredPrinter )}\n\t" +
                                 $"IpAndQueueNames :{ ipAndQueueNames}\n\t" +
                                 $"Capabilities    :{ capabilitiesDisplay}\n";
                             System.Console.WriteLine ( "AddDiscoveredPrinter " + parameterMessage );
@@ -199,8 +199,8 @@ namespace MeldeBex.Console
                         {
                             // A repeat sighting with no queues adds nothing to the existing entry,
                             // so it is silently ignored.
-                            IQueueItem q = discoveredPrinter.AllQueues?.FirstOrDefault ( );
-                            if ( q == null ) return;
+                            IQueueItem firstQueue = discoveredPrinter.AllQueues?.FirstOrDefault ( );
+                            if ( firstQueue == null ) return;
 
                             foreach ( IPrinterItem discoveredPrinterInList in _discoveredPrinters )
                             {
@@ -209,9 +209,9 @@ namespace MeldeBex.Console
                                     // Queues are matched by name, so a queue whose name is already
                                     // on the existing entry is dropped and nothing is printed for
                                     // it. Only the first queue of the new item is considered.
-                                    if ( !discoveredPrinterInList.AllQueues.Select ( queue => queue.Name ).Contains ( q.Name ) )
+                                    if ( !discoveredPrinterInList.AllQueues.Select ( queue => queue.Name ).Contains ( firstQueue.Name ) )
                                     {
-                                        discoveredPrinterInList.AllQueues.Add ( q );
+                                        discoveredPrinterInList.AllQueues.Add ( firstQueue );
                                         // The entry is removed and reinserted at index 0 so the
                                         // most recently updated printer is first. The loop breaks
                                         // right after, so changing the collection mid-iteration
@@ -234,7 +234,7 @@ namespace MeldeBex.Console
                                             $"NameAndLocation :{ discoveredPrinterInList.ModelName} - { location}\n\t" +
                                             $"ModelName       :{ discoveredPrinterInList.ModelName}\n\t" +
                                             $"DnsAddress      :{ devInfo.DNSAddress}\n\t" +
-                                            $"Status          :{ GetUserAsctionDisplay ( discoveredPrinterInList )}\n\t" +
+                                            $"Status          :{ GetUserActionDisplay ( discoveredPrinterInList )}\n\t" +
                                             $"IpAndQueueNames :{ ipQueueNames}\n\t" +
                                             $"Capabilities    :{ capabilitiesDisplay}\n";
                                         System.Console.WriteLine ( "AddDiscoveredPrinter " + parameterMessage );

@@ -33,7 +33,7 @@ namespace MeldeBex.Console
                 return;
             }
 
-            if (!CheckIfOkToProcceedInstallation())
+            if (!CheckIfOkToProceedInstallation())
             {
                 return;
             }
@@ -62,10 +62,9 @@ namespace MeldeBex.Console
                 IsDriverInstallationRequired = false;
             }
 
-            // The lambda's parameter hides the _token field, and the field's 30-second token is
-            // not passed to the service. The state check below assumes this call has finished by
-            // the time it returns.
-            _dradaTiaServices.InstallationService.PerformInstallationOperation(_dradaTiaServices.InstallationItem, _token => { System.Console.WriteLine("PerformInstallationOperation completed");  });
+            // The field's 30-second token is not passed to the service. The state check below
+            // assumes this call has finished by the time it returns.
+            _dradaTiaServices.InstallationService.PerformInstallationOperation(_dradaTiaServices.InstallationItem, _ => { System.Console.WriteLine("PerformInstallationOperation completed");  });
 
             // Registration happens only when the final state is Completed.
             if (_dradaTiaServices.InstallationItem.InstallationState == InstallationState.Completed)
@@ -86,7 +85,7 @@ namespace MeldeBex.Console
                 return;
             }
 
-            if (!CheckIfOkToProcceedInstallation(installscan))
+            if (!CheckIfOkToProceedInstallation(installscan))
             {
                 return;
             }
@@ -105,7 +104,7 @@ namespace MeldeBex.Console
 
             CheckAndUpdateDesktopApplicationStatus();
 
-            _dradaTiaServices.InstallationService.PerformInstallationOperation(_dradaTiaServices.InstallationItem, _token => { System.Console.WriteLine("PerformInstallationOperation completed"); });
+            _dradaTiaServices.InstallationService.PerformInstallationOperation(_dradaTiaServices.InstallationItem, _ => { System.Console.WriteLine("PerformInstallationOperation completed"); });
 
             if (_dradaTiaServices.InstallationItem.InstallationState == InstallationState.Completed)
             {
@@ -286,7 +285,7 @@ namespace MeldeBex.Console
             return true;
         }
 
-        private bool CheckIfOkToProcceedInstallation(bool installscan = false)
+        private bool CheckIfOkToProceedInstallation(bool installscan = false)
         {
             bool isAdmin = ProcessHelper.IsAppRunningAsAdmin();
             if (!isAdmin)
@@ -296,7 +295,7 @@ namespace MeldeBex.Console
                 // already present.
                 if (installscan || !_dradaTiaServices.GetSelectedPrinter().installedDriverPDLQueueData.RecommendedDriverFound)
                 {
-                    TalriraLogger.Instance.LogMessage("CheckIfOkToProcceedInstallation Error: Please Run the application as admin for driver and scanner installations...!");
+                    TalriraLogger.Instance.LogMessage("CheckIfOkToProceedInstallation Error: Please Run the application as admin for driver and scanner installations...!");
                     System.Console.WriteLine("Error: Please Run the application as admin for driver and scanner installations...!");
                     return false;                   
                 }
@@ -467,20 +466,20 @@ namespace MeldeBex.Console
 
 
                 case "InstallationProgressStatus":
-                    string InstallationProgressStatus = null;
+                    string progressStatus = null;
                     if (string.IsNullOrEmpty(installationItem.InstallationProgressStatus))
-                        InstallationProgressStatus = "Verifying";
+                        progressStatus = "Verifying";
                     else
-                        InstallationProgressStatus = installationItem.InstallationProgressStatus;
+                        progressStatus = installationItem.InstallationProgressStatus;
 
                     switch (installationItem.InstallationState)
                     {
                         case InstallationState.DesktopAppVerifyingInstall:
-                            userMessage = InstallationProgressStatus;
+                            userMessage = progressStatus;
                             break;
 
                         case InstallationState.FindingRightDriver:
-                            userMessage = InstallationProgressStatus;
+                            userMessage = progressStatus;
                             break;
                     }
                     break;
