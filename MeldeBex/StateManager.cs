@@ -22,7 +22,7 @@ namespace MeldeBex
         private IViewModel _currentViewModel;
 
         public DradatiaState? _currentState { get; private set; }
-        public DradatiaState? _previousSate { get; private set; }
+        public DradatiaState? _previousState { get; private set; }
 
         public StateManager(XSSUIManager xSSUIManager, IContentContainer contentContainer)
         {
@@ -42,7 +42,7 @@ namespace MeldeBex
                 return;
             }
 
-            _previousSate = _currentState;
+            _previousState = _currentState;
             _currentState = state;
 
             IView view = null;

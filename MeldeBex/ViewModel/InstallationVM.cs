@@ -47,7 +47,7 @@ namespace MeldeBex.ViewModel
                 return;
             }
 
-            DradatiaState? previousState = _xSSUIManager.StateManager._previousSate;
+            DradatiaState? previousState = _xSSUIManager.StateManager._previousState;
             // The advanced install and update pages have prepared the installation item; any
             // other way here is a quick install, which always installs a queue.
             if (previousState != DradatiaState.UPDATE && (previousState != DradatiaState.ADVANCED_INSTALL || _xSSUIManager.dradaTiaServices.InstallationItem == null))

@@ -44,7 +44,7 @@ namespace MeldeBex.ViewModel
 
             // A quick install is prepared when arriving from printer selection, in minimal mode,
             // or when no installation item exists yet. Otherwise the existing item is reused.
-            if (_xSSUIManager.StateManager._previousSate.Equals(DradatiaState.PRINTER_SELECTION)
+            if (_xSSUIManager.StateManager._previousState.Equals(DradatiaState.PRINTER_SELECTION)
                 || _xSSUIManager.CmdLineArgs.Mode == DRADATIAMode.MINIMAL
                 || _xSSUIManager.dradaTiaServices.InstallationItem == null)
             {
