@@ -238,7 +238,7 @@ namespace MeldeBex
             if (printerItems != null)
             {
                 // The shield path is computed once and shared by every item in the loop.
-                var shieldIconPath = dradatiaUIManager.ShiledIconPath = dradatiaUIManager.UpdateShiledIconSource();
+                var shieldIconPath = dradatiaUIManager.ShieldIconPath = dradatiaUIManager.UpdateShieldIconSource();
                 foreach (IPrinterItem printerItem in printerItems)
                 {
                     if (printerItem.ShowInstalledStatusIcon)

@@ -25,7 +25,7 @@ namespace MeldeBex
             _contentContainer = contentContainer;
             StateManager = new StateManager(this, contentContainer);
             PrinterManager = new PrinterManager(this);
-            ShiledIconPath = UpdateShiledIconSource();
+            ShieldIconPath = UpdateShieldIconSource();
         }
 
         public IXSSServices dradaTiaServices { get; set; }
@@ -228,18 +228,18 @@ namespace MeldeBex
 
         #region Theme
 
-        string _shiledIconPath;
+        string _shieldIconPath;
         double _headerBarHeight = 90;
 
         /// <summary>
         /// The file of the shield icon shown on buttons that need an administrator password.
         /// </summary>
-        public string ShiledIconPath
+        public string ShieldIconPath
         {
-            get { return _shiledIconPath; }
+            get { return _shieldIconPath; }
             set
             {
-                _shiledIconPath = value;
+                _shieldIconPath = value;
                 OnPropertyChanged();
             }
         }
@@ -258,7 +258,7 @@ namespace MeldeBex
         /// Writes Windows' shield icon to a file in the temporary folder once and returns its
         /// path; empty when it cannot be written.
         /// </summary>
-        public string UpdateShiledIconSource()
+        public string UpdateShieldIconSource()
         {
             string path = Path.Combine(Path.GetTempPath(), "MeldeBexShield.png");
             try
@@ -273,7 +273,7 @@ namespace MeldeBex
             }
             catch (Exception ex)
             {
-                TalriraLogger.Instance.LogMessage("XSSUIManager::UpdateShiledIconSource " + ex.Message);
+                TalriraLogger.Instance.LogMessage("XSSUIManager::UpdateShieldIconSource " + ex.Message);
                 return string.Empty;
             }
             return path;

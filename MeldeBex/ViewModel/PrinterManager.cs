@@ -288,7 +288,7 @@ namespace MeldeBex.ViewModel
             {
                 // The shield icon is set before the acceptance check, so held printers already
                 // carry it when they are replayed.
-                discoveredPrinter.ShieldIconPath = _xSSUIManager.ShiledIconPath;
+                discoveredPrinter.ShieldIconPath = _xSSUIManager.ShieldIconPath;
                 // Until the licence terms are accepted (or AutoAccept is set on the command line),
                 // found printers are only held in _queuedDiscoveredPrinters and are not shown.
                 // TrackUserEulaAction sets the flag and replays them through this method.
