@@ -260,10 +260,10 @@ namespace MeldeBex
             startInfo.WorkingDirectory = Environment.CurrentDirectory;
             startInfo.FileName = Environment.ProcessPath;
             string args = null;
-            string[] strArray = Environment.GetCommandLineArgs();
+            string[] commandLineArgs = Environment.GetCommandLineArgs();
             if (string.IsNullOrEmpty(CustomArguments))
             {
-                foreach (string s in strArray)
+                foreach (string s in commandLineArgs)
                 {
                     // "-autoaccept" is removed and then appended once, so repeated elevations
                     // never duplicate it. Example: "a -autoaccept b" becomes "a b -autoaccept".
@@ -456,10 +456,10 @@ namespace MeldeBex
             var uiSettings = new UISettings();
             var accent = uiSettings.GetColorValue(UIColorType.Accent);
             var background = uiSettings.GetColorValue(UIColorType.AccentDark1);
-            var complemnet = uiSettings.GetColorValue(UIColorType.AccentLight2);
+            var complement = uiSettings.GetColorValue(UIColorType.AccentLight2);
             var accentBrush = new SolidColorBrush(Color.FromArgb(accent.A, accent.R, accent.G, accent.B));
             var backgroundBrush = new SolidColorBrush(Color.FromArgb(background.A, background.R, background.G, background.B));
-            var complemnetBrush = new SolidColorBrush(Color.FromArgb(complemnet.A, complemnet.R, complemnet.G, complemnet.B));
+            var complementBrush = new SolidColorBrush(Color.FromArgb(complement.A, complement.R, complement.G, complement.B));
             
             // AccentBrush is first set to the system accent. The theme branch then replaces it
             // with the darker shade for light themes or the lighter shade for dark themes, while
@@ -501,7 +501,7 @@ namespace MeldeBex
 
                 case ThemeType.Dark:
                 case ThemeType.ContrastBlack:
-                    Current.Resources["AccentBrush"] = complemnetBrush;
+                    Current.Resources["AccentBrush"] = complementBrush;
                     Current.Resources["AccentButtonForeground"] = new SolidColorBrush(Colors.Black);
                     Current.Resources["UsercontrolBackgroundColor"] = (SolidColorBrush)new BrushConverter().ConvertFrom("#202020");
                     Current.Resources["UsercontrolForegroundColor"] = new SolidColorBrush(Colors.White);
@@ -539,13 +539,13 @@ namespace MeldeBex
         {
             // This finds the other copy by its main window title. SingleOrDefault throws if more
             // than one process has that title.
-            Process currentProcess = Process.GetProcesses().Where(
+            Process existingProcess = Process.GetProcesses().Where(
              p => p.MainWindowTitle == "MeldeBex").SingleOrDefault();
 
-            if (currentProcess != null)
+            if (existingProcess != null)
             {
                 IntPtr hWnd = IntPtr.Zero;
-                hWnd = currentProcess.MainWindowHandle;
+                hWnd = existingProcess.MainWindowHandle;
 
                 if (hWnd != IntPtr.Zero)
                 {
