@@ -97,7 +97,6 @@ namespace MeldeBex
                 TalriraLogger.Instance.LogMessage("ERROR: App_OnStartup during Console check:" + ex.Message);
             }
 
-            StringBuilder outputText = new StringBuilder(80);
             //Check Another Instance of DRADATIA already runninng ot not ?            
             bool createdNew;
             // The mutex is requested as initially owned. When the name already exists, createdNew
