@@ -17,7 +17,7 @@ namespace MeldeBex.View
         /// Starts true so the view model fills the controls from the printer item only on the first
         /// Loaded event.
         /// </summary>
-        private bool InstallationLoaded = true;
+        private bool _isFirstLoad = true;
 
         public InstallationUserControl(XSSUIManager xSSUIManager)
         {
@@ -32,11 +32,11 @@ namespace MeldeBex.View
         /// </summary>
         private void InstallationUserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            if (InstallationLoaded)
+            if (_isFirstLoad)
             {
                 _viewModel.InitializeControlsWithPrinterItem();
             }
-            InstallationLoaded = false;
+            _isFirstLoad = false;
         }
 
         public void SetViewModel(IViewModel vm)
