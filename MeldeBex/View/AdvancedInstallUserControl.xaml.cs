@@ -384,16 +384,16 @@ namespace MeldeBex.View
                     // so any target or mode the process was started with carries over.
                     screennameid = "2";
                     string args = null;
-                    string[] strArr = Environment.GetCommandLineArgs();
-                    foreach (string str in strArr)
+                    string[] commandLineArgs = Environment.GetCommandLineArgs();
+                    foreach (string arg in commandLineArgs)
                     {
                         // Drops the executable path, detected by ".exe" anywhere in the argument,
                         // and any existing -autoaccept, so the flag appears exactly once after the
                         // append below. Arguments are joined with single spaces, each quoted
                         // where it needs it.
-                        if (!(str.Contains(".exe") || str.Equals("-autoaccept")))
+                        if (!(arg.Contains(".exe") || arg.Equals("-autoaccept")))
                         {
-                            args += App.QuoteArgument(str);
+                            args += App.QuoteArgument(arg);
                             args += " ";
                         }
                     }
@@ -477,13 +477,13 @@ namespace MeldeBex.View
                 // The open state has to be read before the close call below, since that call
                 // changes which popups are open; focus moves into the popup only when it was
                 // closed before.
-                bool setFocusToPopUpHearder = false;
+                bool setFocusToPopUpHeader = false;
                 if (!_xSSUIManager.PassThroughPopupOpen)
                 {
-                    setFocusToPopUpHearder = true;
+                    setFocusToPopUpHeader = true;
                 }
                 _xSSUIManager.CheckAndCloseIfAnyActiveAdvancedInstallInfoPopup(PopupContext.PASSTHROUGH);
-                if (setFocusToPopUpHearder)
+                if (setFocusToPopUpHeader)
                 {
                     AutomationProperties.SetName(PlatformpasspopupHeader, TextResources.IDS_POPUP_WINDOW + TextResources.IDS_POSTSCRIPT_PASS_THROUGH);
                     PlatformpasspopupHeader.Focus();
