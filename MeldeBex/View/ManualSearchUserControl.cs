@@ -242,15 +242,15 @@ namespace MeldeBex.View
 
         private void FilterTextBlock_Changed(object sender, TextChangedEventArgs e)
         {
-            foreach (Object o in this.OfflineModelSelectionItemsControl.Items)
+            foreach (Object item in this.OfflineModelSelectionItemsControl.Items)
             {
-                ObvoTor.IPrinterModel mdl = o as ObvoTor.IPrinterModel;
-                if (o != null)
+                ObvoTor.IPrinterModel model = item as ObvoTor.IPrinterModel;
+                if (item != null)
                 {
                     // Each model's match flag is recomputed on every keystroke and compared
                     // without regard to case. An empty filter matches every model, because every
                     // string contains the empty string.
-                    mdl.IsSearchPatternMatches = mdl.Name.ToLower().Contains(FilterTextBlock.Text?.ToLower());
+                    model.IsSearchPatternMatches = model.Name.ToLower().Contains(FilterTextBlock.Text?.ToLower());
                 }
             }
         }
