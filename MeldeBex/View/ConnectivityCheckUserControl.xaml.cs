@@ -67,8 +67,8 @@ namespace MeldeBex.View
 
                         //Instantiate CmdLineArgumentsHandler
                         _xSSUIManager.CmdLineArgs = new CmdLineArgumentsHandler(_xSSUIManager);
-                        // Any command-line mode other than NONE marks the run as targeted.
-                        _xSSUIManager.dradaTiaServices.IsTargeted = _xSSUIManager.CmdLineArgs.Mode != DRADATIAMode.NORMAL ? true : false;
+                        // Any command-line mode other than NORMAL marks the run as targeted.
+                        _xSSUIManager.dradaTiaServices.IsTargeted = _xSSUIManager.CmdLineArgs.Mode != DRADATIAMode.NORMAL;
 
                         _xSSUIManager.dradaTiaServices.AutoAccept = _xSSUIManager.CmdLineArgs.AutoAccept;
                         IManifestResult manifestResult = _xSSUIManager.dradaTiaServices?.Manifest?.GetManifestResult();
