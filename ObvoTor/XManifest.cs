@@ -862,9 +862,9 @@ namespace ObvoTor
         {       
 
                 var sysObjectIds = new List<string>();
-                var MatchedSysObjIds = ManifestXML.Descendants("Model");
+                var models = ManifestXML.Descendants("Model");
                  
-                foreach (var item in MatchedSysObjIds)
+                foreach (var item in models)
                 {
                     var sysObjIds = item.Element("SysObjectIds").Elements();
                     foreach (var sysItem in sysObjIds)
@@ -877,23 +877,23 @@ namespace ObvoTor
 
         private List<Tuple<string, string>> GetSupportedSysObjectIdsWithModelName()
         {
-            var getNameSysObjectIds = new List<Tuple<string, string>>();
-            string modelstr = "";
-            var getModels = ManifestXML.Descendants("Model");
+            var sysObjectIdsWithModelName = new List<Tuple<string, string>>();
+            string modelName = "";
+            var models = ManifestXML.Descendants("Model");
 
-            foreach (var itemSysObj in getModels)
+            foreach (var model in models)
             {
                 // Each id under SysObjectIds yields one tuple, so a model with no ids yields none.
-                var sysObjIds = itemSysObj.Element("SysObjectIds").Elements();
-                modelstr = itemSysObj.Element("Name")?.Value;
+                var sysObjIds = model.Element("SysObjectIds").Elements();
+                modelName = model.Element("Name")?.Value;
                 foreach (var sysItem in sysObjIds)
                 {
                     // The model name is lowercased here, so callers that match against these
                     // tuples need to lowercase their side too.
-                    getNameSysObjectIds.Add(new Tuple<string, string>(sysItem.Value, modelstr?.ToLower()));
+                    sysObjectIdsWithModelName.Add(new Tuple<string, string>(sysItem.Value, modelName?.ToLower()));
                 }
             }
-            return getNameSysObjectIds;
+            return sysObjectIdsWithModelName;
         }
 
         public XElement GetModelDefinitionByDriverName(string driverName)
