@@ -919,13 +919,13 @@ namespace ObvoTor
             var hwId = RegistryHelper.GetRegistry(Microsoft.Win32.RegistryHive.LocalMachine, $"SYSTEM\\CurrentControlSet\\Control\\Print\\Printers\\{queueName}\\PnpData", "HardwareID") as string;
             #pragma warning restore CA1416
             if (string.IsNullOrEmpty(hwId)) return null;
-            var greppedString = "wsdprint\\";
+            var wsdPrefix = "wsdprint\\";
 
             // Only WSD hardware ids are resolved. The "wsdprint\" prefix is removed and the rest
             // is matched as a USB PnP id, case-insensitively.
-            if(hwId.StartsWith(greppedString))
+            if(hwId.StartsWith(wsdPrefix))
             {
-                hwId = hwId.Substring(greppedString.Length);
+                hwId = hwId.Substring(wsdPrefix.Length);
                 return GetModelDefinitionByUsbPnpId(hwId);
             }
             return null;
@@ -1258,10 +1258,10 @@ namespace ObvoTor
 
         public bool CheckIfIPPQueueSupported(XElement ModelInfo)
         {
-            var getIPPSupport = ModelInfo.XPathSelectElement("./IPPQueueSupport")?.Value;
-            if (getIPPSupport != null)
+            var ippQueueSupport = ModelInfo.XPathSelectElement("./IPPQueueSupport")?.Value;
+            if (ippQueueSupport != null)
             {
-                if (getIPPSupport.ToLower().Equals("true"))
+                if (ippQueueSupport.ToLower().Equals("true"))
                     return true;
             }
 
@@ -1322,13 +1322,13 @@ namespace ObvoTor
                     // but not "1.3.6.1.41". The length check runs first so the printer id has at
                     // least as many characters before parts are indexed.
                     bool match = true;
-                    string[] s1 = item.Value.Split('.');
-                    string[] s2 = printersSysObjectId.Split('.');
+                    string[] manifestIdParts = item.Value.Split('.');
+                    string[] printerIdParts = printersSysObjectId.Split('.');
                     if (printersSysObjectId.Length >= item.Value.Length)
                     {
-                        for (int i = 0; i < s1.Length; i++)
+                        for (int i = 0; i < manifestIdParts.Length; i++)
                         {
-                            if (s1[i] != s2[i])
+                            if (manifestIdParts[i] != printerIdParts[i])
                             {
                                 match = false;
                                 break;
