@@ -31,7 +31,7 @@ namespace ObvoTor
         {
             Name = xml.Element("Name")?.Value;
             // Each SysObjectIds element adds one entry. If there are none, the list is empty.
-            SysObjectIds = xml.Elements("SysObjectIds").Cast<XElement>().Select(i => i.Value).ToList();
+            SysObjectIds = xml.Elements("SysObjectIds").Select(i => i.Value).ToList();
             USBProductId = xml.Element("USBProductId")?.Value;
             USBVendor = xml.Element("USBVendor")?.Value;
             USBPnpId = xml.Element("USBPnpId")?.Value;
