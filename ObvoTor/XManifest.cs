@@ -492,7 +492,7 @@ namespace ObvoTor
                     var ostype = osVersion.Value;
                     // Skips nodes that need a newer OS type than this one, using the enum's
                     // numeric order as rank.
-                    if ((int)(OperatingSystemHelper.GetCurrentOSType()) < (int)(OperatingSystemHelper.MapOsType(ostype)))
+                    if (OperatingSystemHelper.GetCurrentOSType() < OperatingSystemHelper.MapOsType(ostype))
                         {
 
                             TalriraLogger.Instance.LogMessage("GetStoreAppNode Current OSType not supported StoreApp. Required Windows "+ostype+".");
@@ -689,8 +689,7 @@ namespace ObvoTor
        
         public string GetPnpId(XElement modelDef)
         {
-            string sret = modelDef.Element("USBPnpId")?.Value;
-            return sret;
+            return modelDef.Element("USBPnpId")?.Value;
         }
 
 
@@ -994,7 +993,7 @@ namespace ObvoTor
                 // Example: "USBPRINT\\VENDORMODEL1234" becomes "vendormodel1234".
                 var pnpID = hw.Split('\\').Last().ToLower();
                 TalriraLogger.Instance.LogMessage("checking pnpID=" + pnpID);
-                var model = ManifestXML.XPathSelectElements("//Model/USBPnpId").Cast<XElement>().Where(p => p.Value.ToLower() == pnpID).Select(p => p.Parent).FirstOrDefault();
+                var model = ManifestXML.XPathSelectElements("//Model/USBPnpId").Where(p => p.Value.ToLower() == pnpID).Select(p => p.Parent).FirstOrDefault();
                 if (model != null)
                     return model;
             }
@@ -1004,7 +1003,7 @@ namespace ObvoTor
         public XElement GetModelDefinitionByUsbPnpId(string pnpid)
         {
             pnpid = pnpid?.ToLower();
-            return ManifestXML.XPathSelectElements("//Model/USBPnpId").Cast<XElement>().Where(p => p.Value.ToLower() == pnpid).Select(p => p.Parent).FirstOrDefault();
+            return ManifestXML.XPathSelectElements("//Model/USBPnpId").Where(p => p.Value.ToLower() == pnpid).Select(p => p.Parent).FirstOrDefault();
         }
 
         public string GetNameFromModelDefinition(XElement modelXml)
