@@ -82,7 +82,7 @@ namespace ObvoTor
         /// gives that element through value.
         /// </summary>
         bool TryGetAlternateDriverNames(string name, out XElement value);
-        List<Tuple<string,string>> GetV3DriverNamesWithPdlInfo(XElement Driverinfo);
+        List<Tuple<string,string>> GetV3DriverNamesWithPdlInfo(XElement modelInfo);
         List<string> GetAlternateDriverNames();
         string GetRootManifestFolderForDownloadFromObrefenDotCom();
         bool CheckIfIPPQueueSupported(XElement ModelInfo);

@@ -1272,34 +1272,34 @@ namespace ObvoTor
             this.IsIPPOnlySupportedEnv = IsIPPEnv;
         }
 
-        public List<Tuple<string, string>> GetV3DriverNamesWithPdlInfo(XElement Driverinfo)
+        public List<Tuple<string, string>> GetV3DriverNamesWithPdlInfo(XElement modelInfo)
         {
-            var otherTypeNames = new List<Tuple<string,string>>();            
-            var matchedNodes = Driverinfo.XPathSelectElements(".//Drivers/V3");
+            var pdlsWithDriverNames = new List<Tuple<string,string>>();            
+            var matchedNodes = modelInfo.XPathSelectElements(".//Drivers/V3");
            
             foreach (var node in matchedNodes)
             {
-                var DrivName = node.XPathSelectElement("./Name")?.Value;
+                var driverName = node.XPathSelectElement("./Name")?.Value;
 
                 // Names ending in a " PCL…" or " PS…" word are split at the last space. Example:
                 // "Model X PCL6" gives ("pcl6", "Model X"). Other names need a DriverPdl element,
                 // or ToLower throws.
-                if (DrivName.Contains(" PCL") || DrivName.Contains(" PS") )
+                if (driverName.Contains(" PCL") || driverName.Contains(" PS") )
                 {
-                   int index = DrivName.LastIndexOf(" ");
-                   var driverpdl = DrivName.Substring(index + 1).ToLower();
-                   var DriverCommonName = DrivName.Substring(0,index);
-                   otherTypeNames.Add(new Tuple<string, string>(driverpdl, DriverCommonName));
+                   int index = driverName.LastIndexOf(" ");
+                   var driverpdl = driverName.Substring(index + 1).ToLower();
+                   var DriverCommonName = driverName.Substring(0,index);
+                   pdlsWithDriverNames.Add(new Tuple<string, string>(driverpdl, DriverCommonName));
 
                 }
                 else
                 {
                     var pdlType = node.XPathSelectElement("./DriverPdl")?.Value;
-                    otherTypeNames.Add(new Tuple<string, string>(pdlType.ToLower(), DrivName));
+                    pdlsWithDriverNames.Add(new Tuple<string, string>(pdlType.ToLower(), driverName));
                 }
             }
 
-                return otherTypeNames;
+                return pdlsWithDriverNames;
         }
 
         private XElement GetPrinterDataBySysObjectId(string printersSysObjectId)
