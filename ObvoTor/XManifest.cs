@@ -237,8 +237,8 @@ namespace ObvoTor
                     // A failed parse is kept as the status and ends setup only when xTelemetryMode
                     // is unset or "prod". In any other mode the failure still becomes the status,
                     // but with the debug text added.
-                    string val = System.Environment.GetEnvironmentVariable("xTelemetryMode")?.ToLower();
-                    if (val == null || val == "prod")
+                    string telemetryMode = System.Environment.GetEnvironmentVariable("xTelemetryMode")?.ToLower();
+                    if (telemetryMode == null || telemetryMode == "prod")
                     {
                         ManifestStatus = tempResult;
                         return;
@@ -402,13 +402,13 @@ namespace ObvoTor
             if (!string.IsNullOrEmpty(osbuild))
 
             {
-                var Value = int.Parse(osbuild);
+                var currentBuild = int.Parse(osbuild);
                 // True when any XPSEx64 node has no min_os or a min_os at or below the current
                 // build.
                 foreach (var node in ManifestXML.XPathSelectElements("//XPSEx64"))
                 {
                     var attrib = node.Attribute("min_os");
-                    if (attrib == null || Value >= int.Parse(attrib.Value))
+                    if (attrib == null || currentBuild >= int.Parse(attrib.Value))
                     {
 
                         return true;
@@ -434,15 +434,15 @@ namespace ObvoTor
             var ConnectStoreAppInfo = new StoreApp();
 
             //Base directory setup 
-            var RelPathAttrib = store_node.Attribute("from");
+            var fromAttribute = store_node.Attribute("from");
 
             string baseDir;
-            if (RelPathAttrib == null)
+            if (fromAttribute == null)
                 baseDir = ManifestXML.XPathSelectElement("//BaseDirV4")?.Value ?? ManifestXML.XPathSelectElement("//BaseDir")?.Value;
-            else if (RelPathAttrib.Value == altValue)
+            else if (fromAttribute.Value == altValue)
                 baseDir = ManifestXML.XPathSelectElement("//AltBaseDirV4")?.Value;
             else
-                baseDir = ManifestXML.XPathSelectElement($"//BaseDir[@Name='{RelPathAttrib.Value}']")?.Value ?? "";
+                baseDir = ManifestXML.XPathSelectElement($"//BaseDir[@Name='{fromAttribute.Value}']")?.Value ?? "";
             if (string.IsNullOrEmpty(baseDir)) baseDir = "";
 
             ConnectStoreAppInfo.Name = store_node.Value;
@@ -1235,20 +1235,20 @@ namespace ObvoTor
                 var Name = model.Element("Name")?.Value;
                 if (!string.IsNullOrEmpty(Name))
                 {
-                    var Pm = new DeviceData { Model = Name };
+                    var deviceData = new DeviceData { Model = Name };
 
                     if (model.Element("GraphicLarge") != null)
                     {
-                        Pm.PrinterMimicFilename = GetProductGraphicDirForDownloading() + model.Element("GraphicLarge").Value;
+                        deviceData.PrinterMimicFilename = GetProductGraphicDirForDownloading() + model.Element("GraphicLarge").Value;
                     }
                     else
                     {
                         // A model without its own graphic uses its parent's GraphicLarge. When
                         // that is missing too, the result is just the directory.
-                        Pm.PrinterMimicFilename = GetProductGraphicDirForDownloading() + model.Parent.Element("GraphicLarge")?.Value;
+                        deviceData.PrinterMimicFilename = GetProductGraphicDirForDownloading() + model.Parent.Element("GraphicLarge")?.Value;
                     }
 
-                    printerModelList.Add(Pm);
+                    printerModelList.Add(deviceData);
 
                 }
             }
