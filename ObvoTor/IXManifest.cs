@@ -42,8 +42,8 @@ namespace ObvoTor
         /// </summary>
         XElement GetModelDefinitionByHardwareIds(string[] hardwareIds);
         XElement GetModelDefinitionByUsbPnpId(string pnpid);
-        XElement GetModelDefinitionByDriverName(string printerModelName);
-        XElement GetModelDefinitionByQueueName(string sQueueName);
+        XElement GetModelDefinitionByDriverName(string driverName);
+        XElement GetModelDefinitionByQueueName(string queueName);
         XElement GetModelDefinitionByModelName(string modelName);
         string GetNameFromModelDefinition(XElement modelXml);
         IEnumerable<string> GetPassthroughRecommendedAppList();
