@@ -42,8 +42,8 @@ namespace ObvoTor
         /// </summary>
         XElement GetModelDefinitionByHardwareIds(string[] hardwareIds);
         XElement GetModelDefinitionByUsbPnpId(string pnpid);
-        XElement GetModelDefinitionByDriverName(string printerModelName);
-        XElement GetModelDefinitionByQueueName(string sQueueName);
+        XElement GetModelDefinitionByDriverName(string driverName);
+        XElement GetModelDefinitionByQueueName(string queueName);
         XElement GetModelDefinitionByModelName(string modelName);
         string GetNameFromModelDefinition(XElement modelXml);
         IEnumerable<string> GetPassthroughRecommendedAppList();
@@ -82,7 +82,7 @@ namespace ObvoTor
         /// gives that element through value.
         /// </summary>
         bool TryGetAlternateDriverNames(string name, out XElement value);
-        List<Tuple<string,string>> GetV3DriverNamesWithPdlInfo(XElement Driverinfo);
+        List<Tuple<string,string>> GetV3DriverNamesWithPdlInfo(XElement modelInfo);
         List<string> GetAlternateDriverNames();
         string GetRootManifestFolderForDownloadFromObrefenDotCom();
         bool CheckIfIPPQueueSupported(XElement ModelInfo);

@@ -237,8 +237,8 @@ namespace ObvoTor
                     // A failed parse is kept as the status and ends setup only when xTelemetryMode
                     // is unset or "prod". In any other mode the failure still becomes the status,
                     // but with the debug text added.
-                    string val = System.Environment.GetEnvironmentVariable("xTelemetryMode")?.ToLower();
-                    if (val == null || val == "prod")
+                    string telemetryMode = System.Environment.GetEnvironmentVariable("xTelemetryMode")?.ToLower();
+                    if (telemetryMode == null || telemetryMode == "prod")
                     {
                         ManifestStatus = tempResult;
                         return;
@@ -402,13 +402,13 @@ namespace ObvoTor
             if (!string.IsNullOrEmpty(osbuild))
 
             {
-                var Value = int.Parse(osbuild);
+                var currentBuild = int.Parse(osbuild);
                 // True when any XPSEx64 node has no min_os or a min_os at or below the current
                 // build.
                 foreach (var node in ManifestXML.XPathSelectElements("//XPSEx64"))
                 {
                     var attrib = node.Attribute("min_os");
-                    if (attrib == null || Value >= int.Parse(attrib.Value))
+                    if (attrib == null || currentBuild >= int.Parse(attrib.Value))
                     {
 
                         return true;
@@ -434,15 +434,15 @@ namespace ObvoTor
             var ConnectStoreAppInfo = new StoreApp();
 
             //Base directory setup 
-            var RelPathAttrib = store_node.Attribute("from");
+            var fromAttribute = store_node.Attribute("from");
 
             string baseDir;
-            if (RelPathAttrib == null)
+            if (fromAttribute == null)
                 baseDir = ManifestXML.XPathSelectElement("//BaseDirV4")?.Value ?? ManifestXML.XPathSelectElement("//BaseDir")?.Value;
-            else if (RelPathAttrib.Value == altValue)
+            else if (fromAttribute.Value == altValue)
                 baseDir = ManifestXML.XPathSelectElement("//AltBaseDirV4")?.Value;
             else
-                baseDir = ManifestXML.XPathSelectElement($"//BaseDir[@Name='{RelPathAttrib.Value}']")?.Value ?? "";
+                baseDir = ManifestXML.XPathSelectElement($"//BaseDir[@Name='{fromAttribute.Value}']")?.Value ?? "";
             if (string.IsNullOrEmpty(baseDir)) baseDir = "";
 
             ConnectStoreAppInfo.Name = store_node.Value;
@@ -492,7 +492,7 @@ namespace ObvoTor
                     var ostype = osVersion.Value;
                     // Skips nodes that need a newer OS type than this one, using the enum's
                     // numeric order as rank.
-                    if ((int)(OperatingSystemHelper.GetCurrentOSType()) < (int)(OperatingSystemHelper.MapOsType(ostype)))
+                    if (OperatingSystemHelper.GetCurrentOSType() < OperatingSystemHelper.MapOsType(ostype))
                         {
 
                             TalriraLogger.Instance.LogMessage("GetStoreAppNode Current OSType not supported StoreApp. Required Windows "+ostype+".");
@@ -689,8 +689,7 @@ namespace ObvoTor
        
         public string GetPnpId(XElement modelDef)
         {
-            string sret = modelDef.Element("USBPnpId")?.Value;
-            return sret;
+            return modelDef.Element("USBPnpId")?.Value;
         }
 
 
@@ -862,9 +861,9 @@ namespace ObvoTor
         {       
 
                 var sysObjectIds = new List<string>();
-                var MatchedSysObjIds = ManifestXML.Descendants("Model");
+                var models = ManifestXML.Descendants("Model");
                  
-                foreach (var item in MatchedSysObjIds)
+                foreach (var item in models)
                 {
                     var sysObjIds = item.Element("SysObjectIds").Elements();
                     foreach (var sysItem in sysObjIds)
@@ -877,23 +876,23 @@ namespace ObvoTor
 
         private List<Tuple<string, string>> GetSupportedSysObjectIdsWithModelName()
         {
-            var getNameSysObjectIds = new List<Tuple<string, string>>();
-            string modelstr = "";
-            var getModels = ManifestXML.Descendants("Model");
+            var sysObjectIdsWithModelName = new List<Tuple<string, string>>();
+            string modelName = "";
+            var models = ManifestXML.Descendants("Model");
 
-            foreach (var itemSysObj in getModels)
+            foreach (var model in models)
             {
                 // Each id under SysObjectIds yields one tuple, so a model with no ids yields none.
-                var sysObjIds = itemSysObj.Element("SysObjectIds").Elements();
-                modelstr = itemSysObj.Element("Name")?.Value;
+                var sysObjIds = model.Element("SysObjectIds").Elements();
+                modelName = model.Element("Name")?.Value;
                 foreach (var sysItem in sysObjIds)
                 {
                     // The model name is lowercased here, so callers that match against these
                     // tuples need to lowercase their side too.
-                    getNameSysObjectIds.Add(new Tuple<string, string>(sysItem.Value, modelstr?.ToLower()));
+                    sysObjectIdsWithModelName.Add(new Tuple<string, string>(sysItem.Value, modelName?.ToLower()));
                 }
             }
-            return getNameSysObjectIds;
+            return sysObjectIdsWithModelName;
         }
 
         public XElement GetModelDefinitionByDriverName(string driverName)
@@ -919,13 +918,13 @@ namespace ObvoTor
             var hwId = RegistryHelper.GetRegistry(Microsoft.Win32.RegistryHive.LocalMachine, $"SYSTEM\\CurrentControlSet\\Control\\Print\\Printers\\{queueName}\\PnpData", "HardwareID") as string;
             #pragma warning restore CA1416
             if (string.IsNullOrEmpty(hwId)) return null;
-            var greppedString = "wsdprint\\";
+            var wsdPrefix = "wsdprint\\";
 
             // Only WSD hardware ids are resolved. The "wsdprint\" prefix is removed and the rest
             // is matched as a USB PnP id, case-insensitively.
-            if(hwId.StartsWith(greppedString))
+            if(hwId.StartsWith(wsdPrefix))
             {
-                hwId = hwId.Substring(greppedString.Length);
+                hwId = hwId.Substring(wsdPrefix.Length);
                 return GetModelDefinitionByUsbPnpId(hwId);
             }
             return null;
@@ -994,7 +993,7 @@ namespace ObvoTor
                 // Example: "USBPRINT\\VENDORMODEL1234" becomes "vendormodel1234".
                 var pnpID = hw.Split('\\').Last().ToLower();
                 TalriraLogger.Instance.LogMessage("checking pnpID=" + pnpID);
-                var model = ManifestXML.XPathSelectElements("//Model/USBPnpId").Cast<XElement>().Where(p => p.Value.ToLower() == pnpID).Select(p => p.Parent).FirstOrDefault();
+                var model = ManifestXML.XPathSelectElements("//Model/USBPnpId").Where(p => p.Value.ToLower() == pnpID).Select(p => p.Parent).FirstOrDefault();
                 if (model != null)
                     return model;
             }
@@ -1004,7 +1003,7 @@ namespace ObvoTor
         public XElement GetModelDefinitionByUsbPnpId(string pnpid)
         {
             pnpid = pnpid?.ToLower();
-            return ManifestXML.XPathSelectElements("//Model/USBPnpId").Cast<XElement>().Where(p => p.Value.ToLower() == pnpid).Select(p => p.Parent).FirstOrDefault();
+            return ManifestXML.XPathSelectElements("//Model/USBPnpId").Where(p => p.Value.ToLower() == pnpid).Select(p => p.Parent).FirstOrDefault();
         }
 
         public string GetNameFromModelDefinition(XElement modelXml)
@@ -1236,20 +1235,20 @@ namespace ObvoTor
                 var Name = model.Element("Name")?.Value;
                 if (!string.IsNullOrEmpty(Name))
                 {
-                    var Pm = new DeviceData { Model = Name };
+                    var deviceData = new DeviceData { Model = Name };
 
                     if (model.Element("GraphicLarge") != null)
                     {
-                        Pm.PrinterMimicFilename = GetProductGraphicDirForDownloading() + model.Element("GraphicLarge").Value;
+                        deviceData.PrinterMimicFilename = GetProductGraphicDirForDownloading() + model.Element("GraphicLarge").Value;
                     }
                     else
                     {
                         // A model without its own graphic uses its parent's GraphicLarge. When
                         // that is missing too, the result is just the directory.
-                        Pm.PrinterMimicFilename = GetProductGraphicDirForDownloading() + model.Parent.Element("GraphicLarge")?.Value;
+                        deviceData.PrinterMimicFilename = GetProductGraphicDirForDownloading() + model.Parent.Element("GraphicLarge")?.Value;
                     }
 
-                    printerModelList.Add(Pm);
+                    printerModelList.Add(deviceData);
 
                 }
             }
@@ -1258,10 +1257,10 @@ namespace ObvoTor
 
         public bool CheckIfIPPQueueSupported(XElement ModelInfo)
         {
-            var getIPPSupport = ModelInfo.XPathSelectElement("./IPPQueueSupport")?.Value;
-            if (getIPPSupport != null)
+            var ippQueueSupport = ModelInfo.XPathSelectElement("./IPPQueueSupport")?.Value;
+            if (ippQueueSupport != null)
             {
-                if (getIPPSupport.ToLower().Equals("true"))
+                if (ippQueueSupport.ToLower().Equals("true"))
                     return true;
             }
 
@@ -1273,34 +1272,34 @@ namespace ObvoTor
             this.IsIPPOnlySupportedEnv = IsIPPEnv;
         }
 
-        public List<Tuple<string, string>> GetV3DriverNamesWithPdlInfo(XElement Driverinfo)
+        public List<Tuple<string, string>> GetV3DriverNamesWithPdlInfo(XElement modelInfo)
         {
-            var otherTypeNames = new List<Tuple<string,string>>();            
-            var matchedNodes = Driverinfo.XPathSelectElements(".//Drivers/V3");
+            var pdlsWithDriverNames = new List<Tuple<string,string>>();            
+            var matchedNodes = modelInfo.XPathSelectElements(".//Drivers/V3");
            
             foreach (var node in matchedNodes)
             {
-                var DrivName = node.XPathSelectElement("./Name")?.Value;
+                var driverName = node.XPathSelectElement("./Name")?.Value;
 
                 // Names ending in a " PCL…" or " PS…" word are split at the last space. Example:
                 // "Model X PCL6" gives ("pcl6", "Model X"). Other names need a DriverPdl element,
                 // or ToLower throws.
-                if (DrivName.Contains(" PCL") || DrivName.Contains(" PS") )
+                if (driverName.Contains(" PCL") || driverName.Contains(" PS") )
                 {
-                   int index = DrivName.LastIndexOf(" ");
-                   var driverpdl = DrivName.Substring(index + 1).ToLower();
-                   var DriverCommonName = DrivName.Substring(0,index);
-                   otherTypeNames.Add(new Tuple<string, string>(driverpdl, DriverCommonName));
+                   int index = driverName.LastIndexOf(" ");
+                   var driverpdl = driverName.Substring(index + 1).ToLower();
+                   var DriverCommonName = driverName.Substring(0,index);
+                   pdlsWithDriverNames.Add(new Tuple<string, string>(driverpdl, DriverCommonName));
 
                 }
                 else
                 {
                     var pdlType = node.XPathSelectElement("./DriverPdl")?.Value;
-                    otherTypeNames.Add(new Tuple<string, string>(pdlType.ToLower(), DrivName));
+                    pdlsWithDriverNames.Add(new Tuple<string, string>(pdlType.ToLower(), driverName));
                 }
             }
 
-                return otherTypeNames;
+                return pdlsWithDriverNames;
         }
 
         private XElement GetPrinterDataBySysObjectId(string printersSysObjectId)
@@ -1322,13 +1321,13 @@ namespace ObvoTor
                     // but not "1.3.6.1.41". The length check runs first so the printer id has at
                     // least as many characters before parts are indexed.
                     bool match = true;
-                    string[] s1 = item.Value.Split('.');
-                    string[] s2 = printersSysObjectId.Split('.');
+                    string[] manifestIdParts = item.Value.Split('.');
+                    string[] printerIdParts = printersSysObjectId.Split('.');
                     if (printersSysObjectId.Length >= item.Value.Length)
                     {
-                        for (int i = 0; i < s1.Length; i++)
+                        for (int i = 0; i < manifestIdParts.Length; i++)
                         {
-                            if (s1[i] != s2[i])
+                            if (manifestIdParts[i] != printerIdParts[i])
                             {
                                 match = false;
                                 break;
