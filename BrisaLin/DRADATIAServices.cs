@@ -117,7 +117,7 @@ namespace BrisaLin
 
             // An IPP-only environment is a Windows protected mode or an Arm64 device, and the
             // manifest is told the result so it can choose IPP paths.
-            IsIPPOnlySupported = InstallationHelperService.GetWindowsProductedModeStatus() || OperatingSystemHelper.IsArm64Device();
+            IsIPPOnlySupported = InstallationHelperService.GetWindowsProtectedModeStatus() || OperatingSystemHelper.IsArm64Device();
             Manifest.UpdateIPPEnvironmentStatus(IsIPPOnlySupported);
 
 

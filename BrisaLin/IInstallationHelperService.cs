@@ -45,7 +45,7 @@ namespace BrisaLin
         /// <summary>
         /// The constructor calls this to decide whether the environment is IPP-only.
         /// </summary>
-        bool GetWindowsProductedModeStatus();
+        bool GetWindowsProtectedModeStatus();
         Version GetInstalledPSAExtensionINFVersion();
     }
 }

@@ -46,7 +46,7 @@ namespace BrisaLin
             {
                 // Order matters: the protected-print-mode flag must be known first, because the MS
                 // IPP and installed-driver checks both skip their work when it is on.
-                CheckAndUpdateWindowsProductedModeStatus();
+                CheckAndUpdateWindowsProtectedModeStatus();
                 CheckAndUpdateMSIPPDriverAvailabilityStatus();
                 GetInstalledObrefenPrinterDriversList();
                 // The IPP queue scan runs last, inside the same task, so
@@ -145,12 +145,12 @@ namespace BrisaLin
             TalriraLogger.Instance.LogMessage(_desktopApplicationDebugtext);
         }
 
-        public bool GetWindowsProductedModeStatus()
+        public bool GetWindowsProtectedModeStatus()
         {
             return _WPPModeStatus;
         }
 
-        public void CheckAndUpdateWindowsProductedModeStatus()
+        public void CheckAndUpdateWindowsProtectedModeStatus()
         {
             try
             {

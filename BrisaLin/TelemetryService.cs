@@ -36,7 +36,7 @@ namespace BrisaLin
             // The manifest root is attached as context; a null manifest XML leaves Context null
             // instead of throwing.
             this.xTelemetry.Context = this._dradaTiaServices.Manifest.ManifestXML?.Root;
-            this.xTelemetry.WPPModeStatus = this._dradaTiaServices.InstallationHelperService.GetWindowsProductedModeStatus();
+            this.xTelemetry.WPPModeStatus = this._dradaTiaServices.InstallationHelperService.GetWindowsProtectedModeStatus();
         }
 
         /// <summary>
