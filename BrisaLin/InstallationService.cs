@@ -271,7 +271,7 @@ namespace BrisaLin
                                          state = InstallationState.INSTALLATION_SUMMARY_FAILED_TO_INSTALL_PSA_EXTENSION_INF;
                                          _allInstallationSuccessfulForPrinterItem = false;
                                      }
-                                     else if (!InstallExtnsionInf(installationItem, FileName))
+                                     else if (!InstallExtensionInf(installationItem, FileName))
                                      {
                                          state = InstallationState.INSTALLATION_SUMMARY_FAILED_TO_INSTALL_PSA_EXTENSION_INF;
                                          _allInstallationSuccessfulForPrinterItem = false;
@@ -317,7 +317,7 @@ namespace BrisaLin
                                     {
                                         if (DownloadPSAExtensionINF(installationItem, out string FileName))
                                         {
-                                            if (InstallExtnsionInf(installationItem, FileName))
+                                            if (InstallExtensionInf(installationItem, FileName))
                                             {
                                                 SetPrinterItemState(installationItem, InstallationState.INSTALLATION_SUMMARY_STORE_APP_INSTALLED);
                                                 return;
@@ -494,7 +494,7 @@ namespace BrisaLin
                             installationItem.InstallationState = InstallationState.INSTALLATION_SUMMARY_FAILED_TO_INSTALL_PSA_EXTENSION_INF;
                             _allInstallationSuccessfulForPrinterItem = false;
                         }
-                        else if (!InstallExtnsionInf(installationItem, FileName))
+                        else if (!InstallExtensionInf(installationItem, FileName))
                         {
                             installationItem.InstallationState = InstallationState.INSTALLATION_SUMMARY_FAILED_TO_INSTALL_PSA_EXTENSION_INF;
                             _allInstallationSuccessfulForPrinterItem = false;
@@ -762,7 +762,7 @@ namespace BrisaLin
                                              state = InstallationState.INSTALLATION_SUMMARY_FAILED_TO_INSTALL_PSA_EXTENSION_INF;
                                              _allInstallationSuccessfulForPrinterItem = false;
                                          }
-                                         else if (!InstallExtnsionInf(installationItem, FileName))
+                                         else if (!InstallExtensionInf(installationItem, FileName))
                                          {
                                              state = InstallationState.INSTALLATION_SUMMARY_FAILED_TO_INSTALL_PSA_EXTENSION_INF;
                                              _allInstallationSuccessfulForPrinterItem = false;
@@ -809,7 +809,7 @@ namespace BrisaLin
                                          {
                                              if (DownloadPSAExtensionINF(installationItem, out string FileName))
                                              {
-                                                 if (InstallExtnsionInf(installationItem, FileName))
+                                                 if (InstallExtensionInf(installationItem, FileName))
                                                  {
                                                      SetPrinterItemState(installationItem, InstallationState.INSTALLATION_SUMMARY_STORE_APP_INSTALLED);
                                                      return;
@@ -1695,7 +1695,7 @@ namespace BrisaLin
             });
             return false;
         }
-        private bool InstallExtnsionInf(IInstallationItem installationItem, string sExDownloadPath)
+        private bool InstallExtensionInf(IInstallationItem installationItem, string sExDownloadPath)
         {
             string infFileName = null;
             try
