@@ -255,26 +255,26 @@ namespace BrisaLin
                 }
             }
 
-            PlatformVersion installedDriverPlatformversion = _dradaTiaServices.InstallationHelperService.GetPlatformVersionFromDriverName(queue.DriverName);
+            PlatformVersion installedDriverPlatformVersion = _dradaTiaServices.InstallationHelperService.GetPlatformVersionFromDriverName(queue.DriverName);
             // Throws when DriverToInstall is null; CalculateStatus sets it first, but direct
             // callers of this public method must do the same.
-            PlatformVersion driverToInstalPlatformVersion = printerItem.DriverToInstall.PlatformVersion;
+            PlatformVersion driverToInstallPlatformVersion = printerItem.DriverToInstall.PlatformVersion;
 
-            UpToDateStatus status2 = _dradaTiaServices.InstallationService.IsDriverUpToDate(printerItem, queue);
+            UpToDateStatus upToDateStatus = _dradaTiaServices.InstallationService.IsDriverUpToDate(printerItem, queue);
             // A NotSupported verdict drops the queue only for non-class drivers; class drivers
             // continue and end up in the else branch.
-            if (status2 == UpToDateStatus.NotSupported && !isClassDriver)
+            if (upToDateStatus == UpToDateStatus.NotSupported && !isClassDriver)
             {
                 TalriraLogger.Instance.LogMessage($"QueueStatus::CalculateQueueStatus Manifest makes this driver unsupported " + queue.DriverName);
                 return;
             }
 
-            if ((status2 == UpToDateStatus.Newer) || (status2 == UpToDateStatus.Same))
+            if ((upToDateStatus == UpToDateStatus.Newer) || (upToDateStatus == UpToDateStatus.Same))
             {
 
                 // A current driver on a different platform, such as V3 installed while V4 is
                 // chosen, is marked LegacyPlatform rather than UpToDate.
-                if (installedDriverPlatformversion != driverToInstalPlatformVersion)
+                if (installedDriverPlatformVersion != driverToInstallPlatformVersion)
                 {
                     status = QueueItemStatus.LegacyPlatform;
                 }
@@ -466,9 +466,9 @@ namespace BrisaLin
                     // equals the chosen driver's platform, and it never turns false again.
                     if (!recommendedInstalled)
                     {
-                        PlatformVersion installedDriverPlatformVersion = printer.DriverToInstall.PlatformVersion;
-                        PlatformVersion driverToInstalPlatformVersion = _dradaTiaServices.InstallationHelperService.GetPlatformVersionFromDriverName(queue.DriverName);
-                        if (installedDriverPlatformVersion == driverToInstalPlatformVersion)
+                        PlatformVersion driverToInstallPlatformVersion = printer.DriverToInstall.PlatformVersion;
+                        PlatformVersion installedDriverPlatformVersion = _dradaTiaServices.InstallationHelperService.GetPlatformVersionFromDriverName(queue.DriverName);
+                        if (installedDriverPlatformVersion == driverToInstallPlatformVersion)
                         {
                             recommendedInstalled = true;
                         }
