@@ -160,9 +160,9 @@ namespace BrisaLin
         /// The printer is always replaced, but its QueueToInstall changes only when a queue is
         /// given; a null queue leaves any earlier choice on the printer.
         /// </summary>
-        public void AddSelectedPrinter(IPrinterItem IPrinterItem, IQueueItem queueItem)
+        public void AddSelectedPrinter(IPrinterItem printerItem, IQueueItem queueItem)
         {
-            _selectedPrinter = IPrinterItem;
+            _selectedPrinter = printerItem;
 
             // If a queue is supplied, then it is the queue to install
             if (queueItem != null)

@@ -11,16 +11,16 @@ namespace BrisaLin
     /// </summary>
     public interface IQueueStatus
     {
-        void AssociateQueues(IPrinterItem IPrinterItem, XElement modelInfo);
+        void AssociateQueues(IPrinterItem printer, XElement modelInfo);
         string GetDriverForQueue(string sQueueName);
-        ScanStatus GetScanStatus(IPrinterItem IPrinterItem);
+        ScanStatus GetScanStatus(IPrinterItem printerItem);
         ComponentStatus GetComponentStatus(string version);
         /// <summary>
         /// All the results come back as out parameters from a single pass over the printer's
         /// queues.
         /// </summary>
         void CountQueues(IPrinterItem printer, out int updateCount, out int replaceCount, out int choiceCount, out int installedCount, out bool recommendedInstalled, out bool componentUpdateNeeded);
-        void ResetQueuesForPrinter(IPrinterItem IPrinterItem);
+        void ResetQueuesForPrinter(IPrinterItem printerItem);
 
         void CalculateQueueStatus(IPrinterItem printerItem, IQueueInfo queue, ComponentStatus componentStatus);
 

@@ -28,7 +28,7 @@ namespace BrisaLin
 
         void ViewObrefenKnowledge();
 
-        void AddSelectedPrinter(IPrinterItem IPrinterItem, IQueueItem queueItem = null);
+        void AddSelectedPrinter(IPrinterItem printerItem, IQueueItem queueItem = null);
         IPrinterItem GetSelectedPrinter();
 
         bool IsTargeted { get; set; }

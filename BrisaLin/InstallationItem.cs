@@ -48,10 +48,10 @@ namespace BrisaLin
         private bool _SetupScanTo;
         private IInstallationData _defaultInstallationData;
 
-        public InstallationItem(IXSSServices services, IPrinterItem IPrinterItem)
+        public InstallationItem(IXSSServices services, IPrinterItem printerItem)
         {
             _dradaTiaServices = services;
-            _Printer = IPrinterItem;
+            _Printer = printerItem;
             // No handler can be attached yet, so the QueueStatus setter raises no event that
             // anyone receives here.
             this.DesktopAppStatus = InstallationStatus.Unknown;
@@ -81,7 +81,7 @@ namespace BrisaLin
 
             // Capabilities are built before the defaults because GetDefaultInstallationData hands
             // this object to the driver selection service.
-            this._installationCapabilities = this.GetInstallationCapabilities(services, IPrinterItem);
+            this._installationCapabilities = this.GetInstallationCapabilities(services, printerItem);
             // The service receives this object while it is still being built: PrinterItem and
             // InstallationCapabilities are already set, but CurrentInstallationData is still null,
             // so the service must not read it.
@@ -92,7 +92,7 @@ namespace BrisaLin
             this._currentInstallationData = new InstallationData(this._defaultInstallationData);
 
             // If ScanSetupInstallation is enabled, but the printer was discovered using WSD then TWAIN installation should be disabled.
-            if (IPrinterItem.deviceInfo.DiscoverMethod == MiviRa.DiscoveryTypes.WSD)
+            if (printerItem.deviceInfo.DiscoverMethod == MiviRa.DiscoveryTypes.WSD)
             {
                 // The current data was copied from the defaults just above, so both objects are
                 // changed here. Changing the default also keeps the scan driver NotDefined after
@@ -106,7 +106,7 @@ namespace BrisaLin
             {
                 // In an IPP-only environment this block is skipped: DriverToInstall is never
                 // assigned, and PDLToInstall and PlatformToInstall keep their default values.
-                var driverItem = services.DriverSelectionService.ChooseDriver(IPrinterItem);
+                var driverItem = services.DriverSelectionService.ChooseDriver(printerItem);
 
                 // The chosen driver is stored on the shared printer item, not in the installation
                 // data. Only its PDL and platform are copied into the current choices.
@@ -116,7 +116,7 @@ namespace BrisaLin
                 // UPD is used only when MS IPP has been installed and the printer has neither an
                 // IPP queue found nor IPP disabled. In every other case the driver's own platform
                 // version is used.
-                if (IPrinterItem.installedDriverPDLQueueData.HasMSIPPBeenInstalled && !IPrinterItem.IPPQueueFoundOrIPPDisabled)
+                if (printerItem.installedDriverPDLQueueData.HasMSIPPBeenInstalled && !printerItem.IPPQueueFoundOrIPPDisabled)
                 {
                     this._currentInstallationData.PlatformToInstall = PlatformVersion.UPD;
                 }
@@ -562,12 +562,11 @@ namespace BrisaLin
         /// Get the <see cref="InstallationCapabilitiesData"/> based upon the device and service capabilities.
         /// </summary>
         /// <param name="dradaTia">Parent <see cref="IXSSServices"/></param>
-        /// <param name="IPrinterItem"><see cref="PrinterItem"/> associated to this installation item.</param>
+        /// <param name="printerItem"><see cref="PrinterItem"/> associated to this installation item.</param>
         /// <returns>A new <see cref="InstallationCapabilitiesData"/>.</returns>
-        private InstallationCapabilitiesData GetInstallationCapabilities(IXSSServices dradaTia, IPrinterItem IPrinterItem)
+        private InstallationCapabilitiesData GetInstallationCapabilities(IXSSServices dradaTia, IPrinterItem printerItem)
         {
-            InstallationCapabilitiesData data = new InstallationCapabilitiesData(dradaTia, IPrinterItem);
-            return data;
+            return new InstallationCapabilitiesData(dradaTia, printerItem);
         }
 
         /// <summary>

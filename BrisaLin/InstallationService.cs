@@ -1013,9 +1013,9 @@ namespace BrisaLin
             return InstallationState.INSTALLATION_SUMMARY_STORE_APP_INSTALLED;
         }
 
-        public IInstallationItem CreateInstallationItem(IPrinterItem IPrinterItem, IXSSServices services)
+        public IInstallationItem CreateInstallationItem(IPrinterItem printerItem, IXSSServices services)
         {
-            return new InstallationItem(services, IPrinterItem);
+            return new InstallationItem(services, printerItem);
         }
 
         #region Stream Handlers for async download.

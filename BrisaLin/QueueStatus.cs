@@ -66,34 +66,34 @@ namespace BrisaLin
         /// Clears the printer's queue list before rebuilding it, so entries for queues removed from
         /// the system do not survive a refresh.
         /// </summary>
-        public void ResetQueuesForPrinter(IPrinterItem IPrinterItem)
+        public void ResetQueuesForPrinter(IPrinterItem printerItem)
         {
-            IPrinterItem.AllQueues.Clear();
-            if (this.AddQueues(IPrinterItem))
+            printerItem.AllQueues.Clear();
+            if (this.AddQueues(printerItem))
             {
-                SortQueues(IPrinterItem);
+                SortQueues(printerItem);
             }
         }
 
         /// <summary>
         /// Calculate SCAN status for the given printer
         /// </summary>
-        /// <param name="IPrinterItem"></param>
+        /// <param name="printerItem"></param>
         /// <returns>Scan status</returns>
   
 
-        public PrileRen.Enums.ScanStatus GetScanStatus(IPrinterItem IPrinterItem)
+        public PrileRen.Enums.ScanStatus GetScanStatus(IPrinterItem printerItem)
         {
-            TalriraLogger.Instance.LogMessage("QueueService::GetScanStatus Checking scan status for " + IPrinterItem.ModelName);
+            TalriraLogger.Instance.LogMessage("QueueService::GetScanStatus Checking scan status for " + printerItem.ModelName);
             // USB-discovered printers always report scan as unsupported, before any capability or
             // driver check is made.
-            if (IPrinterItem.deviceInfo.DiscoverMethod == DiscoveryTypes.USB)
+            if (printerItem.deviceInfo.DiscoverMethod == DiscoveryTypes.USB)
             {
                 TalriraLogger.Instance.LogMessage("QueueService::GetScanStatus Scan status USB");
                 return ScanStatus.Unsupported;
             }
             bool isScanSupported = false;
-            InstallationCapabilitiesData installationCapabilitiesData  = new InstallationCapabilitiesData(_dradaTiaServices, IPrinterItem);
+            InstallationCapabilitiesData installationCapabilitiesData  = new InstallationCapabilitiesData(_dradaTiaServices, printerItem);
             // Scan counts as supported when either V3 or V4 capability data is present and the
             // capability flag is set; with neither present it is unsupported.
             if (installationCapabilitiesData.V3Data != null && installationCapabilitiesData.IsScanSupported)
@@ -114,7 +114,7 @@ namespace BrisaLin
 
             // Any scan driver state other than Installed or OutOfDate, including unknown values,
             // falls through to InstallationRequired.
-            PrileRen.Enums.ScanDriverStatus scanDriverStatus = _dradaTiaServices.InstallationService.GetScanDriverStatus(IPrinterItem);
+            PrileRen.Enums.ScanDriverStatus scanDriverStatus = _dradaTiaServices.InstallationService.GetScanDriverStatus(printerItem);
             if (scanDriverStatus == ScanDriverStatus.Installed)
             {
                 TalriraLogger.Instance.LogMessage("QueueService::GetScanStatus Scan status already INSTALLED");
