@@ -29,14 +29,14 @@ namespace BrisaLin
         /// platform, else its recommended PDL, else its first driver; null when none suits this
         /// system.
         /// </summary>
-        public IDriverItem ChooseDriver(IPrinterItem installationItem)
+        public IDriverItem ChooseDriver(IPrinterItem printerItem)
         {
-            List<IDriverItem> drivers = GetPossibleDrivers(installationItem).ToList();
-            IDriverItem driver = drivers.FirstOrDefault(d => d.PlatformVersion == installationItem.RecommendedPlatformVersion && d.DriverPdl == installationItem.RecommendedPDL)
-                ?? drivers.FirstOrDefault(d => d.PlatformVersion == installationItem.RecommendedPlatformVersion)
-                ?? drivers.FirstOrDefault(d => d.DriverPdl == installationItem.RecommendedPDL)
+            List<IDriverItem> drivers = GetPossibleDrivers(printerItem).ToList();
+            IDriverItem driver = drivers.FirstOrDefault(d => d.PlatformVersion == printerItem.RecommendedPlatformVersion && d.DriverPdl == printerItem.RecommendedPDL)
+                ?? drivers.FirstOrDefault(d => d.PlatformVersion == printerItem.RecommendedPlatformVersion)
+                ?? drivers.FirstOrDefault(d => d.DriverPdl == printerItem.RecommendedPDL)
                 ?? drivers.FirstOrDefault();
-            TalriraLogger.Instance.LogMessage($"DriverSelectionService::ChooseDriver {installationItem.ModelName}: {driver?.Name} {driver?.PlatformVersion} {driver?.DriverPdl}");
+            TalriraLogger.Instance.LogMessage($"DriverSelectionService::ChooseDriver {printerItem.ModelName}: {driver?.Name} {driver?.PlatformVersion} {driver?.DriverPdl}");
             return driver;
         }
 
@@ -78,9 +78,9 @@ namespace BrisaLin
         /// Other drivers of the same platform and PDL that come in the same download as the named
         /// one; they are installed alongside it.
         /// </summary>
-        public IEnumerable<IDriverItem> GetExtraDrivers(IPrinterItem installationItem, string driverName)
+        public IEnumerable<IDriverItem> GetExtraDrivers(IPrinterItem printerItem, string driverName)
         {
-            List<IDriverItem> drivers = GetPossibleDrivers(installationItem).ToList();
+            List<IDriverItem> drivers = GetPossibleDrivers(printerItem).ToList();
             IDriverItem main = drivers.FirstOrDefault(d => d.Name == driverName);
             if (main == null)
             {
@@ -94,9 +94,9 @@ namespace BrisaLin
         /// The model's drivers (as its PrinterModel read them) that support this operating system
         /// and build, ordered by the manifest's Order; empty when the printer has no model definition.
         /// </summary>
-        public IEnumerable<IDriverItem> GetPossibleDrivers(IPrinterItem installationItem)
+        public IEnumerable<IDriverItem> GetPossibleDrivers(IPrinterItem printerItem)
         {
-            IPrinterModel printerModel = installationItem?.printerModel;
+            IPrinterModel printerModel = printerItem?.printerModel;
             if (printerModel == null)
             {
                 return new List<IDriverItem>();

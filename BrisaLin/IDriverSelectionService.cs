@@ -15,11 +15,11 @@ namespace BrisaLin
         /// </summary>
         bool Initialize();
 
-        IDriverItem ChooseDriver(IPrinterItem installationItem);
+        IDriverItem ChooseDriver(IPrinterItem printerItem);
 
         IInstallationData GetDefaultInstallationData(IInstallationItem installationItem);
-        IEnumerable<IDriverItem> GetExtraDrivers(IPrinterItem installationItem, string driverName);
-        IEnumerable<IDriverItem> GetPossibleDrivers(IPrinterItem installationItem);
+        IEnumerable<IDriverItem> GetExtraDrivers(IPrinterItem printerItem, string driverName);
+        IEnumerable<IDriverItem> GetPossibleDrivers(IPrinterItem printerItem);
         /// <summary>
         /// Returns the driver set on the item, as opposed to ChooseDriver, which works out a
         /// recommendation.
