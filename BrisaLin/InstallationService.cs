@@ -1482,11 +1482,11 @@ namespace BrisaLin
                     if (result)
                     {
                         var driversList = _dradaTiaServices.DriverSelectionService.GetExtraDrivers(installationItem.PrinterItem, installationItem.PrinterItem.DriverToInstall.Name);
-                        foreach (var driver1 in driversList)
+                        foreach (var extraDriver in driversList)
                         {
                             //No recovery for extra drivers
-                            bool extraDriverInstallSatus = InstallDriver(installationItem, driver1, isAnUpdateOperation);
-                            result = result & extraDriverInstallSatus;
+                            bool extraDriverInstallStatus = InstallDriver(installationItem, extraDriver, isAnUpdateOperation);
+                            result = result & extraDriverInstallStatus;
                         }
                     }
 
@@ -1626,8 +1626,8 @@ namespace BrisaLin
                             if (!string.IsNullOrEmpty(driverScriptPath))
                             {
                                 var cmd = $"Add-PrinterDriver -Name {QuotePowerShellArgument(NameOfDriver)} -InfPath {QuotePowerShellArgument(driverScriptPath)}";
-                                var driverReturn1 = PowerShellHelper.Instance.GetQueryResults(cmd);
-                                TalriraLogger.Instance.LogMessage(string.Format("InstallationService::InstallDriver AddPrinterDriver returned {0} {1}", cmd, driverReturn1.Count));
+                                var addDriverOutput = PowerShellHelper.Instance.GetQueryResults(cmd);
+                                TalriraLogger.Instance.LogMessage(string.Format("InstallationService::InstallDriver AddPrinterDriver returned {0} {1}", cmd, addDriverOutput.Count));
                                 _dradaTiaServices.InstallationHelperService.RefreshInstalledObrefenPrinterDrivers();
                             }
                         }
@@ -1670,8 +1670,8 @@ namespace BrisaLin
             else
             {
                 //Update the InstalledDrivers if it is not update 
-                ulong version1 = PrileRen.InstallationHelper.GetInstalledVersionAsUlong(driverItem.Name);
-                _dradaTiaServices.InstallationHelperService.UpdateInstalledObrefenPrinterDriversList(new Tuple<string, string, string, ulong>(driverItem.Name, pdlstring, version, version1), installationItem.PrinterItem.PrinterModelInfoFromManifest);
+                ulong installedVersion = PrileRen.InstallationHelper.GetInstalledVersionAsUlong(driverItem.Name);
+                _dradaTiaServices.InstallationHelperService.UpdateInstalledObrefenPrinterDriversList(new Tuple<string, string, string, ulong>(driverItem.Name, pdlstring, version, installedVersion), installationItem.PrinterItem.PrinterModelInfoFromManifest);
             }
 
             installationItem.AddInstallationOperation(new InstallationItem.InstallationOperation()
@@ -1767,10 +1767,10 @@ namespace BrisaLin
             foreach (var driver in _dradaTiaServices.InstallationHelperService.InstalledObrefenPrinterDrivers)
             {
                 string driverNameFull = driver.Item1.Split(',')[0];
-                System.Version version1 = _dradaTiaServices.InstallationHelperService.VersionCurrentlyInstalled(driverNameFull);
-                if (version1 != null)
+                System.Version installedVersion = _dradaTiaServices.InstallationHelperService.VersionCurrentlyInstalled(driverNameFull);
+                if (installedVersion != null)
                 {
-                    if (version1.Equals(versionToInstall))
+                    if (installedVersion.Equals(versionToInstall))
                     {
                         if (driverNameFull.Contains(pdl))
                         {
@@ -1881,8 +1881,8 @@ namespace BrisaLin
                 foreach (var driver in _dradaTiaServices.InstallationHelperService.InstalledObrefenPrinterDrivers)
                 {
                     string driverNameFull = driver.Item1.Split(',')[0];
-                    System.Version version1 = _dradaTiaServices.InstallationHelperService.VersionCurrentlyInstalled(driverNameFull);
-                    if ((version1 != null) && (version1.Equals(v1)) && (driverNameFull.Contains(installationItem.PrinterItem.DriverToInstall.DriverPdl.ToString())))
+                    System.Version installedVersion = _dradaTiaServices.InstallationHelperService.VersionCurrentlyInstalled(driverNameFull);
+                    if ((installedVersion != null) && (installedVersion.Equals(v1)) && (driverNameFull.Contains(installationItem.PrinterItem.DriverToInstall.DriverPdl.ToString())))
                     {
                         installationItem.PrinterItem.VersionedDriverName = driverNameFull;
                         if (_dradaTiaServices.QueueStatus.GetDriverForQueue(name) == driverNameFull)
@@ -2588,7 +2588,7 @@ exit $exitCode";
             return false;
         }
 
-        private bool ConnectScanner(IInstallationItem installationItem, IXManifest dataUtility, IScannerInfo scannerInfo)
+        private bool ConnectScanner(IInstallationItem installationItem, IXManifest manifest, IScannerInfo scannerInfo)
         {
             try
             {
@@ -2597,7 +2597,7 @@ exit $exitCode";
                 while (retry < MaxScannerConnectTries)
                 {
                     ConnectionCache = new Dictionary<string, Int32>(); //Instead of clearing, use a new cache, so that if the new scanner isn't present, we don't clear the isconnected scanner.
-                    string sScanDriverArguments = dataUtility.ScanDriverInstallArguments(item.PrinterModelInfoFromManifest,
+                    string sScanDriverArguments = manifest.ScanDriverInstallArguments(item.PrinterModelInfoFromManifest,
                        new Tuple<string, string, string>(item.ManualAddress, item.deviceInfo.DNSAddress, item.deviceInfo.IPAddress));
 
                     int code = ProcessHelper.GetProcessResult(sScanDriverArguments,
@@ -2880,13 +2880,13 @@ exit $exitCode";
             var chosenPlatformVersion = installationItem.CurrentInstallationData.PlatformToInstall;
 
             var defaultsPdlAndPlatform = defaultpdl == chosenPdl && defaultPlatformVersion == chosenPlatformVersion;
-            var onlyPlatform = !(defaultpdl == chosenPdl) && !(defaultPlatformVersion == chosenPlatformVersion);
+            var neitherDefault = !(defaultpdl == chosenPdl) && !(defaultPlatformVersion == chosenPlatformVersion);
 
             if (defaultsPdlAndPlatform)
             {
                 return null;
             }
-            else if (!onlyPlatform)//only one wasn't default
+            else if (!neitherDefault)//only one wasn't default
             {
                 if (defaultpdl == chosenPdl)
                 {
