@@ -1023,16 +1023,16 @@ namespace BrisaLin
         {
             lock (_lockDriver)
             {
-                long bytesReceived_1 = e.BytesReceived;
-                long totalBytesToReceive_1 = e.TotalBytesToReceive;
+                long receivedByteCount = e.BytesReceived;
+                long totalByteCount = e.TotalBytesToReceive;
 
-                var bytesReceived = (bytesReceived_1 / 1024) + "Kb";
-                var totalBytesToReceive = (totalBytesToReceive_1 / 1024) + "Kb";
+                var bytesReceived = (receivedByteCount / 1024) + "Kb";
+                var totalBytesToReceive = (totalByteCount / 1024) + "Kb";
 
-                if (totalBytesToReceive_1 >= 1024 * 1024)
+                if (totalByteCount >= 1024 * 1024)
                 {
-                    bytesReceived = (bytesReceived_1 / 1024 / 1024) + "Mb";
-                    totalBytesToReceive = (totalBytesToReceive_1 / 1024 / 1024) + "Mb";
+                    bytesReceived = (receivedByteCount / 1024 / 1024) + "Mb";
+                    totalBytesToReceive = (totalByteCount / 1024 / 1024) + "Mb";
                 }
                 string currentStatus = (_dradaTiaServices.Resourcemanager?.GetString("IDS_DOWNLOADING_OF") != null) ? string.Format(_dradaTiaServices.Resourcemanager?.GetString("IDS_DOWNLOADING_OF"),
                     bytesReceived, totalBytesToReceive) : "";
@@ -1041,7 +1041,7 @@ namespace BrisaLin
                     (installationItem.InstallationProgressStatus != currentStatus))
                 {
                     TalriraLogger.Instance.LogMessage(string.Format("Client_DownloadProgressChanged DownloadStatus {0} ApplicationDownloadStatus {1}", currentStatus, installationItem.ApplicationDownloadStatus));
-                    installationItem.InstallationProgressValue = ((bytesReceived_1 / (double)totalBytesToReceive_1) * 30);
+                    installationItem.InstallationProgressValue = ((receivedByteCount / (double)totalByteCount) * 30);
                     installationItem.ApplicationDownloadStatus = DownloadStatus.INPROGRESS;
                     installationItem.InstallationProgressStatus = currentStatus;
                 }
@@ -1084,16 +1084,16 @@ namespace BrisaLin
         {
             lock (_lockDesk)
             {
-                long bytesReceived_1 = e.BytesReceived;
-                long totalBytesToReceive_1 = e.TotalBytesToReceive;
+                long receivedByteCount = e.BytesReceived;
+                long totalByteCount = e.TotalBytesToReceive;
 
-                var bytesReceived = (bytesReceived_1 / 1024) + "Kb";
-                var totalBytesToReceive = (totalBytesToReceive_1 / 1024) + "Kb";
+                var bytesReceived = (receivedByteCount / 1024) + "Kb";
+                var totalBytesToReceive = (totalByteCount / 1024) + "Kb";
 
-                if (totalBytesToReceive_1 >= 1024 * 1024)
+                if (totalByteCount >= 1024 * 1024)
                 {
-                    bytesReceived = (bytesReceived_1 / 1024 / 1024) + "Mb";
-                    totalBytesToReceive = (totalBytesToReceive_1 / 1024 / 1024) + "Mb";
+                    bytesReceived = (receivedByteCount / 1024 / 1024) + "Mb";
+                    totalBytesToReceive = (totalByteCount / 1024 / 1024) + "Mb";
                 }
                 string currentStatus = (_dradaTiaServices.Resourcemanager?.GetString("IDS_DOWNLOADING_OF") != null) ? string.Format(_dradaTiaServices.Resourcemanager?.GetString("IDS_DOWNLOADING_OF"),
                     bytesReceived, totalBytesToReceive) : "";
@@ -1102,7 +1102,7 @@ namespace BrisaLin
                     (installationItem.InstallationProgressStatusDesktop != currentStatus))
                 {
                     TalriraLogger.Instance.LogMessage(string.Format("Client_DesktopDownloadProgressChanged DownloadStatus {0} ApplicationDownloadStatusDesktop {1}", currentStatus, installationItem.ApplicationDownloadStatusDesktop));
-                    installationItem.InstallationProgressValueDesktop = ((bytesReceived_1 / (double)totalBytesToReceive_1) * 30);
+                    installationItem.InstallationProgressValueDesktop = ((receivedByteCount / (double)totalByteCount) * 30);
                     installationItem.ApplicationDownloadStatusDesktop = DownloadStatus.INPROGRESS;
                     installationItem.InstallationProgressStatusDesktop = currentStatus;
                 }
@@ -1152,16 +1152,16 @@ namespace BrisaLin
         {
             lock (_lockScan)
             {
-                long bytesReceived_1 = e.BytesReceived;
-                long totalBytesToReceive_1 = e.TotalBytesToReceive;
+                long receivedByteCount = e.BytesReceived;
+                long totalByteCount = e.TotalBytesToReceive;
 
-                var bytesReceived = (bytesReceived_1 / 1024) + "Kb";
-                var totalBytesToReceive = (totalBytesToReceive_1 / 1024) + "Kb";
+                var bytesReceived = (receivedByteCount / 1024) + "Kb";
+                var totalBytesToReceive = (totalByteCount / 1024) + "Kb";
 
-                if (totalBytesToReceive_1 >= 1024 * 1024)
+                if (totalByteCount >= 1024 * 1024)
                 {
-                    bytesReceived = (bytesReceived_1 / 1024 / 1024) + "Mb";
-                    totalBytesToReceive = (totalBytesToReceive_1 / 1024 / 1024) + "Mb";
+                    bytesReceived = (receivedByteCount / 1024 / 1024) + "Mb";
+                    totalBytesToReceive = (totalByteCount / 1024 / 1024) + "Mb";
                 }
                 string currentStatus = (_dradaTiaServices.Resourcemanager?.GetString("IDS_DOWNLOADING_OF") != null) ? string.Format(_dradaTiaServices.Resourcemanager?.GetString("IDS_DOWNLOADING_OF"),
                     bytesReceived, totalBytesToReceive) : "";
@@ -1170,7 +1170,7 @@ namespace BrisaLin
                     (installationItem.InstallationProgressStatusScan != currentStatus))
                 {
                     TalriraLogger.Instance.LogMessage(string.Format("Client_ScanDownloadProgressChanged DownloadStatus {0} ApplicationDownloadStatusScan {1}", currentStatus, installationItem.ApplicationDownloadStatusScan));
-                    installationItem.InstallationProgressValueScan = ((bytesReceived_1 / (double)totalBytesToReceive_1) * 30);
+                    installationItem.InstallationProgressValueScan = ((receivedByteCount / (double)totalByteCount) * 30);
                     installationItem.ApplicationDownloadStatusScan = DownloadStatus.INPROGRESS;
                     installationItem.InstallationProgressStatusScan = currentStatus;
                 }
