@@ -39,7 +39,7 @@ namespace BrisaLin
         private static Mutex subnetGuard = new Mutex();
         private readonly List<string> subnets = new List<string>();
 
-        private static readonly Regex ip4vPattern = new Regex("^([0-9]*\\.[0-9]*\\.[0-9]*\\.)[0-9]*$");
+        private static readonly Regex ipv4Pattern = new Regex("^([0-9]*\\.[0-9]*\\.[0-9]*\\.)[0-9]*$");
 
         // Parse the subnet from the queue ip, add the subnet to the discovery service and rebroadcast
         private bool InternSubnetOf(string ip, bool doDiscovery = true)
@@ -49,7 +49,7 @@ namespace BrisaLin
                 return false;
             }
             
-            Match m = ip4vPattern.Match(ip);
+            Match m = ipv4Pattern.Match(ip);
             if (!m.Success)
             {
                 return false;
@@ -290,13 +290,13 @@ namespace BrisaLin
                         qsvc.cancelToken.ThrowIfCancellationRequested();
                     }
 
-                    var getName = queue["Name"].ToString();
+                    var portName = queue["Name"].ToString();
                     // HostAddress can be a host name or an IP literal, and it is resolved later.
-                    var getAddress = queue["HostAddress"].ToString();
+                    var hostAddress = queue["HostAddress"].ToString();
                     
-                    addressByPortName[getName] = getAddress;
+                    addressByPortName[portName] = hostAddress;
 
-                    TalriraLogger.Instance.LogMessage($"QueueService::EnumeratePrinterTcpipPorts Name={getName} address={getAddress}");
+                    TalriraLogger.Instance.LogMessage($"QueueService::EnumeratePrinterTcpipPorts Name={portName} address={hostAddress}");
                 }
             }
             catch (OperationCanceledException ex)
@@ -731,16 +731,16 @@ namespace BrisaLin
                 {
                     if (deviceinfo.DiscoverMethod == DiscoveryTypes.BonjourPrinter)
                     {
-                            var get = _dradaTiaServices.Manifest.GetModelNameWithSysObjectIds();
+                            var modelsWithSysObjectIds = _dradaTiaServices.Manifest.GetModelNameWithSysObjectIds();
                             // Entries match when their second value is a substring of the
                             // lower-cased product name, and the first match gives the SysObjId.
-                            var matchingPrinters = get.Where((d) => (d.Item2 != null) && deviceinfo.ProductName.ToLower().Contains(d.Item2)).ToList();
+                            var matchingPrinters = modelsWithSysObjectIds.Where((d) => (d.Item2 != null) && deviceinfo.ProductName.ToLower().Contains(d.Item2)).ToList();
 
                             if (matchingPrinters.Count() > 0)
                             {
                                 deviceinfo.SysObjId = matchingPrinters.First().Item1;
                             }
-                            else if (get.Where(d => d.Item2 == null).ToList().Count() > 0 && !_dradaTiaServices.IsIPPOnlySupportedEnvironment())
+                            else if (modelsWithSysObjectIds.Where(d => d.Item2 == null).ToList().Count() > 0 && !_dradaTiaServices.IsIPPOnlySupportedEnvironment())
                             {
                                 if (deviceinfo.ProductName.ToLower().Contains("obrefen"))
                                 {
