@@ -185,8 +185,8 @@ namespace BrisaLin
             // so the flag stays false there.
             if (!_WPPModeStatus && !PrileRen.OperatingSystemHelper.Is32BitOS())
             {
-                var file = "Get-ChildItem \"C:\\Windows\\System32\\DriverStore\\FileRepository\\\" -Recurse -File -Filter \"prnms*.inf\"";
-                Collection<PSObject> PsOutput = PowerShellHelper.Instance.GetQueryResults(file);
+                var psCommand = "Get-ChildItem \"C:\\Windows\\System32\\DriverStore\\FileRepository\\\" -Recurse -File -Filter \"prnms*.inf\"";
+                Collection<PSObject> PsOutput = PowerShellHelper.Instance.GetQueryResults(psCommand);
                 // An empty search result leaves _MSIPPDriverFound false.
                 if (PsOutput ==null || PsOutput.Count <=0)
                 {
@@ -339,7 +339,7 @@ New-Object -TypeName psobject -Property @{
     }
             }";
 
-                var maxouput = new Version("0.0.0.0");
+                var highestVersion = new Version("0.0.0.0");
                 using (PowerShellProcessInstance instance = new PowerShellProcessInstance())
                 {
                     string path = instance.Process.StartInfo.FileName;
@@ -366,15 +366,15 @@ New-Object -TypeName psobject -Property @{
                                     int index = driverVer.IndexOf(",");
                                     driverVer = driverVer.Substring(index + 1);
                                     var extver = new Version(driverVer);
-                                    if (extver > maxouput)
-                                        maxouput = extver;
+                                    if (extver > highestVersion)
+                                        highestVersion = extver;
                                 }
                             }
                         }
                     }
 
                 }
-                return maxouput;
+                return highestVersion;
             }
             catch (Exception ex)
             {
@@ -978,9 +978,9 @@ New-Object -TypeName psobject -Property @{
             if (_dradaTiaServices.Manifest.TryGetAlternateDriverNames(sDriverName, out XElement altDriver))
             {
                 // An alternate driver with a missing or unknown DriverPdl counts as PS.
-                if (!Enum.TryParse(altDriver.Attribute("DriverPdl")?.Value, out PDL driverPdl1))
-                    driverPdl1 = PDL.PS;
-                return driverPdl1;
+                if (!Enum.TryParse(altDriver.Attribute("DriverPdl")?.Value, out PDL driverPdl))
+                    driverPdl = PDL.PS;
+                return driverPdl;
             }
             else
             {
