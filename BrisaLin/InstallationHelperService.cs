@@ -485,7 +485,6 @@ New-Object -TypeName psobject -Property @{
             // Without model info the platform defaults to V4 and the V3 name list stays empty.
             var PlatformVersion = "V4";
             var DriverNames = new List<Tuple<string, string>>();
-            var ModelName = modelName;
             if (modelinfo != null)
             {
                 PlatformVersion = _dradaTiaServices.Manifest.GetRecommendedPlatformVersionFromModelDefinition(modelinfo);
@@ -493,8 +492,8 @@ New-Object -TypeName psobject -Property @{
             }
             // Substring(6) removes the leading "Obrefen" part but keeps the following space, e.g.
             // "Obrefen X 123" becomes " X 123". This assumes the name starts with "Obrefen ".
-            var DriverNameWithoutObrefenKeyword = ModelName.Contains("Obrefen ") ? ModelName.Substring(6) : ModelName;
-            if (_InstalledObrefenPrinterDrivers.Where(d => (d.Item1.Contains(ModelName) || d.Item1.Contains(DriverNameWithoutObrefenKeyword)) && d.Item3.Equals("4")).Count() > 0)
+            var DriverNameWithoutObrefenKeyword = modelName.Contains("Obrefen ") ? modelName.Substring(6) : modelName;
+            if (_InstalledObrefenPrinterDrivers.Where(d => (d.Item1.Contains(modelName) || d.Item1.Contains(DriverNameWithoutObrefenKeyword)) && d.Item3.Equals("4")).Count() > 0)
             {
                 this._installedDriverTypes = InstalledDriverTypes.V4;
                 RecommendedDriverFound = true;

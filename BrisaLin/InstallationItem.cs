@@ -644,8 +644,7 @@ namespace BrisaLin
             PropertyChangedEventHandler handler = PropertyChanged;
             if (handler != null)
             {
-                PropertyChangedEventArgs ev = new PropertyChangedEventArgs(propertyName);
-                handler(this, ev);
+                handler(this, new PropertyChangedEventArgs(propertyName));
             }
         }
 

@@ -1798,9 +1798,8 @@ namespace BrisaLin
                 foreach (IQueueItem queue in installationItem.PrinterItem.AllQueues.ToArray())
                 {
                     installationItem.PrinterItem.QueueToInstall = queue;
-                    var name1 = installationItem.PrinterItem.QueueToInstall.Name;
                     //Get the driver running on these queues.
-                    name = _dradaTiaServices.QueueStatus.GetDriverForQueue(name1);
+                    name = _dradaTiaServices.QueueStatus.GetDriverForQueue(installationItem.PrinterItem.QueueToInstall.Name);
                     PDL pdl = _dradaTiaServices.InstallationHelperService.GetPDLFromDriverName(name);
                     PlatformVersion platform = _dradaTiaServices.InstallationHelperService.GetPlatformVersionFromDriverName(name);
                     installationItem.PrinterItem.DriverToInstall = driverSelectionService?.GetPossibleDrivers(installationItem.PrinterItem).Where(d => d.DriverPdl == pdl && d.PlatformVersion == platform).FirstOrDefault();

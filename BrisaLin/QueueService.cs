@@ -218,15 +218,14 @@ namespace BrisaLin
                 var queueByQueueName = new ConcurrentDictionary<string, PSObject>();
                 qsvc._prediscoveredPrinters.Clear();
                 
-                var mgmtScope = WmiScope; 
                 // The ports must be listed before MapNetworkAddresses, because the mapping reads
                 // addressByPortName.
-                qsvc.EnumeratePrinterTcpipPorts(mgmtScope);
+                qsvc.EnumeratePrinterTcpipPorts(WmiScope);
                 // get address for all TCPIP ports queues by calling MapNetworkAddresses() method
                     qsvc.MapNetworkAddresses();
                 // This runs while map tasks may still be resolving. EnumerateQueues waits for
                 // mapTasks to drain and retries queues whose port had no address yet.
-                qsvc.EnumerateQueues(queueByQueueName, mgmtScope);
+                qsvc.EnumerateQueues(queueByQueueName, WmiScope);
                 // The steps above end early on a cancel without throwing, so a cancelled run
                 // stops here and leaves the completion to Cancel.
                 qsvc.cancelToken.ThrowIfCancellationRequested();
@@ -498,8 +497,7 @@ namespace BrisaLin
             }
             catch (Exception exception)
             {
-                String message = exception.Message;
-                TalriraLogger.Instance.LogMessage($"QueueService::EnumerateQueues:" + message);
+                TalriraLogger.Instance.LogMessage($"QueueService::EnumerateQueues:" + exception.Message);
             }
         }
 
@@ -770,7 +768,7 @@ namespace BrisaLin
                 }
             }
 
-            var printerItem = (IPrinterItem)null;
+            IPrinterItem printerItem = null;
             // One printer item is kept per port, so several queues on the same port share it. The
             // lock makes the check and the add one step for queues processed at the same time.
             lock (_prediscoveredPrinters)
