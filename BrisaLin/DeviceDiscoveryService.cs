@@ -97,16 +97,16 @@ namespace BrisaLin
         /// reports each printer that answers before the discovery ends as found in the extended
         /// network.
         /// </summary>
-        public void ExtendSearch(string sn)
+        public void ExtendSearch(string subnet)
         {
             CancellationTokenSource cts = _cts;
-            if (!IsActive || cts == null || string.IsNullOrEmpty(sn) || !sn.EndsWith(".0"))
+            if (!IsActive || cts == null || string.IsNullOrEmpty(subnet) || !subnet.EndsWith(".0"))
             {
-                TalriraLogger.Instance.LogMessage($"DeviceDiscoveryService::ExtendSearch {sn} skipped, discovery active:{IsActive}");
+                TalriraLogger.Instance.LogMessage($"DeviceDiscoveryService::ExtendSearch {subnet} skipped, discovery active:{IsActive}");
                 return;
             }
-            TalriraLogger.Instance.LogMessage($"DeviceDiscoveryService::ExtendSearch {sn}");
-            string prefix = sn.Substring(0, sn.Length - 1);
+            TalriraLogger.Instance.LogMessage($"DeviceDiscoveryService::ExtendSearch {subnet}");
+            string prefix = subnet.Substring(0, subnet.Length - 1);
             // One host at a time, so the probes do not hold the thread pool that the rest of the
             // discovery runs on.
             for (int host = 1; host < 255 && IsActive && !cts.IsCancellationRequested; host++)

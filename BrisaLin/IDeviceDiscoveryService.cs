@@ -32,7 +32,7 @@ namespace BrisaLin
         /// <summary>
         /// Starts a further search using the given string.
         /// </summary>
-        void ExtendSearch(string sn);
+        void ExtendSearch(string subnet);
         void DiscoveryCallback(DiscoveryStatus eType, DeviceInfo oDeviceFound);
 
         /// <summary>
