@@ -117,7 +117,7 @@ namespace BrisaLin
 
             // An IPP-only environment is a Windows protected mode or an Arm64 device, and the
             // manifest is told the result so it can choose IPP paths.
-            IsIPPOnlySupported = InstallationHelperService.GetWindowsProductedModeStatus() || OperatingSystemHelper.IsArm64Device();
+            IsIPPOnlySupported = InstallationHelperService.GetWindowsProtectedModeStatus() || OperatingSystemHelper.IsArm64Device();
             Manifest.UpdateIPPEnvironmentStatus(IsIPPOnlySupported);
 
 
@@ -160,9 +160,9 @@ namespace BrisaLin
         /// The printer is always replaced, but its QueueToInstall changes only when a queue is
         /// given; a null queue leaves any earlier choice on the printer.
         /// </summary>
-        public void AddSelectedPrinter(IPrinterItem IPrinterItem, IQueueItem queueItem)
+        public void AddSelectedPrinter(IPrinterItem printerItem, IQueueItem queueItem)
         {
-            _selectedPrinter = IPrinterItem;
+            _selectedPrinter = printerItem;
 
             // If a queue is supplied, then it is the queue to install
             if (queueItem != null)

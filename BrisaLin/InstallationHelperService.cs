@@ -46,7 +46,7 @@ namespace BrisaLin
             {
                 // Order matters: the protected-print-mode flag must be known first, because the MS
                 // IPP and installed-driver checks both skip their work when it is on.
-                CheckAndUpdateWindowsProductedModeStatus();
+                CheckAndUpdateWindowsProtectedModeStatus();
                 CheckAndUpdateMSIPPDriverAvailabilityStatus();
                 GetInstalledObrefenPrinterDriversList();
                 // The IPP queue scan runs last, inside the same task, so
@@ -145,12 +145,12 @@ namespace BrisaLin
             TalriraLogger.Instance.LogMessage(_desktopApplicationDebugtext);
         }
 
-        public bool GetWindowsProductedModeStatus()
+        public bool GetWindowsProtectedModeStatus()
         {
             return _WPPModeStatus;
         }
 
-        public void CheckAndUpdateWindowsProductedModeStatus()
+        public void CheckAndUpdateWindowsProtectedModeStatus()
         {
             try
             {
@@ -185,8 +185,8 @@ namespace BrisaLin
             // so the flag stays false there.
             if (!_WPPModeStatus && !PrileRen.OperatingSystemHelper.Is32BitOS())
             {
-                var file = "Get-ChildItem \"C:\\Windows\\System32\\DriverStore\\FileRepository\\\" -Recurse -File -Filter \"prnms*.inf\"";
-                Collection<PSObject> PsOutput = PowerShellHelper.Instance.GetQueryResults(file);
+                var psCommand = "Get-ChildItem \"C:\\Windows\\System32\\DriverStore\\FileRepository\\\" -Recurse -File -Filter \"prnms*.inf\"";
+                Collection<PSObject> PsOutput = PowerShellHelper.Instance.GetQueryResults(psCommand);
                 // An empty search result leaves _MSIPPDriverFound false.
                 if (PsOutput ==null || PsOutput.Count <=0)
                 {
@@ -339,7 +339,7 @@ New-Object -TypeName psobject -Property @{
     }
             }";
 
-                var maxouput = new Version("0.0.0.0");
+                var highestVersion = new Version("0.0.0.0");
                 using (PowerShellProcessInstance instance = new PowerShellProcessInstance())
                 {
                     string path = instance.Process.StartInfo.FileName;
@@ -366,15 +366,15 @@ New-Object -TypeName psobject -Property @{
                                     int index = driverVer.IndexOf(",");
                                     driverVer = driverVer.Substring(index + 1);
                                     var extver = new Version(driverVer);
-                                    if (extver > maxouput)
-                                        maxouput = extver;
+                                    if (extver > highestVersion)
+                                        highestVersion = extver;
                                 }
                             }
                         }
                     }
 
                 }
-                return maxouput;
+                return highestVersion;
             }
             catch (Exception ex)
             {
@@ -485,7 +485,6 @@ New-Object -TypeName psobject -Property @{
             // Without model info the platform defaults to V4 and the V3 name list stays empty.
             var PlatformVersion = "V4";
             var DriverNames = new List<Tuple<string, string>>();
-            var ModelName = modelName;
             if (modelinfo != null)
             {
                 PlatformVersion = _dradaTiaServices.Manifest.GetRecommendedPlatformVersionFromModelDefinition(modelinfo);
@@ -493,8 +492,8 @@ New-Object -TypeName psobject -Property @{
             }
             // Substring(6) removes the leading "Obrefen" part but keeps the following space, e.g.
             // "Obrefen X 123" becomes " X 123". This assumes the name starts with "Obrefen ".
-            var DriverNameWithoutObrefenKeyword = ModelName.Contains("Obrefen ") ? ModelName.Substring(6) : ModelName;
-            if (_InstalledObrefenPrinterDrivers.Where(d => (d.Item1.Contains(ModelName) || d.Item1.Contains(DriverNameWithoutObrefenKeyword)) && d.Item3.Equals("4")).Count() > 0)
+            var DriverNameWithoutObrefenKeyword = modelName.Contains("Obrefen ") ? modelName.Substring(6) : modelName;
+            if (_InstalledObrefenPrinterDrivers.Where(d => (d.Item1.Contains(modelName) || d.Item1.Contains(DriverNameWithoutObrefenKeyword)) && d.Item3.Equals("4")).Count() > 0)
             {
                 this._installedDriverTypes = InstalledDriverTypes.V4;
                 RecommendedDriverFound = true;
@@ -978,9 +977,9 @@ New-Object -TypeName psobject -Property @{
             if (_dradaTiaServices.Manifest.TryGetAlternateDriverNames(sDriverName, out XElement altDriver))
             {
                 // An alternate driver with a missing or unknown DriverPdl counts as PS.
-                if (!Enum.TryParse(altDriver.Attribute("DriverPdl")?.Value, out PDL driverPdl1))
-                    driverPdl1 = PDL.PS;
-                return driverPdl1;
+                if (!Enum.TryParse(altDriver.Attribute("DriverPdl")?.Value, out PDL driverPdl))
+                    driverPdl = PDL.PS;
+                return driverPdl;
             }
             else
             {

@@ -271,7 +271,7 @@ namespace BrisaLin
                                          state = InstallationState.INSTALLATION_SUMMARY_FAILED_TO_INSTALL_PSA_EXTENSION_INF;
                                          _allInstallationSuccessfulForPrinterItem = false;
                                      }
-                                     else if (!InstallExtnsionInf(installationItem, FileName))
+                                     else if (!InstallExtensionInf(installationItem, FileName))
                                      {
                                          state = InstallationState.INSTALLATION_SUMMARY_FAILED_TO_INSTALL_PSA_EXTENSION_INF;
                                          _allInstallationSuccessfulForPrinterItem = false;
@@ -317,7 +317,7 @@ namespace BrisaLin
                                     {
                                         if (DownloadPSAExtensionINF(installationItem, out string FileName))
                                         {
-                                            if (InstallExtnsionInf(installationItem, FileName))
+                                            if (InstallExtensionInf(installationItem, FileName))
                                             {
                                                 SetPrinterItemState(installationItem, InstallationState.INSTALLATION_SUMMARY_STORE_APP_INSTALLED);
                                                 return;
@@ -494,7 +494,7 @@ namespace BrisaLin
                             installationItem.InstallationState = InstallationState.INSTALLATION_SUMMARY_FAILED_TO_INSTALL_PSA_EXTENSION_INF;
                             _allInstallationSuccessfulForPrinterItem = false;
                         }
-                        else if (!InstallExtnsionInf(installationItem, FileName))
+                        else if (!InstallExtensionInf(installationItem, FileName))
                         {
                             installationItem.InstallationState = InstallationState.INSTALLATION_SUMMARY_FAILED_TO_INSTALL_PSA_EXTENSION_INF;
                             _allInstallationSuccessfulForPrinterItem = false;
@@ -762,7 +762,7 @@ namespace BrisaLin
                                              state = InstallationState.INSTALLATION_SUMMARY_FAILED_TO_INSTALL_PSA_EXTENSION_INF;
                                              _allInstallationSuccessfulForPrinterItem = false;
                                          }
-                                         else if (!InstallExtnsionInf(installationItem, FileName))
+                                         else if (!InstallExtensionInf(installationItem, FileName))
                                          {
                                              state = InstallationState.INSTALLATION_SUMMARY_FAILED_TO_INSTALL_PSA_EXTENSION_INF;
                                              _allInstallationSuccessfulForPrinterItem = false;
@@ -809,7 +809,7 @@ namespace BrisaLin
                                          {
                                              if (DownloadPSAExtensionINF(installationItem, out string FileName))
                                              {
-                                                 if (InstallExtnsionInf(installationItem, FileName))
+                                                 if (InstallExtensionInf(installationItem, FileName))
                                                  {
                                                      SetPrinterItemState(installationItem, InstallationState.INSTALLATION_SUMMARY_STORE_APP_INSTALLED);
                                                      return;
@@ -1013,9 +1013,9 @@ namespace BrisaLin
             return InstallationState.INSTALLATION_SUMMARY_STORE_APP_INSTALLED;
         }
 
-        public IInstallationItem CreateInstallationItem(IPrinterItem IPrinterItem, IXSSServices services)
+        public IInstallationItem CreateInstallationItem(IPrinterItem printerItem, IXSSServices services)
         {
-            return new InstallationItem(services, IPrinterItem);
+            return new InstallationItem(services, printerItem);
         }
 
         #region Stream Handlers for async download.
@@ -1023,16 +1023,16 @@ namespace BrisaLin
         {
             lock (_lockDriver)
             {
-                long bytesReceived_1 = e.BytesReceived;
-                long totalBytesToReceive_1 = e.TotalBytesToReceive;
+                long receivedByteCount = e.BytesReceived;
+                long totalByteCount = e.TotalBytesToReceive;
 
-                var bytesReceived = (bytesReceived_1 / 1024) + "Kb";
-                var totalBytesToReceive = (totalBytesToReceive_1 / 1024) + "Kb";
+                var bytesReceived = (receivedByteCount / 1024) + "Kb";
+                var totalBytesToReceive = (totalByteCount / 1024) + "Kb";
 
-                if (totalBytesToReceive_1 >= 1024 * 1024)
+                if (totalByteCount >= 1024 * 1024)
                 {
-                    bytesReceived = (bytesReceived_1 / 1024 / 1024) + "Mb";
-                    totalBytesToReceive = (totalBytesToReceive_1 / 1024 / 1024) + "Mb";
+                    bytesReceived = (receivedByteCount / 1024 / 1024) + "Mb";
+                    totalBytesToReceive = (totalByteCount / 1024 / 1024) + "Mb";
                 }
                 string currentStatus = (_dradaTiaServices.Resourcemanager?.GetString("IDS_DOWNLOADING_OF") != null) ? string.Format(_dradaTiaServices.Resourcemanager?.GetString("IDS_DOWNLOADING_OF"),
                     bytesReceived, totalBytesToReceive) : "";
@@ -1041,7 +1041,7 @@ namespace BrisaLin
                     (installationItem.InstallationProgressStatus != currentStatus))
                 {
                     TalriraLogger.Instance.LogMessage(string.Format("Client_DownloadProgressChanged DownloadStatus {0} ApplicationDownloadStatus {1}", currentStatus, installationItem.ApplicationDownloadStatus));
-                    installationItem.InstallationProgressValue = ((bytesReceived_1 / (double)totalBytesToReceive_1) * 30);
+                    installationItem.InstallationProgressValue = ((receivedByteCount / (double)totalByteCount) * 30);
                     installationItem.ApplicationDownloadStatus = DownloadStatus.INPROGRESS;
                     installationItem.InstallationProgressStatus = currentStatus;
                 }
@@ -1084,16 +1084,16 @@ namespace BrisaLin
         {
             lock (_lockDesk)
             {
-                long bytesReceived_1 = e.BytesReceived;
-                long totalBytesToReceive_1 = e.TotalBytesToReceive;
+                long receivedByteCount = e.BytesReceived;
+                long totalByteCount = e.TotalBytesToReceive;
 
-                var bytesReceived = (bytesReceived_1 / 1024) + "Kb";
-                var totalBytesToReceive = (totalBytesToReceive_1 / 1024) + "Kb";
+                var bytesReceived = (receivedByteCount / 1024) + "Kb";
+                var totalBytesToReceive = (totalByteCount / 1024) + "Kb";
 
-                if (totalBytesToReceive_1 >= 1024 * 1024)
+                if (totalByteCount >= 1024 * 1024)
                 {
-                    bytesReceived = (bytesReceived_1 / 1024 / 1024) + "Mb";
-                    totalBytesToReceive = (totalBytesToReceive_1 / 1024 / 1024) + "Mb";
+                    bytesReceived = (receivedByteCount / 1024 / 1024) + "Mb";
+                    totalBytesToReceive = (totalByteCount / 1024 / 1024) + "Mb";
                 }
                 string currentStatus = (_dradaTiaServices.Resourcemanager?.GetString("IDS_DOWNLOADING_OF") != null) ? string.Format(_dradaTiaServices.Resourcemanager?.GetString("IDS_DOWNLOADING_OF"),
                     bytesReceived, totalBytesToReceive) : "";
@@ -1102,7 +1102,7 @@ namespace BrisaLin
                     (installationItem.InstallationProgressStatusDesktop != currentStatus))
                 {
                     TalriraLogger.Instance.LogMessage(string.Format("Client_DesktopDownloadProgressChanged DownloadStatus {0} ApplicationDownloadStatusDesktop {1}", currentStatus, installationItem.ApplicationDownloadStatusDesktop));
-                    installationItem.InstallationProgressValueDesktop = ((bytesReceived_1 / (double)totalBytesToReceive_1) * 30);
+                    installationItem.InstallationProgressValueDesktop = ((receivedByteCount / (double)totalByteCount) * 30);
                     installationItem.ApplicationDownloadStatusDesktop = DownloadStatus.INPROGRESS;
                     installationItem.InstallationProgressStatusDesktop = currentStatus;
                 }
@@ -1152,16 +1152,16 @@ namespace BrisaLin
         {
             lock (_lockScan)
             {
-                long bytesReceived_1 = e.BytesReceived;
-                long totalBytesToReceive_1 = e.TotalBytesToReceive;
+                long receivedByteCount = e.BytesReceived;
+                long totalByteCount = e.TotalBytesToReceive;
 
-                var bytesReceived = (bytesReceived_1 / 1024) + "Kb";
-                var totalBytesToReceive = (totalBytesToReceive_1 / 1024) + "Kb";
+                var bytesReceived = (receivedByteCount / 1024) + "Kb";
+                var totalBytesToReceive = (totalByteCount / 1024) + "Kb";
 
-                if (totalBytesToReceive_1 >= 1024 * 1024)
+                if (totalByteCount >= 1024 * 1024)
                 {
-                    bytesReceived = (bytesReceived_1 / 1024 / 1024) + "Mb";
-                    totalBytesToReceive = (totalBytesToReceive_1 / 1024 / 1024) + "Mb";
+                    bytesReceived = (receivedByteCount / 1024 / 1024) + "Mb";
+                    totalBytesToReceive = (totalByteCount / 1024 / 1024) + "Mb";
                 }
                 string currentStatus = (_dradaTiaServices.Resourcemanager?.GetString("IDS_DOWNLOADING_OF") != null) ? string.Format(_dradaTiaServices.Resourcemanager?.GetString("IDS_DOWNLOADING_OF"),
                     bytesReceived, totalBytesToReceive) : "";
@@ -1170,7 +1170,7 @@ namespace BrisaLin
                     (installationItem.InstallationProgressStatusScan != currentStatus))
                 {
                     TalriraLogger.Instance.LogMessage(string.Format("Client_ScanDownloadProgressChanged DownloadStatus {0} ApplicationDownloadStatusScan {1}", currentStatus, installationItem.ApplicationDownloadStatusScan));
-                    installationItem.InstallationProgressValueScan = ((bytesReceived_1 / (double)totalBytesToReceive_1) * 30);
+                    installationItem.InstallationProgressValueScan = ((receivedByteCount / (double)totalByteCount) * 30);
                     installationItem.ApplicationDownloadStatusScan = DownloadStatus.INPROGRESS;
                     installationItem.InstallationProgressStatusScan = currentStatus;
                 }
@@ -1482,11 +1482,11 @@ namespace BrisaLin
                     if (result)
                     {
                         var driversList = _dradaTiaServices.DriverSelectionService.GetExtraDrivers(installationItem.PrinterItem, installationItem.PrinterItem.DriverToInstall.Name);
-                        foreach (var driver1 in driversList)
+                        foreach (var extraDriver in driversList)
                         {
                             //No recovery for extra drivers
-                            bool extraDriverInstallSatus = InstallDriver(installationItem, driver1, isAnUpdateOperation);
-                            result = result & extraDriverInstallSatus;
+                            bool extraDriverInstallStatus = InstallDriver(installationItem, extraDriver, isAnUpdateOperation);
+                            result = result & extraDriverInstallStatus;
                         }
                     }
 
@@ -1626,8 +1626,8 @@ namespace BrisaLin
                             if (!string.IsNullOrEmpty(driverScriptPath))
                             {
                                 var cmd = $"Add-PrinterDriver -Name {QuotePowerShellArgument(NameOfDriver)} -InfPath {QuotePowerShellArgument(driverScriptPath)}";
-                                var driverReturn1 = PowerShellHelper.Instance.GetQueryResults(cmd);
-                                TalriraLogger.Instance.LogMessage(string.Format("InstallationService::InstallDriver AddPrinterDriver returned {0} {1}", cmd, driverReturn1.Count));
+                                var addDriverOutput = PowerShellHelper.Instance.GetQueryResults(cmd);
+                                TalriraLogger.Instance.LogMessage(string.Format("InstallationService::InstallDriver AddPrinterDriver returned {0} {1}", cmd, addDriverOutput.Count));
                                 _dradaTiaServices.InstallationHelperService.RefreshInstalledObrefenPrinterDrivers();
                             }
                         }
@@ -1670,8 +1670,8 @@ namespace BrisaLin
             else
             {
                 //Update the InstalledDrivers if it is not update 
-                ulong version1 = PrileRen.InstallationHelper.GetInstalledVersionAsUlong(driverItem.Name);
-                _dradaTiaServices.InstallationHelperService.UpdateInstalledObrefenPrinterDriversList(new Tuple<string, string, string, ulong>(driverItem.Name, pdlstring, version, version1), installationItem.PrinterItem.PrinterModelInfoFromManifest);
+                ulong installedVersion = PrileRen.InstallationHelper.GetInstalledVersionAsUlong(driverItem.Name);
+                _dradaTiaServices.InstallationHelperService.UpdateInstalledObrefenPrinterDriversList(new Tuple<string, string, string, ulong>(driverItem.Name, pdlstring, version, installedVersion), installationItem.PrinterItem.PrinterModelInfoFromManifest);
             }
 
             installationItem.AddInstallationOperation(new InstallationItem.InstallationOperation()
@@ -1695,7 +1695,7 @@ namespace BrisaLin
             });
             return false;
         }
-        private bool InstallExtnsionInf(IInstallationItem installationItem, string sExDownloadPath)
+        private bool InstallExtensionInf(IInstallationItem installationItem, string sExDownloadPath)
         {
             string infFileName = null;
             try
@@ -1767,10 +1767,10 @@ namespace BrisaLin
             foreach (var driver in _dradaTiaServices.InstallationHelperService.InstalledObrefenPrinterDrivers)
             {
                 string driverNameFull = driver.Item1.Split(',')[0];
-                System.Version version1 = _dradaTiaServices.InstallationHelperService.VersionCurrentlyInstalled(driverNameFull);
-                if (version1 != null)
+                System.Version installedVersion = _dradaTiaServices.InstallationHelperService.VersionCurrentlyInstalled(driverNameFull);
+                if (installedVersion != null)
                 {
-                    if (version1.Equals(versionToInstall))
+                    if (installedVersion.Equals(versionToInstall))
                     {
                         if (driverNameFull.Contains(pdl))
                         {
@@ -1798,9 +1798,8 @@ namespace BrisaLin
                 foreach (IQueueItem queue in installationItem.PrinterItem.AllQueues.ToArray())
                 {
                     installationItem.PrinterItem.QueueToInstall = queue;
-                    var name1 = installationItem.PrinterItem.QueueToInstall.Name;
                     //Get the driver running on these queues.
-                    name = _dradaTiaServices.QueueStatus.GetDriverForQueue(name1);
+                    name = _dradaTiaServices.QueueStatus.GetDriverForQueue(installationItem.PrinterItem.QueueToInstall.Name);
                     PDL pdl = _dradaTiaServices.InstallationHelperService.GetPDLFromDriverName(name);
                     PlatformVersion platform = _dradaTiaServices.InstallationHelperService.GetPlatformVersionFromDriverName(name);
                     installationItem.PrinterItem.DriverToInstall = driverSelectionService?.GetPossibleDrivers(installationItem.PrinterItem).Where(d => d.DriverPdl == pdl && d.PlatformVersion == platform).FirstOrDefault();
@@ -1881,8 +1880,8 @@ namespace BrisaLin
                 foreach (var driver in _dradaTiaServices.InstallationHelperService.InstalledObrefenPrinterDrivers)
                 {
                     string driverNameFull = driver.Item1.Split(',')[0];
-                    System.Version version1 = _dradaTiaServices.InstallationHelperService.VersionCurrentlyInstalled(driverNameFull);
-                    if ((version1 != null) && (version1.Equals(v1)) && (driverNameFull.Contains(installationItem.PrinterItem.DriverToInstall.DriverPdl.ToString())))
+                    System.Version installedVersion = _dradaTiaServices.InstallationHelperService.VersionCurrentlyInstalled(driverNameFull);
+                    if ((installedVersion != null) && (installedVersion.Equals(v1)) && (driverNameFull.Contains(installationItem.PrinterItem.DriverToInstall.DriverPdl.ToString())))
                     {
                         installationItem.PrinterItem.VersionedDriverName = driverNameFull;
                         if (_dradaTiaServices.QueueStatus.GetDriverForQueue(name) == driverNameFull)
@@ -2588,7 +2587,7 @@ exit $exitCode";
             return false;
         }
 
-        private bool ConnectScanner(IInstallationItem installationItem, IXManifest dataUtility, IScannerInfo scannerInfo)
+        private bool ConnectScanner(IInstallationItem installationItem, IXManifest manifest, IScannerInfo scannerInfo)
         {
             try
             {
@@ -2597,7 +2596,7 @@ exit $exitCode";
                 while (retry < MaxScannerConnectTries)
                 {
                     ConnectionCache = new Dictionary<string, Int32>(); //Instead of clearing, use a new cache, so that if the new scanner isn't present, we don't clear the isconnected scanner.
-                    string sScanDriverArguments = dataUtility.ScanDriverInstallArguments(item.PrinterModelInfoFromManifest,
+                    string sScanDriverArguments = manifest.ScanDriverInstallArguments(item.PrinterModelInfoFromManifest,
                        new Tuple<string, string, string>(item.ManualAddress, item.deviceInfo.DNSAddress, item.deviceInfo.IPAddress));
 
                     int code = ProcessHelper.GetProcessResult(sScanDriverArguments,
@@ -2880,13 +2879,13 @@ exit $exitCode";
             var chosenPlatformVersion = installationItem.CurrentInstallationData.PlatformToInstall;
 
             var defaultsPdlAndPlatform = defaultpdl == chosenPdl && defaultPlatformVersion == chosenPlatformVersion;
-            var onlyPlatform = !(defaultpdl == chosenPdl) && !(defaultPlatformVersion == chosenPlatformVersion);
+            var neitherDefault = !(defaultpdl == chosenPdl) && !(defaultPlatformVersion == chosenPlatformVersion);
 
             if (defaultsPdlAndPlatform)
             {
                 return null;
             }
-            else if (!onlyPlatform)//only one wasn't default
+            else if (!neitherDefault)//only one wasn't default
             {
                 if (defaultpdl == chosenPdl)
                 {

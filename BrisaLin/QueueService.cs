@@ -39,7 +39,7 @@ namespace BrisaLin
         private static Mutex subnetGuard = new Mutex();
         private readonly List<string> subnets = new List<string>();
 
-        private static readonly Regex ip4vPattern = new Regex("^([0-9]*\\.[0-9]*\\.[0-9]*\\.)[0-9]*$");
+        private static readonly Regex ipv4Pattern = new Regex("^([0-9]*\\.[0-9]*\\.[0-9]*\\.)[0-9]*$");
 
         // Parse the subnet from the queue ip, add the subnet to the discovery service and rebroadcast
         private bool InternSubnetOf(string ip, bool doDiscovery = true)
@@ -49,7 +49,7 @@ namespace BrisaLin
                 return false;
             }
             
-            Match m = ip4vPattern.Match(ip);
+            Match m = ipv4Pattern.Match(ip);
             if (!m.Success)
             {
                 return false;
@@ -218,15 +218,14 @@ namespace BrisaLin
                 var queueByQueueName = new ConcurrentDictionary<string, PSObject>();
                 qsvc._prediscoveredPrinters.Clear();
                 
-                var mgmtScope = WmiScope; 
                 // The ports must be listed before MapNetworkAddresses, because the mapping reads
                 // addressByPortName.
-                qsvc.EnumeratePrinterTcpipPorts(mgmtScope);
+                qsvc.EnumeratePrinterTcpipPorts(WmiScope);
                 // get address for all TCPIP ports queues by calling MapNetworkAddresses() method
                     qsvc.MapNetworkAddresses();
                 // This runs while map tasks may still be resolving. EnumerateQueues waits for
                 // mapTasks to drain and retries queues whose port had no address yet.
-                qsvc.EnumerateQueues(queueByQueueName, mgmtScope);
+                qsvc.EnumerateQueues(queueByQueueName, WmiScope);
                 // The steps above end early on a cancel without throwing, so a cancelled run
                 // stops here and leaves the completion to Cancel.
                 qsvc.cancelToken.ThrowIfCancellationRequested();
@@ -290,13 +289,13 @@ namespace BrisaLin
                         qsvc.cancelToken.ThrowIfCancellationRequested();
                     }
 
-                    var getName = queue["Name"].ToString();
+                    var portName = queue["Name"].ToString();
                     // HostAddress can be a host name or an IP literal, and it is resolved later.
-                    var getAddress = queue["HostAddress"].ToString();
+                    var hostAddress = queue["HostAddress"].ToString();
                     
-                    addressByPortName[getName] = getAddress;
+                    addressByPortName[portName] = hostAddress;
 
-                    TalriraLogger.Instance.LogMessage($"QueueService::EnumeratePrinterTcpipPorts Name={getName} address={getAddress}");
+                    TalriraLogger.Instance.LogMessage($"QueueService::EnumeratePrinterTcpipPorts Name={portName} address={hostAddress}");
                 }
             }
             catch (OperationCanceledException ex)
@@ -498,8 +497,7 @@ namespace BrisaLin
             }
             catch (Exception exception)
             {
-                String message = exception.Message;
-                TalriraLogger.Instance.LogMessage($"QueueService::EnumerateQueues:" + message);
+                TalriraLogger.Instance.LogMessage($"QueueService::EnumerateQueues:" + exception.Message);
             }
         }
 
@@ -731,16 +729,16 @@ namespace BrisaLin
                 {
                     if (deviceinfo.DiscoverMethod == DiscoveryTypes.BonjourPrinter)
                     {
-                            var get = _dradaTiaServices.Manifest.GetModelNameWithSysObjectIds();
+                            var modelsWithSysObjectIds = _dradaTiaServices.Manifest.GetModelNameWithSysObjectIds();
                             // Entries match when their second value is a substring of the
                             // lower-cased product name, and the first match gives the SysObjId.
-                            var matchingPrinters = get.Where((d) => (d.Item2 != null) && deviceinfo.ProductName.ToLower().Contains(d.Item2)).ToList();
+                            var matchingPrinters = modelsWithSysObjectIds.Where((d) => (d.Item2 != null) && deviceinfo.ProductName.ToLower().Contains(d.Item2)).ToList();
 
                             if (matchingPrinters.Count() > 0)
                             {
                                 deviceinfo.SysObjId = matchingPrinters.First().Item1;
                             }
-                            else if (get.Where(d => d.Item2 == null).ToList().Count() > 0 && !_dradaTiaServices.IsIPPOnlySupportedEnvironment())
+                            else if (modelsWithSysObjectIds.Where(d => d.Item2 == null).ToList().Count() > 0 && !_dradaTiaServices.IsIPPOnlySupportedEnvironment())
                             {
                                 if (deviceinfo.ProductName.ToLower().Contains("obrefen"))
                                 {
@@ -770,7 +768,7 @@ namespace BrisaLin
                 }
             }
 
-            var printerItem = (IPrinterItem)null;
+            IPrinterItem printerItem = null;
             // One printer item is kept per port, so several queues on the same port share it. The
             // lock makes the check and the add one step for queues processed at the same time.
             lock (_prediscoveredPrinters)

@@ -66,34 +66,34 @@ namespace BrisaLin
         /// Clears the printer's queue list before rebuilding it, so entries for queues removed from
         /// the system do not survive a refresh.
         /// </summary>
-        public void ResetQueuesForPrinter(IPrinterItem IPrinterItem)
+        public void ResetQueuesForPrinter(IPrinterItem printerItem)
         {
-            IPrinterItem.AllQueues.Clear();
-            if (this.AddQueues(IPrinterItem))
+            printerItem.AllQueues.Clear();
+            if (this.AddQueues(printerItem))
             {
-                SortQueues(IPrinterItem);
+                SortQueues(printerItem);
             }
         }
 
         /// <summary>
         /// Calculate SCAN status for the given printer
         /// </summary>
-        /// <param name="IPrinterItem"></param>
+        /// <param name="printerItem"></param>
         /// <returns>Scan status</returns>
   
 
-        public PrileRen.Enums.ScanStatus GetScanStatus(IPrinterItem IPrinterItem)
+        public PrileRen.Enums.ScanStatus GetScanStatus(IPrinterItem printerItem)
         {
-            TalriraLogger.Instance.LogMessage("QueueService::GetScanStatus Checking scan status for " + IPrinterItem.ModelName);
+            TalriraLogger.Instance.LogMessage("QueueService::GetScanStatus Checking scan status for " + printerItem.ModelName);
             // USB-discovered printers always report scan as unsupported, before any capability or
             // driver check is made.
-            if (IPrinterItem.deviceInfo.DiscoverMethod == DiscoveryTypes.USB)
+            if (printerItem.deviceInfo.DiscoverMethod == DiscoveryTypes.USB)
             {
                 TalriraLogger.Instance.LogMessage("QueueService::GetScanStatus Scan status USB");
                 return ScanStatus.Unsupported;
             }
             bool isScanSupported = false;
-            InstallationCapabilitiesData installationCapabilitiesData  = new InstallationCapabilitiesData(_dradaTiaServices, IPrinterItem);
+            InstallationCapabilitiesData installationCapabilitiesData  = new InstallationCapabilitiesData(_dradaTiaServices, printerItem);
             // Scan counts as supported when either V3 or V4 capability data is present and the
             // capability flag is set; with neither present it is unsupported.
             if (installationCapabilitiesData.V3Data != null && installationCapabilitiesData.IsScanSupported)
@@ -114,7 +114,7 @@ namespace BrisaLin
 
             // Any scan driver state other than Installed or OutOfDate, including unknown values,
             // falls through to InstallationRequired.
-            PrileRen.Enums.ScanDriverStatus scanDriverStatus = _dradaTiaServices.InstallationService.GetScanDriverStatus(IPrinterItem);
+            PrileRen.Enums.ScanDriverStatus scanDriverStatus = _dradaTiaServices.InstallationService.GetScanDriverStatus(printerItem);
             if (scanDriverStatus == ScanDriverStatus.Installed)
             {
                 TalriraLogger.Instance.LogMessage("QueueService::GetScanStatus Scan status already INSTALLED");
@@ -255,26 +255,26 @@ namespace BrisaLin
                 }
             }
 
-            PlatformVersion installedDriverPlatformversion = _dradaTiaServices.InstallationHelperService.GetPlatformVersionFromDriverName(queue.DriverName);
+            PlatformVersion installedDriverPlatformVersion = _dradaTiaServices.InstallationHelperService.GetPlatformVersionFromDriverName(queue.DriverName);
             // Throws when DriverToInstall is null; CalculateStatus sets it first, but direct
             // callers of this public method must do the same.
-            PlatformVersion driverToInstalPlatformVersion = printerItem.DriverToInstall.PlatformVersion;
+            PlatformVersion driverToInstallPlatformVersion = printerItem.DriverToInstall.PlatformVersion;
 
-            UpToDateStatus status2 = _dradaTiaServices.InstallationService.IsDriverUpToDate(printerItem, queue);
+            UpToDateStatus upToDateStatus = _dradaTiaServices.InstallationService.IsDriverUpToDate(printerItem, queue);
             // A NotSupported verdict drops the queue only for non-class drivers; class drivers
             // continue and end up in the else branch.
-            if (status2 == UpToDateStatus.NotSupported && !isClassDriver)
+            if (upToDateStatus == UpToDateStatus.NotSupported && !isClassDriver)
             {
                 TalriraLogger.Instance.LogMessage($"QueueStatus::CalculateQueueStatus Manifest makes this driver unsupported " + queue.DriverName);
                 return;
             }
 
-            if ((status2 == UpToDateStatus.Newer) || (status2 == UpToDateStatus.Same))
+            if ((upToDateStatus == UpToDateStatus.Newer) || (upToDateStatus == UpToDateStatus.Same))
             {
 
                 // A current driver on a different platform, such as V3 installed while V4 is
                 // chosen, is marked LegacyPlatform rather than UpToDate.
-                if (installedDriverPlatformversion != driverToInstalPlatformVersion)
+                if (installedDriverPlatformVersion != driverToInstallPlatformVersion)
                 {
                     status = QueueItemStatus.LegacyPlatform;
                 }
@@ -466,9 +466,9 @@ namespace BrisaLin
                     // equals the chosen driver's platform, and it never turns false again.
                     if (!recommendedInstalled)
                     {
-                        PlatformVersion installedDriverPlatformVersion = printer.DriverToInstall.PlatformVersion;
-                        PlatformVersion driverToInstalPlatformVersion = _dradaTiaServices.InstallationHelperService.GetPlatformVersionFromDriverName(queue.DriverName);
-                        if (installedDriverPlatformVersion == driverToInstalPlatformVersion)
+                        PlatformVersion driverToInstallPlatformVersion = printer.DriverToInstall.PlatformVersion;
+                        PlatformVersion installedDriverPlatformVersion = _dradaTiaServices.InstallationHelperService.GetPlatformVersionFromDriverName(queue.DriverName);
+                        if (installedDriverPlatformVersion == driverToInstallPlatformVersion)
                         {
                             recommendedInstalled = true;
                         }
