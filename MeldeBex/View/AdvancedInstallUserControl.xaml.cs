@@ -52,13 +52,13 @@ namespace MeldeBex.View
 
         /// <summary>
         /// Must be called before the control is loaded, because the Loaded handler dereferences
-        /// _viewModel. The anonymous DataContext exposes the view model as "xssui" and the manager
-        /// as "strings", which are the prefixes the XAML bindings use.
+        /// _viewModel. The anonymous DataContext exposes the view model as "viewModel" and the manager
+        /// as "uiManager", which are the prefixes the XAML bindings use.
         /// </summary>
         public void SetViewModel(IViewModel vm)
         {
             _viewModel = (AdvancedInstallVM)vm;
-            DataContext = new { xssui = _viewModel, strings = _xSSUIManager };
+            DataContext = new { viewModel = _viewModel, uiManager = _xSSUIManager };
         }
 
         private void AdvancedInstallUserControl_Loaded(object sender, RoutedEventArgs e)
