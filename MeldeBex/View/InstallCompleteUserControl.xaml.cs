@@ -57,7 +57,7 @@ namespace MeldeBex.View
         private void RegisterDevicebtn_KeyDown(object sender, KeyEventArgs e)
         {
 
-                if (e.Key == Key.Return || e.Key == Key.Return || e.Key == Key.Space)
+                if (e.Key == Key.Return || e.Key == Key.Space)
                 {
                     _viewModel.OnRegisterDevice();
                 }
@@ -84,7 +84,7 @@ namespace MeldeBex.View
         /// </summary>
         private void ViewObrefenKnowledge_KeyDown(object sender, KeyEventArgs e)
         {
-                if (e.Key == Key.Return || e.Key == Key.Return || e.Key == Key.Space)
+                if (e.Key == Key.Return || e.Key == Key.Space)
                 {
                     _viewModel.OnViewObrefenKnowledge();
                 }

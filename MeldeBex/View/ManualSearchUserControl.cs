@@ -98,7 +98,7 @@ namespace MeldeBex.View
 
         private void ManualSearch_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            if (e.Key == Key.Return)
             {
                 string input = this.SearchByIpOrHostName.Text;
                 if (string.IsNullOrWhiteSpace(input))
@@ -148,7 +148,7 @@ namespace MeldeBex.View
         {
             // Unlike the first search box, the retry box keeps its text after a search so the same
             // address can be retried.
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            if (e.Key == Key.Return)
             {
                 string input = this.RetryIpOrHostName.Text;
                 if (string.IsNullOrWhiteSpace(input))
