@@ -1805,7 +1805,7 @@ namespace BrisaLin
                     installationItem.PrinterItem.DriverToInstall = driverSelectionService?.GetPossibleDrivers(installationItem.PrinterItem).Where(d => d.DriverPdl == pdl && d.PlatformVersion == platform).FirstOrDefault();
                     installationItem.CurrentInstallationData.PlatformToInstall = platform;
                     installationItem.CurrentInstallationData.PDLToInstall = pdl;
-                    installationItem.PrinterItem.installedDriverPDLQueueData.RecommendedDriverFound = ProcessHelper.IsAppRunningAsAdmin()?true:false;
+                    installationItem.PrinterItem.installedDriverPDLQueueData.RecommendedDriverFound = ProcessHelper.IsAppRunningAsAdmin();
                     if (!CheckDriverVersionisUpdateToDate(installationItem, name, pdl.ToString()))
                     {
                         return true;
@@ -1851,7 +1851,7 @@ namespace BrisaLin
                 installationItem.PrinterItem.DriverToInstall = driverSelectionService.GetPossibleDrivers(installationItem.PrinterItem).Where(d => d.DriverPdl == pdl && d.PlatformVersion == platform).FirstOrDefault();
                 installationItem.CurrentInstallationData.PlatformToInstall = platform;
                 installationItem.CurrentInstallationData.PDLToInstall = pdl;
-                installationItem.PrinterItem.installedDriverPDLQueueData.RecommendedDriverFound = ProcessHelper.IsAppRunningAsAdmin()?true:false;
+                installationItem.PrinterItem.installedDriverPDLQueueData.RecommendedDriverFound = ProcessHelper.IsAppRunningAsAdmin();
             }
             else
             {
