@@ -93,7 +93,7 @@ namespace PrileRen
             try
             {
                 string logEnvVar = Environment.GetEnvironmentVariable("DRADATIA_LOG")?.ToLower();
-                _doLog = logEnvVar == "log" ? true : false;
+                _doLog = logEnvVar == "log";
 
                 if (_doLog == false)
                     return;
