@@ -753,17 +753,17 @@ New-Object -TypeName psobject -Property @{
 
         public IinstalledDriverPDLQueueData GetInstalledDriverPDLAndQueueData(string ModelName, XElement modelinfo, DiscoveryTypes discoveryType)
         {
-            IinstalledDriverPDLQueueData thisDriverInfor = new installedDriverPDLQueueData();
+            IinstalledDriverPDLQueueData thisDriverInfo = new installedDriverPDLQueueData();
 
             // When running as admin, or where only IPP is supported, the installed-driver scan is
             // not consulted at all; the MS IPP class driver is reported as the recommended driver.
             if (ProcessHelper.IsAppRunningAsAdmin() || _dradaTiaServices.IsIPPOnlySupportedEnvironment())
             {
-                thisDriverInfor.RecommendedDriverFound = true;
-                thisDriverInfor.InstalledDriverTypes = InstalledDriverTypes.MSIPP;
+                thisDriverInfo.RecommendedDriverFound = true;
+                thisDriverInfo.InstalledDriverTypes = InstalledDriverTypes.MSIPP;
                 if (_MSIPPDriverFound && _dradaTiaServices.Manifest.CheckIfIPPQueueSupported(modelinfo) && _dradaTiaServices.AllowIPPQueueInstall && discoveryType == DiscoveryTypes.NetworkDiscovery)
                 {
-                    thisDriverInfor.HasMSIPPBeenInstalled = true;
+                    thisDriverInfo.HasMSIPPBeenInstalled = true;
                 }
             }
             else
@@ -780,14 +780,14 @@ New-Object -TypeName psobject -Property @{
                 // check below can mark a driver as found.
                 if (_InstalledObrefenPrinterDrivers.Count > 0)
                 {
-                    thisDriverInfor.RecommendedDriverFound = CheckIfRequiredDriversInstalled(ModelName, modelinfo);
+                    thisDriverInfo.RecommendedDriverFound = CheckIfRequiredDriversInstalled(ModelName, modelinfo);
                     var DriverNames = new List<Tuple<string, string>>();
                     if (modelinfo != null)
                     {
                         DriverNames = _dradaTiaServices.Manifest.GetV3DriverNamesWithPdlInfo(modelinfo);
                     }
                     var DriverNameWithoutObrefenKeyword = ModelName.Contains("Obrefen ") ? ModelName.Substring(6) : ModelName;
-                    thisDriverInfor.HasV4PSBeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
+                    thisDriverInfo.HasV4PSBeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
                     {
                         if (d.Item1.Contains(ModelName) || d.Item1.Contains(DriverNameWithoutObrefenKeyword))
                         {
@@ -798,7 +798,7 @@ New-Object -TypeName psobject -Property @{
                         }
                         return false;
                     }).Count() > 0;
-                    thisDriverInfor.HasV4PCL6BeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
+                    thisDriverInfo.HasV4PCL6BeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
                     {
                         if (d.Item1.Contains(ModelName) || d.Item1.Contains(DriverNameWithoutObrefenKeyword))
                         {
@@ -809,7 +809,7 @@ New-Object -TypeName psobject -Property @{
                         }
                         return false;
                     }).Count() > 0;
-                    thisDriverInfor.HasV4PCLmBeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
+                    thisDriverInfo.HasV4PCLmBeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
                     {
                         if (d.Item1.Contains(ModelName) || d.Item1.Contains(DriverNameWithoutObrefenKeyword))
                         {
@@ -822,7 +822,7 @@ New-Object -TypeName psobject -Property @{
                     }).Count() > 0;
     
                     // Reset before the loop so a model with no V3 entries for a PDL reports false.
-                    thisDriverInfor.HasV3PCL6BeenInstalled = thisDriverInfor.HasV3PCLmBeenInstalled = thisDriverInfor.HasV3PSBeenInstalled = false;
+                    thisDriverInfo.HasV3PCL6BeenInstalled = thisDriverInfo.HasV3PCLmBeenInstalled = thisDriverInfo.HasV3PSBeenInstalled = false;
                     if (DriverNames.Count > 0)
                     {
                         foreach (var V3DriverNameWithPdl in DriverNames)
@@ -831,7 +831,7 @@ New-Object -TypeName psobject -Property @{
                             // overwritten by the last entry with that PDL.
                             if (V3DriverNameWithPdl.Item1.Equals("ps"))
                             {
-                                thisDriverInfor.HasV3PSBeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
+                                thisDriverInfo.HasV3PSBeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
                                 {
                                     if (d.Item1.Contains(V3DriverNameWithPdl.Item2) || d.Item1.Contains("Obrefen GPD"))
                                     {
@@ -845,7 +845,7 @@ New-Object -TypeName psobject -Property @{
                             }
                             else if (V3DriverNameWithPdl.Item1.Equals("pcl6"))
                             {
-                                thisDriverInfor.HasV3PCL6BeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
+                                thisDriverInfo.HasV3PCL6BeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
                                 {
                                     if (d.Item1.Contains(V3DriverNameWithPdl.Item2) || d.Item1.Contains("Obrefen GPD"))
                                     {
@@ -861,13 +861,13 @@ New-Object -TypeName psobject -Property @{
                             {
                                 // Unlike PS and PCL6, the PCLm check here does not look at the
                                 // driver's PDL.
-                                thisDriverInfor.HasV3PCLmBeenInstalled = _InstalledObrefenPrinterDrivers.Where(d => (d.Item1.Contains(V3DriverNameWithPdl.Item2) || d.Item1.Contains("Obrefen GPD")) && d.Item3.Equals("3")).Count() > 0;
+                                thisDriverInfo.HasV3PCLmBeenInstalled = _InstalledObrefenPrinterDrivers.Where(d => (d.Item1.Contains(V3DriverNameWithPdl.Item2) || d.Item1.Contains("Obrefen GPD")) && d.Item3.Equals("3")).Count() > 0;
                             }
                         }
                     }
                     else
                     {
-                        thisDriverInfor.HasV3PSBeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
+                        thisDriverInfo.HasV3PSBeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
                         {
                             if (d.Item1.Contains("Obrefen Global Print Driver") || d.Item1.Contains("Obrefen GPD"))
                             {
@@ -879,7 +879,7 @@ New-Object -TypeName psobject -Property @{
                             return false;
                         }).Count() > 0;
 
-                        thisDriverInfor.HasV3PCL6BeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
+                        thisDriverInfo.HasV3PCL6BeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
                         {
                             if (d.Item1.Contains("Obrefen Global Print Driver") || d.Item1.Contains("Obrefen GPD"))
                             {
@@ -891,7 +891,7 @@ New-Object -TypeName psobject -Property @{
                             return false;
                         }).Count() > 0;
 
-                        thisDriverInfor.HasV3PCLmBeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
+                        thisDriverInfo.HasV3PCLmBeenInstalled = _InstalledObrefenPrinterDrivers.Where(d =>
                         {
                             if (d.Item1.Contains("Obrefen Global Print Driver") || d.Item1.Contains("Obrefen GPD"))
                             {
@@ -904,14 +904,14 @@ New-Object -TypeName psobject -Property @{
                         }).Count() > 0;
                     }
 
-                    thisDriverInfor.HasFoundV3orV4 = new bool[]{ thisDriverInfor.HasV3PSBeenInstalled, thisDriverInfor.HasV3PCL6BeenInstalled,
-                        thisDriverInfor.HasV3PCLmBeenInstalled, thisDriverInfor.HasV4PSBeenInstalled, thisDriverInfor.HasV4PCL6BeenInstalled,
-                        thisDriverInfor.HasV4PCLmBeenInstalled}.Where(b => b).Count() > 0;
+                    thisDriverInfo.HasFoundV3orV4 = new bool[]{ thisDriverInfo.HasV3PSBeenInstalled, thisDriverInfo.HasV3PCL6BeenInstalled,
+                        thisDriverInfo.HasV3PCLmBeenInstalled, thisDriverInfo.HasV4PSBeenInstalled, thisDriverInfo.HasV4PCL6BeenInstalled,
+                        thisDriverInfo.HasV4PCLmBeenInstalled}.Where(b => b).Count() > 0;
 
-                    thisDriverInfor.InstalledDriverTypes = this.GetInstalledDriverTypes();
-                    TalriraLogger.Instance.LogMessage(string.Format("GetInstalledDriverPDLAndQueueData Recommended Driver found {0} , Driver Type {1}, ", thisDriverInfor.RecommendedDriverFound, thisDriverInfor.InstalledDriverTypes) +
-                        string.Format(" V3PSFound {0}, V3PCL6Found {1}, V3PCLmFound {2}, ", thisDriverInfor.HasV3PSBeenInstalled, thisDriverInfor.HasV3PCL6BeenInstalled, thisDriverInfor.HasV3PCLmBeenInstalled) +
-                                          string.Format("V4PSFound {0}, V4PCL6Found {1}, V4PCLmFound {2}", thisDriverInfor.HasV4PSBeenInstalled, thisDriverInfor.HasV4PCL6BeenInstalled, thisDriverInfor.HasV4PCLmBeenInstalled));
+                    thisDriverInfo.InstalledDriverTypes = this.GetInstalledDriverTypes();
+                    TalriraLogger.Instance.LogMessage(string.Format("GetInstalledDriverPDLAndQueueData Recommended Driver found {0} , Driver Type {1}, ", thisDriverInfo.RecommendedDriverFound, thisDriverInfo.InstalledDriverTypes) +
+                        string.Format(" V3PSFound {0}, V3PCL6Found {1}, V3PCLmFound {2}, ", thisDriverInfo.HasV3PSBeenInstalled, thisDriverInfo.HasV3PCL6BeenInstalled, thisDriverInfo.HasV3PCLmBeenInstalled) +
+                                          string.Format("V4PSFound {0}, V4PCL6Found {1}, V4PCLmFound {2}", thisDriverInfo.HasV4PSBeenInstalled, thisDriverInfo.HasV4PCL6BeenInstalled, thisDriverInfo.HasV4PCLmBeenInstalled));
 
                 }
 
@@ -919,13 +919,13 @@ New-Object -TypeName psobject -Property @{
                 // recommendation is forced to true whatever the driver scan found.
                 if (_MSIPPDriverFound && _dradaTiaServices.Manifest.CheckIfIPPQueueSupported(modelinfo) && _dradaTiaServices.AllowIPPQueueInstall && discoveryType == DiscoveryTypes.NetworkDiscovery)
                 {
-                    thisDriverInfor.HasMSIPPBeenInstalled = true;
-                    thisDriverInfor.RecommendedDriverFound = true;
+                    thisDriverInfo.HasMSIPPBeenInstalled = true;
+                    thisDriverInfo.RecommendedDriverFound = true;
                 }
 
 
             }
-            return thisDriverInfor;
+            return thisDriverInfo;
         }
 
         public void CheckAndUpdateDriverNameIfRequired(PrileRen.Enums.PDL pdl, ref string driverName)

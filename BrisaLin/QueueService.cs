@@ -652,7 +652,7 @@ namespace BrisaLin
             }
             else
             {
-                string sQueueAddressFromCommandLet;
+                string sQueueAddress;
 
                 // we can no longer rely on DNS lookup by port name since enumeration came and went would not necessarily enter ips of failed unknown ports into the
                 // map of unresolved ip queues that gets processed again.
@@ -664,14 +664,14 @@ namespace BrisaLin
                     // address.
                     if (!string.IsNullOrEmpty(ippQueueValue.Value?.Item1))
                     {
-                        sQueueAddressFromCommandLet = ippQueueValue.Value.Item1;
+                        sQueueAddress = ippQueueValue.Value.Item1;
                     }
                     else
                     {
-                        sQueueAddressFromCommandLet = NetworkHelper.GetIpOrHostNameFromBidiSchemaQuery(sQueueName);
+                        sQueueAddress = NetworkHelper.GetIpOrHostNameFromBidiSchemaQuery(sQueueName);
                     }
                 }
-                else if (!ipByPortName.TryGetValue(sQueuePortName, out sQueueAddressFromCommandLet))
+                else if (!ipByPortName.TryGetValue(sQueuePortName, out sQueueAddress))
                 {
                     TalriraLogger.Instance.LogMessage($"QueueService::ProcessQueue sQueuePortName lookup of "+ sQueuePortName+ " failed");
                     // The queue is retried by EnumerateQueues once the map tasks finish, so this
@@ -679,32 +679,32 @@ namespace BrisaLin
                     queuesWithUnmatchedIps.Enqueue(queue);
                     return;
                 }
-                TalriraLogger.Instance.LogMessage("QueueService::ProcessQueue sQueuePortName lookup of " + sQueuePortName + " -> " + sQueueAddressFromCommandLet);
+                TalriraLogger.Instance.LogMessage("QueueService::ProcessQueue sQueuePortName lookup of " + sQueuePortName + " -> " + sQueueAddress);
                 
                 // An empty address or the error marker ends processing, without re-queueing.
-                if (string.IsNullOrEmpty(sQueueAddressFromCommandLet) || sQueueAddressFromCommandLet == addressError)
+                if (string.IsNullOrEmpty(sQueueAddress) || sQueueAddress == addressError)
                 {
-                    TalriraLogger.Instance.LogMessage($"QueueService::ProcessQueue No IP address found for {sQueuePortName}:{sQueueAddressFromCommandLet}" );
+                    TalriraLogger.Instance.LogMessage($"QueueService::ProcessQueue No IP address found for {sQueuePortName}:{sQueueAddress}" );
                     return;
                 }
 
-                DeviceDiscoveryHelper.MapNetworkName(sQueueAddressFromCommandLet, out hostName, out dnsName, false);
+                DeviceDiscoveryHelper.MapNetworkName(sQueueAddress, out hostName, out dnsName, false);
                 // dnsName == null if DeviceDiscoveryHelper.MapNetworkName can't handle the address argument
                 if (dnsName != null && PrileRen.IPHelper.Ipv4Pattern.IsMatch(dnsName))
                 {
                     InternSubnetOf(dnsName);
                 }
 
-                ipByPortName[sQueuePortName] = NormalizeIp(sQueueAddressFromCommandLet);
+                ipByPortName[sQueuePortName] = NormalizeIp(sQueueAddress);
                 
-                deviceinfo = DeviceDiscoveryHelper.GetDeviceBasicInfo(sQueueAddressFromCommandLet);
+                deviceinfo = DeviceDiscoveryHelper.GetDeviceBasicInfo(sQueueAddress);
                 // Bonjour results may lack a SysObjId, because one is derived from the product
                 // name below. Any other result without one falls back to a manifest lookup by
                 // queue name and then by driver name.
                 if ((deviceinfo == null || (string.IsNullOrEmpty(deviceinfo.SysObjId) && deviceinfo.DiscoverMethod != DiscoveryTypes.BonjourPrinter)))
                 {
-                    string strError = deviceinfo == null ? $"device info null for {sQueueAddressFromCommandLet}" 
-                        : (String.IsNullOrEmpty(deviceinfo.SysObjId) ? $"SysObjId null for {sQueueAddressFromCommandLet} , DiscoverMethod: {deviceinfo.DiscoverMethod}" : "");
+                    string strError = deviceinfo == null ? $"device info null for {sQueueAddress}" 
+                        : (String.IsNullOrEmpty(deviceinfo.SysObjId) ? $"SysObjId null for {sQueueAddress} , DiscoverMethod: {deviceinfo.DiscoverMethod}" : "");
                     TalriraLogger.Instance.LogMessage($"QueueService::ProcessQueue Unable to find the Device info details => {strError} {dnsName} {hostName}, Trying to get Model definition using driver name and queue name");
                     isFallBack = true;
                     model = _dradaTiaServices.Manifest.GetModelDefinitionByQueueName(sQueueName);
@@ -721,8 +721,8 @@ namespace BrisaLin
                     deviceinfo.Name = modelName;
                     deviceinfo.ModelName = modelName;
                     deviceinfo.SysObjId = sysobject;
-                    deviceinfo.DNSAddress = sQueueAddressFromCommandLet;
-                    deviceinfo.IPAddress = sQueueAddressFromCommandLet;
+                    deviceinfo.DNSAddress = sQueueAddress;
+                    deviceinfo.IPAddress = sQueueAddress;
                     deviceinfo.DiscoverMethod = DiscoveryTypes.IppDiscovery;
                 }
                 else
